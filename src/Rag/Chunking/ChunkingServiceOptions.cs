@@ -1,0 +1,38 @@
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.ML.Tokenizers;
+using ValdeMex.Rag.Chunking.Strategies;
+
+namespace ValdeMex.Rag.Chunking;
+
+/// <summary>
+/// Options for registering <see cref="ChunkingService"/> with DI.
+/// </summary>
+public class ChunkingServiceOptions
+{
+    /// <summary>
+    /// Tokenizer model identifier used by <see cref="TiktokenTokenCounter"/>.
+    /// Defaults to "cl100k_base" (same as text-embedding-3-*, text-embedding-ada-002, gpt-4, gpt-3.5-turbo).
+    /// Use "o200k_base" for gpt-4o if needed.
+    /// </summary>
+    public string TokenizerModel { get; set; } = "cl100k_base";
+
+    /// <summary>
+    /// If true (default), registers <see cref="MarkdownStructuralChunkingStrategy"/> in the resolved
+    /// strategies enumerable. The service ranks strategies by SupportedContentTypes against the
+    /// document's content type, so markdown registration is what allows ChunkDocument(markdown, contentType: "text/markdown")
+    /// to use structural chunking instead of falling back to the generic strategy.
+    /// </summary>
+    public bool RegisterMarkdownStrategy { get; set; } = true;
+
+    /// <summary>
+    /// If true (default), registers <see cref="FallbackChunkingStrategy"/> as the last-resort strategy.
+    /// Set to false if you want to surface unsupported content types as errors instead of silently chunking.
+    /// </summary>
+    public bool RegisterFallbackStrategy { get; set; } = true;
+
+    /// <summary>
+    /// Additional strategies to register alongside the built-ins. The Func form lets each custom strategy
+    /// resolve its own dependencies (including IOptions&lt;&gt;) from the provider at construction time.
+    /// </summary>
+    public IList<Func<IServiceProvider, Interfaces.IChunkingStrategy>> CustomStrategies { get; } = new List<Func<IServiceProvider, Interfaces.IChunkingStrategy>>();
+}

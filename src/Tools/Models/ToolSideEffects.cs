@@ -1,0 +1,16 @@
+namespace ValdeMex.Tools.Models;
+
+/// <summary>
+/// Efectos secundarios de una herramienta.
+/// </summary>
+public enum ToolSideEffects
+{
+    /// <summary>
+    /// Side-effect levels a tool may declare, from none to irreversible.
+    /// </summary>
+    None,
+    ReadOnly,
+    WriteLocal,
+    WriteNetwork,
+    Irreversible
+}
