@@ -4,7 +4,6 @@ using System.Text.Json.Serialization;
 using System.Collections.Generic;
 using System.Linq;
 using Anthropic.Models.Messages;
-using MicroOrmGesg.extensions;
 using Google.GenAI;
 using Google.GenAI.Types;
 using OpenAI.Responses;
@@ -12,7 +11,6 @@ using OpenAI.Chat;
 using JToken = Newtonsoft.Json.Linq.JToken;
 using JObject = Newtonsoft.Json.Linq.JObject;
 using JsonException = Newtonsoft.Json.JsonException;
-using Azure.AI.ContentSafety;
 using Anthropic;
 using System.Runtime.CompilerServices;
 

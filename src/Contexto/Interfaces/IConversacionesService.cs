@@ -8,7 +8,7 @@ public interface IConversacionesService
     /// <summary>
     /// Creates a conversation and returns its GUID and an optional second GUID.
     /// </summary>
-    Task<(Guid conversacionId, Guid? remitentePreXId)> CrearConversacionAsync(
+    Task<(Guid conversacionId, Guid? turnoSystemId)> CrearConversacionAsync(
         int entidadId,
         string? titulo = null,
         string? proposito = null,

@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Logging;
 using ValdeMex.Contexto.Interfaces;
 using ValdeMex.Contexto.Modelos;
-using ValdeMex.Guards.Exceptions;
 using ValdeMex.LLM.Interfaces;
 using System.Text;
 

@@ -109,8 +109,8 @@ internal class AnthropicProviderHandler : ILLMProviderHandler
 
             // Nivel de Pensamiento (Extended Thinking) para Claude 3.7 / 4.0
             ThinkingConfigParam? thinking = null;
-            // Every level except Automatico turns thinking on, and temperature is then omitted.
-            var thinkingEnabled = request.NivelPensamiento != NivelDePensamiento.Automatico;
+            // Every level except Ninguno turns thinking on, and temperature is then omitted.
+            var thinkingEnabled = request.NivelPensamiento != NivelDePensamiento.Ninguno;
 
             if (thinkingEnabled)
             {

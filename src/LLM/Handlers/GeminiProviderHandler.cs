@@ -139,9 +139,9 @@ internal class GeminiProviderHandler : ILLMProviderHandler
                 {
                     toolRegistry = _serviceProvider.GetService<IToolRegistry>();
                     toolExecutor = _serviceProvider.GetService<IToolExecutor>();
-                    if (toolRegistry != null && toolExecutor != null && ToolAdapterFactory.SupportsTools(ValdeMex.LLM.LLMProvider.GoogleGemini))
+                    if (toolRegistry != null && toolExecutor != null && ToolAdapterFactory.SupportsTools(ValdeMex.LLMProvider.GoogleGemini))
                     {
-                        adapter = ToolAdapterFactory.GetAdapter(ValdeMex.LLM.LLMProvider.GoogleGemini) as GeminiToolAdapter;
+                        adapter = ToolAdapterFactory.GetAdapter(ValdeMex.LLMProvider.GoogleGemini) as GeminiToolAdapter;
                         List<LLMToolDescriptor>? toolsForRequest = null;
                         // Explicit ToolNames limit the request to those registered names, and
                         // unknown names are dropped without notice. If none match, no tool is
@@ -287,7 +287,7 @@ internal class GeminiProviderHandler : ILLMProviderHandler
             }
 
             // Thinking Configuration (Extended Reasoning)
-            if (request.NivelPensamiento != NivelPensamiento.None)
+            if (request.NivelPensamiento != NivelDePensamiento.Ninguno)
             {
                 // No budget is set, so every level other than None behaves the same here.
                 config.ThinkingConfig = new Google.GenAI.Types.ThinkingConfig

@@ -3,7 +3,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.Extensions.Logging;
 using ValdeMex.LLM.Interfaces;
-using ValdeMex.LLM.Providers;
 using ValdeMex.Helpers;
 using ValdeMex.Rag.Models;
 

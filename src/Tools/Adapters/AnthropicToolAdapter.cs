@@ -46,7 +46,7 @@ public class AnthropicToolAdapter : IToolAdapter
     public IReadOnlyList<ToolCallRequest> ExtractToolCalls(object providerResponse)
     {
         // Anything other than a Message yields an empty list rather than an exception.
-        if (providerResponse is not Message msg) return Array.Empty<ToolCallRequest>();
+        if (providerResponse is not Anthropic.Models.Messages.Message msg) return Array.Empty<ToolCallRequest>();
 
         var results = new List<ToolCallRequest>();
         var idx = 0;
@@ -114,13 +114,13 @@ public class AnthropicToolAdapter : IToolAdapter
 
     public bool HasToolCalls(object providerResponse)
     {
-        if (providerResponse is not Message msg) return false;
+        if (providerResponse is not Anthropic.Models.Messages.Message msg) return false;
         return msg.Content.Any(c => c.TryPickToolUse(out _));
     }
 
     public string? GetFinishReason(object providerResponse)
     {
-        if (providerResponse is not Message msg) return null;
+        if (providerResponse is not Anthropic.Models.Messages.Message msg) return null;
         return msg.StopReason?.ToString();
     }
 
@@ -133,7 +133,7 @@ public class AnthropicToolAdapter : IToolAdapter
     public string GetToolStopReason(object providerResponse)
     {
         // Anthropic usa "tool_use" como stop reason
-        if (providerResponse is Message msg)
+        if (providerResponse is Anthropic.Models.Messages.Message msg)
         {
             var stopReason = msg.StopReason?.ToString();
             // "tool_use" is mapped to "tool_calls" so callers can test one value across providers.

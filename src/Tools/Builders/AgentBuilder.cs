@@ -211,12 +211,12 @@ namespace ValdeMex.Tools.Builders
                     // message, the fixed fallback text is used.
                     return response.Success
                         ? ToolHelpers.CreateSuccess(
-                            toolCallId: context.ToolName,
+                            callId: context.ToolName,
                             toolName: normalizedName,
-                            data: expertFeedback,
+                            result: expertFeedback,
                             executionTimeMs: sw.ElapsedMilliseconds)
                         : ToolHelpers.CreateError(
-                            toolCallId: context.ToolName,
+                            callId: context.ToolName,
                             toolName: normalizedName,
                             error: response.ErrorMessage ?? "Error desconocido en el sub-agente",
                             executionTimeMs: sw.ElapsedMilliseconds);

@@ -225,12 +225,12 @@ namespace ValdeMex.Tools.Builders
                     // fixed fallback text is returned.
                     return underlyingResponse.Success && guardedResponse.AllGuardsPassed
                         ? ToolHelpers.CreateSuccess(
-                            toolCallId: context.ToolName,
+                            callId: context.ToolName,
                             toolName: normalizedName,
-                            data: expertFeedback,
+                            result: expertFeedback,
                             executionTimeMs: sw.ElapsedMilliseconds)
                         : ToolHelpers.CreateError(
-                            toolCallId: context.ToolName,
+                            callId: context.ToolName,
                             toolName: normalizedName,
                             error: underlyingResponse.ErrorMessage
                                 ?? "Stateful sub-agent failed (LLM error or guards blocked)",

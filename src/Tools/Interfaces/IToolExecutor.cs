@@ -22,5 +22,5 @@ public interface IToolExecutor
     /// <summary>
     /// Valida si una llamada puede ejecutarse sin ejecutarla.
     /// </summary>
-    Task<(bool, string)> ValidateExecutionAsync(ToolCallRequest call, ToolCallContext context, ToolExecutionPolicy? policy = null);
+    Task<(bool IsValid, string? Error)> ValidateExecutionAsync(ToolCallRequest call, ToolCallContext context, ToolExecutionPolicy? policy = null);
 }

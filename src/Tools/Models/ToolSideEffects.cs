@@ -8,9 +8,12 @@ public enum ToolSideEffects
     /// <summary>
     /// Side-effect levels a tool may declare, from none to irreversible.
     /// </summary>
+    Unknown,
     None,
     ReadOnly,
     WriteLocal,
     WriteNetwork,
+    WriteExternal,
+    Privileged,
     Irreversible
 }
