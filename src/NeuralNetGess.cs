@@ -26,6 +26,13 @@ namespace ValdeMex
         public string GrokApiKey { get; set; }
         public string GroqApiKey { get; set; }
 
+        // Endpoints opcionales; en blanco se usa el host de cada proveedor.
+        public string OpenAIEndpoint { get; set; }
+        public string AnthropicEndpoint { get; set; }
+        public string GoogleGeminiEndpoint { get; set; }
+        public string GrokEndpoint { get; set; }
+        public string GroqEndpoint { get; set; }
+
         public string AzureFoundryEndpoint { get; set; }
         public string AzureFoundryApiKey { get; set; }
         public string AzureDocumentIntelligenceEndpoint { get; set; }
