@@ -179,7 +179,7 @@ namespace ValdeMex.LLM
                         else
                         {
                             // Máximo de reintentos alcanzado
-                            guardedResponse.Response = llmResponse;
+                            guardedResponse.Response = context.Response;
                             guardedResponse.AllGuardsPassed = false;
                             guardedResponse.RetriesPerformed = attempt - 1;
                             guardedResponse.TotalExecutionTime = stopwatch.Elapsed;
@@ -282,7 +282,7 @@ namespace ValdeMex.LLM
             // Ejecutar guards post-output
             bool postGuardsPassed = await ExecutePostOutputGuardsAsync(context, guardedResponse);
 
-            guardedResponse.Response = llmResponse;
+            guardedResponse.Response = context.Response;
             guardedResponse.AllGuardsPassed = preGuardsPassed && postGuardsPassed;
             guardedResponse.TotalExecutionTime = stopwatch.Elapsed;
             return guardedResponse;
@@ -321,7 +321,7 @@ namespace ValdeMex.LLM
             // Ejecutar guards post-output
             bool postGuardsPassed = await ExecutePostOutputGuardsAsync(context, guardedResponse);
 
-            guardedResponse.Response = llmResponse;
+            guardedResponse.Response = context.Response;
             guardedResponse.AllGuardsPassed = preGuardsPassed && postGuardsPassed;
             guardedResponse.TotalExecutionTime = stopwatch.Elapsed;
             return guardedResponse;
@@ -451,7 +451,8 @@ namespace ValdeMex.LLM
 
                 if (!result.Passed)
                 {
-                    allPassed = false;
+                    if (result.FailureAction != ValdeMex.Guards.Models.GuardFailureAction.Warn)
+                        allPassed = false; // Warn no bloquea
                     if (result.FailureAction == ValdeMex.Guards.Models.GuardFailureAction.Throw)
                     {
                         throw new InvalidOperationException($"Guard '{guard.Name}' failed: {result.Message}");
@@ -459,7 +460,6 @@ namespace ValdeMex.LLM
                     else if (result.FailureAction == ValdeMex.Guards.Models.GuardFailureAction.Warn)
                     {
                         guardedResponse.Warnings.Add($"{guard.Name}: {result.Message}");
-                        allPassed = true; // Warn no bloquea
                     }
                 }
 
