@@ -61,7 +61,7 @@ public static class RagServiceCollectionExtensions
         }
 
         // 3. Registrar Retriever y Orchestrator
-        services.AddScoped<IRagRetriever, DefaultRagRetriever>();
+        services.AddScoped<IRagRetriever, global::ValdeMex.DefaultRagRetriever>();
         services.AddScoped<IRagOrchestrator, DefaultRagOrchestrator>();
 
         // 4. Registrar servicios de chunking

@@ -167,6 +167,7 @@ public class RouterDecision
     public RouterAction Action { get; set; }
 
     [JsonPropertyName("target_collection_name")]
+    [Newtonsoft.Json.JsonProperty("target_collection_name")]
     public string? TargetCollectionName { get; set; }
 
     [JsonPropertyName("reasoning")]

@@ -52,6 +52,11 @@ public sealed class GeminiEmbeddingService : IEmbeddingService
         // credentials.
         ValidateOutputDimensionality(outputDimensionality);
 
+        // GoogleGeminiEndpoint en blanco mantiene el host por defecto del cliente.
+        var httpOptions = string.IsNullOrWhiteSpace(config.GoogleGeminiEndpoint)
+            ? null
+            : new HttpOptions { BaseUrl = config.GoogleGeminiEndpoint };
+
         // Vertex AI wins when GoogleCloudProject is set, even if GoogleGeminiApiKey is also
         // configured.
         if (!string.IsNullOrWhiteSpace(config.GoogleCloudProject))
@@ -59,11 +64,12 @@ public sealed class GeminiEmbeddingService : IEmbeddingService
             this._client = new Client(
                 vertexAI: true,
                 project: config.GoogleCloudProject,
-                location: config.GoogleCloudLocation);
+                location: config.GoogleCloudLocation,
+                httpOptions: httpOptions);
         }
         else if (!string.IsNullOrWhiteSpace(config.GoogleGeminiApiKey))
         {
-            this._client = new Client(apiKey: config.GoogleGeminiApiKey);
+            this._client = new Client(apiKey: config.GoogleGeminiApiKey, httpOptions: httpOptions);
         }
         else
         {

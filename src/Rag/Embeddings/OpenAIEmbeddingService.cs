@@ -34,7 +34,10 @@ public sealed class OpenAIEmbeddingService : IEmbeddingService
         }
 
         this._model = embeddingModel;
-        var openAiClient = new OpenAIClient(config.OpenAIApiKey);
+        // OpenAIEndpoint en blanco mantiene el host por defecto del SDK.
+        var openAiClient = string.IsNullOrWhiteSpace(config.OpenAIEndpoint)
+            ? new OpenAIClient(config.OpenAIApiKey)
+            : new OpenAIClient(new System.ClientModel.ApiKeyCredential(config.OpenAIApiKey), new OpenAIClientOptions { Endpoint = new Uri(config.OpenAIEndpoint) });
         // The client is bound to this one model; changing models means building a new service.
         this._client = openAiClient.GetEmbeddingClient(this._model);
     }

@@ -876,11 +876,11 @@ LIMIT @topK;");
 
                 // Delete and insert share one ReadCommitted transaction, so other sessions see
                 // either the old set of chunks or the new one, never a document with none. An
-                // empty chunks list passes validation, deletes the document and returns 0.
+                // empty chunks list passes validation and deletes the document.
                 try
                 {
                     // 1. Eliminar chunks antiguos del documento
-                    await conn.ExecuteAsync(@"
+                    var deleted = await conn.ExecuteAsync(@"
                         DELETE FROM rag_chunk
                         WHERE coleccion_id = @coleccion_id
                           AND client_id = @client_id
@@ -906,10 +906,9 @@ LIMIT @topK;");
                     }
 
                     await _db.CommitAsync(ct);
-                    // The return value is the number of chunks supplied, not rows affected. Chunks
-                    // whose ids already exist elsewhere are updated in place but keep their old
-                    // document_id.
-                    return chunkList.Count;
+                    // The return value is the number of old chunks deleted. Chunks whose ids
+                    // already exist elsewhere are updated in place but keep their old document_id.
+                    return deleted;
                 }
                 catch
                 {
@@ -930,7 +929,7 @@ LIMIT @topK;");
                     try
                     {
                         // 1. Eliminar chunks antiguos del documento
-                        await conn.ExecuteAsync(@"
+                        var deleted = await conn.ExecuteAsync(@"
                             DELETE FROM rag_chunk
                             WHERE coleccion_id = @coleccion_id
                               AND client_id = @client_id
@@ -956,7 +955,7 @@ LIMIT @topK;");
                         }
 
                         await tx.CommitAsync(ct);
-                        return chunkList.Count;
+                        return deleted;
                     }
                     catch
                     {
