@@ -13,6 +13,11 @@ using JObject = Newtonsoft.Json.Linq.JObject;
 using JsonException = Newtonsoft.Json.JsonException;
 using Anthropic;
 using System.Runtime.CompilerServices;
+using System.ClientModel.Primitives;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
+using ValdeMex.LLM.Handlers;
+using ValdeMex.LLM.Interfaces;
 
 namespace ValdeMex
 {
@@ -206,5 +211,70 @@ namespace ValdeMex
         public List<ValdeMex.Tools.Models.ToolResult> ToolResults { get; set; }
         public string FinishReason { get; set; }
         public int? ToolIterations { get; set; }
+    }
+
+    /// <summary>
+    /// ILLMService sobre los siete proveedores: cada llamada va al handler de request.Provider,
+    /// construido con la configuración, el logger y el IServiceProvider del que los handlers leen
+    /// las herramientas. Un host lo registra como services.AddSingleton&lt;ILLMService, NeuralNetGess&gt;().
+    /// </summary>
+    public class NeuralNetGess : ILLMService
+    {
+        private readonly LLMConfiguration _configuration;
+        private readonly ILogger<NeuralNetGess> _logger;
+        private readonly IServiceProvider _serviceProvider;
+
+        public NeuralNetGess(IOptions<LLMConfiguration> configuration, ILogger<NeuralNetGess> logger, IServiceProvider serviceProvider)
+        {
+            _configuration = configuration.Value;
+            _logger = logger;
+            _serviceProvider = serviceProvider;
+        }
+
+        // Spark toma además el PipelineTransport que el host haya registrado, si lo hay.
+        private ILLMProviderHandler Handler(LLMProvider provider) => provider switch
+        {
+            LLMProvider.OpenAI => new OpenAIProviderHandler(_configuration, _logger, _serviceProvider),
+            LLMProvider.GoogleGemini => new GeminiProviderHandler(_configuration, _logger, _serviceProvider),
+            LLMProvider.Anthropic => new AnthropicProviderHandler(_configuration, _logger, _serviceProvider),
+            LLMProvider.Grok => new GrokProviderHandler(_configuration, _logger, _serviceProvider),
+            LLMProvider.Groq => new GroqProviderHandler(_configuration, _logger, _serviceProvider),
+            LLMProvider.AzureFoundry => new FoundryProviderHandler(_configuration, _logger, _serviceProvider),
+            LLMProvider.Spark => new SparkProviderHandler(_configuration, _logger, _serviceProvider,
+                _serviceProvider.GetService(typeof(PipelineTransport)) as PipelineTransport),
+            _ => throw new NotSupportedException($"Proveedor no soportado: {provider}")
+        };
+
+        public Task<GenericResponse> ChatCompletionAsync(GenericRequest request, CancellationToken cancellationToken = default) =>
+            Handler(request.Provider).ChatCompletionAsync(request, cancellationToken);
+
+        public IAsyncEnumerable<string> ChatCompletionStreamAsync(GenericRequest request, CancellationToken cancellationToken = default) =>
+            Handler(request.Provider).ChatCompletionStreamAsync(request, cancellationToken);
+
+        public Task<GenericResponse> GenerateImageAsync(GenericRequest request, CancellationToken cancellationToken = default) =>
+            Handler(request.Provider).GenerateImageAsync(request, cancellationToken);
+
+        public Task<GenericResponse> AnalyzeImageAsync(GenericRequest request, CancellationToken cancellationToken = default) =>
+            Handler(request.Provider).AnalyzeImageAsync(request, cancellationToken);
+
+        public Task<int> CountTokensAsync(string text, LLMProvider provider, string? model = null, CancellationToken ct = default) =>
+            Handler(provider).CountTokensAsync(text, model, ct);
+
+        /// <summary>
+        /// Disponible cuando está lo que su handler necesita: la clave de API; en Gemini la clave o
+        /// un proyecto de Google Cloud (Vertex AI); en Azure Foundry y Spark su endpoint.
+        /// </summary>
+        public bool IsProviderAvailable(LLMProvider provider) => provider switch
+        {
+            LLMProvider.OpenAI => !string.IsNullOrWhiteSpace(_configuration.OpenAIApiKey),
+            LLMProvider.GoogleGemini => !string.IsNullOrWhiteSpace(_configuration.GoogleGeminiApiKey)
+                || !string.IsNullOrWhiteSpace(_configuration.GoogleCloudProject),
+            LLMProvider.Anthropic => !string.IsNullOrWhiteSpace(_configuration.AnthropicApiKey),
+            LLMProvider.Grok => !string.IsNullOrWhiteSpace(_configuration.GrokApiKey),
+            LLMProvider.Groq => !string.IsNullOrWhiteSpace(_configuration.GroqApiKey),
+            LLMProvider.AzureFoundry => !string.IsNullOrWhiteSpace(_configuration.AzureFoundryEndpoint),
+            LLMProvider.Spark => !string.IsNullOrWhiteSpace(_configuration.SparkEndpoint),
+            _ => false
+        };
     }
 }

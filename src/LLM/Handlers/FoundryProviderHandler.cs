@@ -5,7 +5,9 @@ using Microsoft.Extensions.Logging;
 using SharpToken;
 using ValdeMex.Helpers;
 using ValdeMex.Tools;
+using ValdeMex.Tools.Adapters;
 using ValdeMex.Tools.Interfaces;
+using ValdeMex.Tools.Models;
 
 namespace ValdeMex.LLM.Handlers;
 
@@ -86,26 +88,27 @@ internal class FoundryProviderHandler : ILLMProviderHandler
                 options.MaxOutputTokenCount = request.MaxTokens;
             }
 
-            // Tools are offered only when the request enables them, an IToolExecutor is
-            // registered, and it lists at least one tool. Otherwise no tools are added and tool
-            // calls in a completion are never executed.
-            IToolExecutor? mcpExecutor = request.EnableTools
+            // Tools are offered only when the request enables them, an IToolExecutor and an
+            // IToolRegistry are registered, and the registry lists at least one tool. Otherwise no
+            // tools are added and tool calls in a completion are never executed.
+            IToolExecutor? mcpExecutor = request.ToolsEnabled
                 ? _serviceProvider.GetService(typeof(IToolExecutor)) as IToolExecutor 
                 : null;
+            var registry = _serviceProvider.GetService(typeof(IToolRegistry)) as IToolRegistry;
 
-            IToolAdapter? adapter = mcpExecutor != null && mcpExecutor.GetAvailableTools().Any()
+            IToolAdapter? adapter = mcpExecutor != null && registry != null && registry.ListAll().Any()
                 ? new OpenAIToolAdapter()
                 : null;
 
             if (adapter != null)
             {
-                foreach (var t in mcpExecutor!.GetAvailableTools())
+                foreach (var t in registry!.ListAll())
                 {
                     try
                     {
                         // A tool that fails to convert is logged and left out, and the remaining
                         // tools are still offered.
-                        options.Tools.Add(adapter.ConvertToProviderFormat(t));
+                        foreach (var tool in (List<OpenAI.Chat.ChatTool>)adapter.DescribeTools(new[] { t })) options.Tools.Add(tool);
                     }
                     catch (Exception ex)
                     {
@@ -135,16 +138,15 @@ internal class FoundryProviderHandler : ILLMProviderHandler
                         _logger.LogWarning("[FoundryHandler] Max tool-call rounds ({Max}) reached — aborting loop.", maxToolCallRounds);
                         return new GenericResponse { Success = false, ErrorMessage = $"Tool-call loop exceeded maximum of {maxToolCallRounds} rounds.", Provider = LLMProvider.AzureFoundry };
                     }
-                    var toolCallRequests = adapter.ExtractAllToolCalls(completion);
-                    var mcpResults = await mcpExecutor.ExecuteMultipleToolsAsync(
-                        toolCallRequests, request.ProviderToken, cancellationToken).ConfigureAwait(false);
+                    var toolCallRequests = adapter.ExtractToolCalls(completion);
+                    var mcpResults = await mcpExecutor.ExecuteBatchAsync(
+                        toolCallRequests, new ToolCallContext { Services = _serviceProvider, CancellationToken = cancellationToken, Metadata = request.ToolMetadata ?? new Dictionary<string, string>() }, request.ToolPolicyOverride).ConfigureAwait(false);
 
                     // The assistant message carrying the tool calls must be added before their
                     // results, so each result follows the call it answers by ToolCallId. Results
                     // go in the order the executor returns them.
                     messages.Add(new OpenAI.Chat.AssistantChatMessage(completion));
-                    foreach (var mcpResult in mcpResults)
-                        messages.Add(adapter.ConvertToolResultToProvider(mcpResult, mcpResult.ToolCallId));
+                    messages.AddRange((IEnumerable<OpenAI.Chat.ChatMessage>)adapter.BuildToolResultMessage(mcpResults));
 
                     continue; // re-send with tool results
                 }

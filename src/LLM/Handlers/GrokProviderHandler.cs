@@ -36,7 +36,7 @@ internal class GrokProviderHandler : ILLMProviderHandler
         {
             var options = new OpenAIClientOptions
             {
-                Endpoint = new Uri("https://api.x.ai/v1")
+                Endpoint = new Uri(string.IsNullOrWhiteSpace(_configuration.GrokEndpoint) ? "https://api.x.ai/v1" : _configuration.GrokEndpoint)
             };
 
             var client = new OpenAIClient(new ApiKeyCredential(_configuration.GrokApiKey ?? string.Empty), options);
@@ -292,7 +292,7 @@ internal class GrokProviderHandler : ILLMProviderHandler
     {
         var options = new OpenAIClientOptions
         {
-            Endpoint = new Uri("https://api.x.ai/v1")
+            Endpoint = new Uri(string.IsNullOrWhiteSpace(_configuration.GrokEndpoint) ? "https://api.x.ai/v1" : _configuration.GrokEndpoint)
         };
 
         var client = new OpenAIClient(new ApiKeyCredential(_configuration.GrokApiKey ?? string.Empty), options);

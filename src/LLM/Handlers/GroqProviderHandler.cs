@@ -44,7 +44,7 @@ namespace ValdeMex.LLM.Handlers
             {
                 var options = new OpenAIClientOptions
                 {
-                    Endpoint = new Uri("https://api.groq.com/openai/v1")
+                    Endpoint = new Uri(string.IsNullOrWhiteSpace(_configuration.GroqEndpoint) ? "https://api.groq.com/openai/v1" : _configuration.GroqEndpoint)
                 };
 
                 var client = new OpenAIClient(
@@ -326,7 +326,7 @@ namespace ValdeMex.LLM.Handlers
         {
             var options = new OpenAIClientOptions
             {
-                Endpoint = new Uri("https://api.groq.com/openai/v1")
+                Endpoint = new Uri(string.IsNullOrWhiteSpace(_configuration.GroqEndpoint) ? "https://api.groq.com/openai/v1" : _configuration.GroqEndpoint)
             };
             var client = new OpenAIClient(new ApiKeyCredential(_configuration.GroqApiKey ?? string.Empty), options);
             var chatClient = client.GetChatClient(request.Model);

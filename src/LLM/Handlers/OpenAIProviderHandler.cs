@@ -11,6 +11,8 @@ using System.Threading.Tasks;
 using System.Threading.Channels;
 using ValdeMex.LLM.Models;
 using ValdeMex.Helpers;
+using ValdeMex.Tools.Adapters;
+using Newtonsoft.Json.Linq;
 
 namespace ValdeMex.LLM.Handlers;
 
@@ -31,13 +33,20 @@ internal class OpenAIProviderHandler : ILLMProviderHandler
     }
 
     /// <summary>
+    /// A blank OpenAIEndpoint keeps the SDK's default host.
+    /// </summary>
+    private OpenAI.OpenAIClient CreateClient() => string.IsNullOrWhiteSpace(_configuration.OpenAIEndpoint)
+        ? new OpenAI.OpenAIClient(_configuration.OpenAIApiKey)
+        : new OpenAI.OpenAIClient(new System.ClientModel.ApiKeyCredential(_configuration.OpenAIApiKey), new OpenAI.OpenAIClientOptions { Endpoint = new Uri(_configuration.OpenAIEndpoint) });
+
+    /// <summary>
     /// Without tools, a single completion is made. With tools, each round either returns the final
     /// answer or appends the assistant's tool calls plus one tool message per call, then asks
     /// again.
     /// </summary>
     public async Task<GenericResponse> ChatCompletionAsync(GenericRequest request, CancellationToken cancellationToken)
     {
-        var client = new OpenAI.OpenAIClient(_configuration.OpenAIApiKey);
+        var client = CreateClient();
                 var chatClient = client.GetChatClient(request.Model);
                 
                 // Construir mensajes
@@ -80,16 +89,22 @@ internal class OpenAIProviderHandler : ILLMProviderHandler
             options.MaxOutputTokenCount = request.MaxTokens;
         }
 
-        // Tools are sent only if both IToolExecutor and IToolAdapter resolve from the provider.
-        // Otherwise request.Tools is ignored and one plain completion is made.
+        // Tools are sent only if ToolsEnabled is set and both IToolRegistry and IToolExecutor
+        // resolve from the provider; ToolNames, when given, picks the registered tools to offer.
+        // Otherwise one plain completion is made.
         var executor = _serviceProvider.GetService(typeof(IToolExecutor)) as IToolExecutor;
-        var adapter = _serviceProvider.GetService(typeof(IToolAdapter)) as IToolAdapter;
-        if (request.Tools?.Count > 0 && executor != null && adapter != null)
+        var registry = _serviceProvider.GetService(typeof(IToolRegistry)) as IToolRegistry;
+        var adapter = ToolAdapterFactory.GetAdapter(LLMProvider.OpenAI);
+        var tools = request.ToolsEnabled && registry != null
+            ? (request.ToolNames?.Length > 0 ? registry.List(t => request.ToolNames.Contains(t.Name)) : registry.ListAll())
+            : null;
+        if (tools?.Count > 0 && executor != null)
         {
-            foreach (var tool in request.Tools) options.Tools.Add(adapter.ConvertToOpenAITool(tool));
+            foreach (var tool in (List<OpenAI.Chat.ChatTool>)adapter.DescribeTools(tools)) options.Tools.Add(tool);
             // With a limit of 3, at most three completions are requested. Tool results from the
-            // third round are appended but never sent before the failure response below.
-            for (var iteration = 0; iteration < (request.MaxToolIterations ?? ValdeMexToolDefaults.MaxToolIterations); iteration++)
+            // third round are appended but never sent before the failure response below. A limit
+            // of zero or less falls back to the default.
+            for (var iteration = 0; iteration < (request.MaxToolIterations > 0 ? request.MaxToolIterations : ValdeMexToolDefaults.MaxToolIterations); iteration++)
             {
                 var toolCompletionResult = await chatClient.CompleteChatAsync(messages, options, cancellationToken).ConfigureAwait(false);
                 var completion = toolCompletionResult.Value;
@@ -100,13 +115,14 @@ internal class OpenAIProviderHandler : ILLMProviderHandler
                 // The assistant message holding the calls must precede their results, because each
                 // ToolChatMessage refers to one of its call ids.
                 messages.Add(new OpenAI.Chat.AssistantChatMessage(completion.ToolCalls));
-                var llamadas = completion.ToolCalls.Select(adapter.ConvertToolCallsRequests).ToList();
-                // All calls of one round run through a single RunAllAsync call.
-                var resultados = (await executor.RunAllAsync(llamadas, cancellationToken: cancellationToken).ConfigureAwait(false)).ToList();
+                var llamadas = adapter.ExtractToolCalls(completion);
+                // All calls of one round run through a single ExecuteBatchAsync call.
+                var contexto = new ToolCallContext { Services = _serviceProvider, CancellationToken = cancellationToken, Metadata = request.ToolMetadata ?? new Dictionary<string, string>() };
+                var resultados = (await executor.ExecuteBatchAsync(llamadas, contexto, request.ToolPolicyOverride).ConfigureAwait(false)).ToList();
                 // Results are matched to calls by id with ordinal comparison, so the order
-                // RunAllAsync returns them in does not matter. Each one becomes JSON of the form
-                // {success, data} or {success, error}.
-                foreach (var calls in completion.ToolCalls) { var mapped = adapter.ConvertToolCallsRequests(calls); var resultado = resultados.First(item => string.Equals(item.Call?.Id, mapped.Id, StringComparison.Ordinal)); messages.Add(new OpenAI.Chat.ToolChatMessage(calls.Id, resultado.Success ? JsonSerializer.Serialize(new { success = true, data = resultado.Output }) : JsonSerializer.Serialize(new { success = false, error = resultado.ErrorMessage }))); }
+                // ExecuteBatchAsync returns them in does not matter. Each one becomes JSON of the
+                // form {success, data} or {success, error}.
+                foreach (var calls in completion.ToolCalls) { var resultado = resultados.First(item => string.Equals(item.CallId, calls.Id, StringComparison.Ordinal)); messages.Add(new OpenAI.Chat.ToolChatMessage(calls.Id, resultado.Success ? new JObject { ["success"] = true, ["data"] = resultado.Result }.ToString(Newtonsoft.Json.Formatting.None) : new JObject { ["success"] = false, ["error"] = resultado.Error }.ToString(Newtonsoft.Json.Formatting.None))); }
             }
             // This is reached only when every allowed round asked for more tools.
             return new GenericResponse { Success = false, ErrorMessage = "La respuesta de herramientas excedió el límite de iteraciones.", Provider = LLMProvider.OpenAI };
@@ -133,7 +149,7 @@ internal class OpenAIProviderHandler : ILLMProviderHandler
     /// </summary>
     public async IAsyncEnumerable<string> ChatCompletionStreamAsync(GenericRequest request, [EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
-        var client = new OpenAI.OpenAIClient(_configuration.OpenAIApiKey);
+        var client = CreateClient();
                 var chatClient = client.GetChatClient(request.Model);
         
         var messages = new List<OpenAI.Chat.ChatMessage>();
@@ -180,7 +196,7 @@ internal class OpenAIProviderHandler : ILLMProviderHandler
     {
         try
         {
-            var client = new OpenAI.OpenAIClient(_configuration.OpenAIApiKey);
+            var client = CreateClient();
             var imageClient = client.GetImageClient(request.Model);
 
             // Size and response format are fixed. Only the model comes from the request.
@@ -217,7 +233,7 @@ internal class OpenAIProviderHandler : ILLMProviderHandler
     {
         try
         {
-            var client = new OpenAI.OpenAIClient(_configuration.OpenAIApiKey);
+            var client = CreateClient();
             var chatClient = client.GetChatClient(request.Model);
 
             var contentParts = new List<OpenAI.Chat.ChatMessageContentPart>
