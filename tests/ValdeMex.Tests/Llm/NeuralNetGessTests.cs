@@ -67,6 +67,22 @@ public class NeuralNetGessTests
         Assert.Contains("\"suma\":5", response.Content);
     }
 
+    [Fact]
+    public async Task ToolCall_OffersOnlyEnabledAndNamedTools()
+    {
+        var llm = LlmTestServices.Llm(Sumar);
+        var prompt = "Usa sumar con a=2 b=3";
+
+        var notEnabled = await llm.ChatCompletionAsync(new GenericRequest { Provider = LLMProvider.OpenAI, Model = "gpt-4o-mini", Prompt = prompt });
+        var otherNamed = await llm.ChatCompletionAsync(new GenericRequest
+        {
+            Provider = LLMProvider.OpenAI, Model = "gpt-4o-mini", Prompt = prompt, ToolsEnabled = true, ToolNames = ["restar"]
+        });
+
+        Assert.Equal($"Respuesta a: {prompt}", notEnabled.Content);
+        Assert.Equal($"Respuesta a: {prompt}", otherNamed.Content);
+    }
+
     [Theory]
     [InlineData(LLMProvider.Grok, "grok-3")]
     [InlineData(LLMProvider.Groq, "llama-3.3-70b")]
