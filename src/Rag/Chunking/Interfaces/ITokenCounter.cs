@@ -12,6 +12,9 @@ public interface ITokenCounter
     /// <summary>Cuenta tokens del texto segun el encoder interno.</summary>
     int CountTokens(string text);
 
+    /// <summary>Cuenta tokens de un fragmento sin copiarlo a string.</summary>
+    int CountTokens(ReadOnlySpan<char> text);
+
     /// <summary>Cuenta tokens de forma asincrona (para textos largos).</summary>
     ValueTask<int> CountTokensAsync(string text, CancellationToken ct = default);
 

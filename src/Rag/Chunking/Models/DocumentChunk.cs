@@ -43,6 +43,14 @@ public class ChunkingOptions
 {
     public int MaxTokens { get; set; } = 512;
 
+    private int? _targetTokens;
+
+    /// <summary>
+    /// Size the structure strategy fills a chunk up to before starting the next one; MaxTokens
+    /// when not set.
+    /// </summary>
+    public int TargetTokens { get => _targetTokens ?? MaxTokens; set => _targetTokens = value; }
+
     public int MinTokens { get; set; } = 50;
 
     public int OverlapTokens { get; set; } = 50;

@@ -28,6 +28,14 @@ public class TokenCounterService : ITokenCounter
         return _tokenizer.EncodeToIds(text).Count;
     }
 
+    public int CountTokens(ReadOnlySpan<char> text)
+    {
+        if (text.IsEmpty)
+            return 0;
+
+        return _tokenizer.CountTokens(text);
+    }
+
     public ValueTask<int> CountTokensAsync(string text, CancellationToken ct = default)
     {
         ct.ThrowIfCancellationRequested();

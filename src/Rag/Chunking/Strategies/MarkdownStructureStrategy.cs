@@ -277,13 +277,14 @@ public class MarkdownStructureStrategy : IChunkingStrategy
                             yield return chunk;
                         }
                         
+                        overlap = GetOverlapText(currentContent.ToString(), options.OverlapTokens);
                         currentContent.Clear();
                         accumulatedTokens = 0;
                         chunkStartPosition = block.Span.Start;
                     }
                     
                     // Append raw markdown when toggle is on , plain text when off
-                    var blockMemory = GetBlockMemory(block, markdown, options.ComponentPreserveMarkdown);
+                    var blockMemory = GetBlockMemory(block, markdown, options.PreserveMarkdown);
                     int blockTokenCount = tokenCounter.CountTokens(blockMemory.Span);
                     
                     // Raw markdown can count more tokens than the plain text checked above, so a

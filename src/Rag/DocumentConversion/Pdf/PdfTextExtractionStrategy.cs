@@ -43,11 +43,11 @@ internal class PdfTextExtractionStrategy
     /// <param name="useNearestNeighbour">
     /// Use NearestNeighbourWordExtractor instead of DefaultWordExtractor.
     /// </param>
-    public PdfTextExtractionStrategy(int pageNumber, bool useNearestNeighbour = false, bool ignoreRotatedText = true)
+    public PdfTextExtractionStrategy(int pageNumber, bool useNearestNeighbour = false, bool ignoreRotated = true)
     {
         _pageNumber = pageNumber;
         _useNearestNeighbour = useNearestNeighbour;
-        _ignoreRotatedText = ignoreRotatedText;
+        _ignoreRotatedText = ignoreRotated;
     }
 
     /// <summary>

@@ -72,7 +72,7 @@ public class PdfToMarkdownConverter : IDocumentConverter
     /// PdfPig no permite lectura async progresiva: tenemos que materializar el stream
     /// completo antes de abrir el documento. Para acotar el riesgo de DoS por memoria,
     /// <see cref="DocumentConversionGuard.BufferWithLimitAsync"/> aborta la carga apenas
-    /// el total supera <see cref="DocumentConversionOptions.MaxSizeBytes"/>.
+    /// el total supera <see cref="DocumentConversionOptions.MaxInputSizeBytes"/>.
     /// <para>
     /// La extracción corre dentro de <see cref="DocumentConversionGuard.RunWithTimeoutAsync"/>;
     /// si se dispara el timeout (o la cancelación del caller) se devuelve un
