@@ -1,0 +1,102 @@
+using Microsoft.Extensions.DependencyInjection;
+using ValdeMex.Rag.Chunking;
+using ValdeMex.Rag.Chunking.Interfaces;
+using ValdeMex.Rag.Chunking.Models;
+using ValdeMex.Rag.Chunking.Services;
+using Xunit;
+
+namespace ValdeMex.Tests.Rag.Chunking;
+
+public class ChunkingTests
+{
+    private const string Structured = """
+        # Guía
+
+        Esta guía explica la **instalación** del producto paso a paso.
+
+        ## Instalación
+
+        Descargue el paquete desde el servidor interno de la empresa.
+
+        Ejecute el instalador con permisos de administrador del equipo.
+
+        ## Uso
+
+        Abra la aplicación y elija el proyecto que desea revisar hoy.
+        """;
+
+    private static IDocumentChunkingAgent Agent()
+        => new ServiceCollection().AddValdeMexChunking().BuildServiceProvider().GetRequiredService<IDocumentChunkingAgent>();
+
+    [Fact]
+    public async Task AddValdeMexChunking_StructuredMarkdownUsesHeadingsAndTarget()
+    {
+        var agent = Agent();
+        Assert.Equal(new[] { "MarkdownStructure", "RecursiveFallback" }, agent.GetRegisteredStrategies().Select(s => s.Name));
+
+        var options = new ChunkingOptions { MinTokens = 1, MinTokensBeforeBoundary = 1, OverlapTokens = 0 };
+        var result = await agent.ProcessDocumentAsync(Structured, "Manual", options);
+
+        Assert.Equal("MarkdownStructure", result.StrategyUsed);
+        Assert.False(result.UsedFallback);
+        Assert.Equal(3, result.TotalChunks);
+        Assert.Contains("**instalación**", result.Chunks[0].Content); // PreserveMarkdown keeps the source markdown
+        Assert.Equal("Guía > Instalación", result.Chunks[1].ContextPath);
+        Assert.Contains("administrador", result.Chunks[1].Content);
+        Assert.Equal(result.Chunks.Sum(c => c.TokenCount), result.TotalTokens);
+
+        options.PreserveMarkdown = false;
+        options.TargetTokens = 15; // every paragraph over the target starts a new chunk
+        options.OverlapTokens = 3;
+        var small = await agent.ProcessDocumentAsync(Structured, "Manual", options);
+        Assert.DoesNotContain(small.Chunks, c => c.Content.Contains("**"));
+        var download = small.Chunks.Single(c => c.Content.Contains("Descargue"));
+        var install = small.Chunks.Single(c => c.Content.Contains("Ejecute"));
+        Assert.DoesNotContain("Ejecute", download.Content);
+        Assert.StartsWith("la empresa.", install.Content.TrimStart()); // overlap from the chunk just before
+    }
+
+    [Fact]
+    public async Task PlainTextFallsBack_WithSmallToBigParents()
+    {
+        var agent = Agent();
+        var text = string.Join("\n\n", Enumerable.Range(1, 8).Select(i => $"El párrafo número {i} describe una parte distinta del contrato firmado."));
+
+        var plain = await agent.ProcessDocumentAsync(text, "Manual");
+        Assert.Equal("RecursiveFallback", plain.StrategyUsed);
+        Assert.True(plain.UsedFallback);
+        Assert.Equal("RecursiveFallback", agent.SelectStrategy(Structured, DocumentTypes.Noticia).SelectedStrategy);
+
+        var options = new ChunkingOptions { MaxTokens = 40, MinTokens = 5, OverlapTokens = 0, EnableSmallToBig = true, ParentTokensMultiplier = 4 };
+        var result = await agent.ProcessDocumentAsync(text, "Manual", options);
+
+        var parent = Assert.Single(result.Chunks, c => c.IsParentChunk);
+        Assert.Equal(text, parent.Content);
+        var children = result.Chunks.Where(c => !c.IsParentChunk).ToList();
+        Assert.True(children.Count >= 4);
+        Assert.All(children, c => Assert.Equal(parent.Id, c.ParentId));
+        Assert.All(children, c => Assert.InRange(c.TokenCount, options.MinTokens, options.MaxTokens));
+    }
+
+    [Fact]
+    public void TokenCounter_CountsTruncatesAndSplits()
+    {
+        var counter = new ServiceCollection().AddValdeMexChunking().BuildServiceProvider().GetRequiredService<ITokenCounter>();
+        Assert.Equal("cl100k_base", counter.ModelName);
+        Assert.Equal(2, counter.CountTokens("hello world"));
+        Assert.Equal(2, counter.CountTokens("xx hello world xx".AsSpan(3, 11)));
+        Assert.Equal(0, counter.CountTokens(""));
+
+        Assert.Equal("hello world", counter.TruncateToTokenLimit("hello world again", 2));
+        Assert.Equal("hello world", counter.TruncateToTokenLimit("hello world", 5));
+
+        const string text = "one two three four five six seven eight nine ten";
+        var segments = counter.SplitByTokens(text, 4, 1).ToList();
+        Assert.Equal(new[] { "one two three four", " four five six seven", " seven eight nine ten", " ten" }, segments);
+        Assert.Throws<ArgumentException>(() => counter.SplitByTokens(text, 4, 4).ToList());
+
+        // The other encodings load their data packages at run time.
+        Assert.Equal(2, new TokenCounterService("o200k_base").CountTokens("hello world"));
+        Assert.Equal(2, new TokenCounterService("r50k_base").CountTokens("hello world"));
+    }
+}
