@@ -5,19 +5,19 @@ using ValdeMex.Rag.Chunking.Strategies;
 namespace ValdeMex.Rag.Chunking;
 
 /// <summary>
-/// Options for registering <see cref="ChunkingService"/> with DI.
+/// Options for registering <see cref="DocumentChunkingAgent"/> with DI.
 /// </summary>
 public class ChunkingServiceOptions
 {
     /// <summary>
-    /// Tokenizer model identifier used by <see cref="TiktokenTokenCounter"/>.
+    /// Tokenizer model identifier used by <see cref="Services.TokenCounterService"/>.
     /// Defaults to "cl100k_base" (same as text-embedding-3-*, text-embedding-ada-002, gpt-4, gpt-3.5-turbo).
     /// Use "o200k_base" for gpt-4o if needed.
     /// </summary>
     public string TokenizerModel { get; set; } = "cl100k_base";
 
     /// <summary>
-    /// If true (default), registers <see cref="MarkdownStructuralChunkingStrategy"/> in the resolved
+    /// If true (default), registers <see cref="MarkdownStructureStrategy"/> in the resolved
     /// strategies enumerable. The service ranks strategies by SupportedContentTypes against the
     /// document's content type, so markdown registration is what allows ChunkDocument(markdown, contentType: "text/markdown")
     /// to use structural chunking instead of falling back to the generic strategy.
@@ -25,7 +25,7 @@ public class ChunkingServiceOptions
     public bool RegisterMarkdownStrategy { get; set; } = true;
 
     /// <summary>
-    /// If true (default), registers <see cref="FallbackChunkingStrategy"/> as the last-resort strategy.
+    /// If true (default), registers <see cref="RecursiveFallbackStrategy"/> as the last-resort strategy.
     /// Set to false if you want to surface unsupported content types as errors instead of silently chunking.
     /// </summary>
     public bool RegisterFallbackStrategy { get; set; } = true;
