@@ -6,7 +6,6 @@ using ValdeMex.Rag.Interfaces;
 using ValdeMex.Rag.Models;
 using ValdeMex.Rag.Querying;
 using ValdeMex.Rag.Tools;
-using ValdeMex.Tools;
 using ValdeMex.Tools.Interfaces;
 using ValdeMex.Tools.Models;
 using Xunit;
@@ -92,7 +91,7 @@ public class RagRetrievalTests
     [Fact]
     public async Task Orchestrator_AnswersFromRetrievedChunks_AndSearchToolReturnsThem()
     {
-        using var sp = RagTestHost.Build(more: s => s.AddValdeMexTools(registry => registry.AddRagTools()));
+        using var sp = RagTestHost.Build(tools: registry => registry.AddRagTools());
         var (request, _) = await CorpusAsync(sp);
 
         var answer = await sp.GetRequiredService<IRagOrchestrator>().AnswerAsync(new RagQuestion

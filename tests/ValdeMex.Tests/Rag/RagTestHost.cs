@@ -1,7 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Options;
 using Npgsql;
-using ValdeMex.LLM.Interfaces;
+using ValdeMex.Tests.Llm;
+using ValdeMex.Tools.Interfaces;
 using ValdeMex.Rag;
 using ValdeMex.Rag.Interfaces;
 using ValdeMex.Rag.Models;
@@ -11,23 +11,19 @@ using Zenvaren.SparkClient.Embedding.Interfaces;
 namespace ValdeMex.Tests.Rag;
 
 /// <summary>
-/// A host as an application joins the RAG pieces: settings pointing at the LLM stand-in,
-/// NeuralNetGess, a PostgreSQL data source, the Spark embedding client and AddValdeMexRag.
+/// A host as an application joins the RAG pieces: LlmTestServices (settings, tools, NeuralNetGess),
+/// a PostgreSQL data source, the Spark embedding client and AddValdeMexRag.
 /// </summary>
 internal static class RagTestHost
 {
-    public static ServiceProvider Build(RagEmbeddingProvider provider = RagEmbeddingProvider.OpenAI, Action<IServiceCollection>? more = null)
-    {
-        var config = TestHost.Config();
-        var services = new ServiceCollection().AddLogging();
-        services.AddSingleton<IOptions<LLMConfiguration>>(Options.Create(config));
-        services.AddSingleton<ILLMService, NeuralNetGess>();
-        services.AddSingleton(_ => NpgsqlDataSource.Create(TestHost.PgConnectionString));
-        services.AddSingleton<ISparkEmbeddingService>(new SparkEmbeddingService(new Uri(config.SparkEndpoint), config.SparkApiKey, "spark-embedding"));
-        services.AddValdeMexRag(o => o.EmbeddingProvider = provider);
-        more?.Invoke(services);
-        return services.BuildServiceProvider();
-    }
+    public static ServiceProvider Build(RagEmbeddingProvider provider = RagEmbeddingProvider.OpenAI, Action<IToolRegistry>? tools = null) =>
+        LlmTestServices.Build(tools, services: services =>
+        {
+            var config = TestHost.Config();
+            services.AddSingleton(_ => NpgsqlDataSource.Create(TestHost.PgConnectionString));
+            services.AddSingleton<ISparkEmbeddingService>(new SparkEmbeddingService(new Uri(config.SparkEndpoint), config.SparkApiKey, "spark-embedding"));
+            services.AddValdeMexRag(o => o.EmbeddingProvider = provider);
+        });
 
     /// <summary>The request bodies the stand-in received on a path that contain all the given texts.</summary>
     public static List<string> Sent(string path, params string[] texts)
