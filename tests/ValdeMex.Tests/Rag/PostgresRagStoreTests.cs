@@ -42,7 +42,7 @@ public class PostgresRagStoreTests
         await store.IndexChunksAsync(clientId, identidad, collectionId, a);
         await store.IndexChunksAsync(clientId, identidad, collectionId, b);
         Assert.True(await store.DocumentExistsAsync(clientId, identidad, collectionId, "b"));
-        Assert.False(await store.DocumentExistsAsync(clientId, identidad + "1", collectionId, "b"));
+        Assert.False(await store.DocumentExistsAsync(clientId, (int.Parse(identidad) - 1).ToString(), collectionId, "b"));
 
         var x = new[] { 1f, 0f, 0f };
         async Task<int[]> Search(RagSearchFilters? f, int topK = 3, string? keywords = null) =>

@@ -30,14 +30,35 @@ public class RagAgentTests
         var crag = new CragEvaluatorAgent(sp.GetRequiredService<ILLMService>(), null, LLMProvider.Groq, "grader");
         var fragments = new[]
         {
-            new RagSearchResult { ChunkId = Guid.NewGuid(), Content = "marcacrag uno", Score = 0.2 },
-            new RagSearchResult { ChunkId = Guid.NewGuid(), Content = "marcacrag dos", Score = 0.9 }
+            new RagSearchResult { ChunkId = Guid.NewGuid(), Content = "marcagrader uno", Score = 0.2 },
+            new RagSearchResult { ChunkId = Guid.NewGuid(), Content = "marcagrader dos", Score = 0.9 }
         };
 
         var kept = await crag.EvaluateAndFilterAsync("pregunta", fragments);
 
-        Assert.Equal(new[] { "marcacrag dos", "marcacrag uno" }, kept.Select(k => k.Content));
-        Assert.Equal(2, RagTestHost.Sent("/chat/completions", "Documento a Evaluar", "marcacrag").Count);
+        Assert.Equal(new[] { "marcagrader dos", "marcagrader uno" }, kept.Select(k => k.Content));
+        Assert.Equal(2, RagTestHost.Sent("/chat/completions", "Documento a Evaluar", "marcagrader").Count);
         Assert.Empty(await crag.EvaluateAndFilterAsync("pregunta", Array.Empty<RagSearchResult>()));
+    }
+
+    [Fact]
+    public async Task SelfQueryingAndGraphExtraction_AskForTheirJson_AndFallBackWhenTheAnswerHoldsNone()
+    {
+        using var sp = RagTestHost.Build();
+        var selfQuerying = sp.GetRequiredService<ISelfQueryingAgent>();
+        var graph = sp.GetRequiredService<IGraphExtractionAgent>();
+
+        // Their prompts carry the JSON shape in the user text, with no schema, so the stand-in answers in prose.
+        var query = await selfQuerying.ExtractFiltersAsync("ordenanzas marcaselfq del 2024", "year: number");
+        Assert.Equal(("ordenanzas marcaselfq del 2024", 0), (query.OptimizedQuery, query.ExtractedFilters.Count));
+        Assert.NotEmpty(RagTestHost.Sent("/chat/completions", "ExtractedFilters", "year: number", "marcaselfq"));
+
+        var extracted = await graph.ExtractGraphAsync("El alcalde marcagraph dirige el ayuntamiento.", "doc-1");
+        Assert.Empty(extracted.Nodes);
+        Assert.Empty(extracted.Relationships);
+        Assert.NotEmpty(RagTestHost.Sent("/chat/completions", "SourceNodeId", "marcagraph"));
+
+        Assert.Empty((await graph.ExtractGraphAsync("  ", "doc-2")).Nodes);
+        Assert.Equal("  ", (await selfQuerying.ExtractFiltersAsync("  ")).OptimizedQuery);
     }
 }

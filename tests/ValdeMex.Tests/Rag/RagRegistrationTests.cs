@@ -14,7 +14,7 @@ public class RagRegistrationTests
 {
     [Theory]
     [InlineData(RagEmbeddingProvider.OpenAI, "OpenAIEmbeddingService", "/v1/embeddings")]
-    [InlineData(RagEmbeddingProvider.Google, "GeminiEmbeddingService", ":embedContent")]
+    [InlineData(RagEmbeddingProvider.Google, "GeminiEmbeddingService", "gemini-embedding-001:")]
     [InlineData(RagEmbeddingProvider.AzureFoundry, "AzureFoundryEmbeddingService", "/openai/v1/embeddings")]
     [InlineData(RagEmbeddingProvider.Spark, "SparkRagEmbeddingService", "/v1/embeddings")]
     public async Task AddValdeMexRag_ResolvesThePipeline_AndEmbedsThroughTheChosenProvider(RagEmbeddingProvider provider, string service, string path)
