@@ -51,10 +51,7 @@ internal class AnthropicProviderHandler : ILLMProviderHandler
     {
         try
         {
-            var client = new AnthropicClient(new global::Anthropic.Core.ClientOptions
-            {
-                ApiKey = _configuration.AnthropicApiKey
-            });
+            var client = CreateClient();
 
             var anthropicMessages = new List<MessageParam>();
             var systemContent = string.Empty;
@@ -250,18 +247,30 @@ internal class AnthropicProviderHandler : ILLMProviderHandler
                 var results = await toolExecutor.ExecuteBatchAsync(toolCalls, context, effectivePolicy).ConfigureAwait(false);
                 allToolResults.AddRange(results);
 
-                // Añadir respuesta del asistente + resultados a mensajes
-                if (response.Content.First().TryPickText(out var respText))
+                // Añadir respuesta del asistente (con sus bloques tool_use) + resultados a mensajes
+                var assistantBlocks = new List<ContentBlockParam>();
+                foreach (var block in response.Content)
                 {
+                    if (block.TryPickThinking(out var thinkingBlock))
+                        assistantBlocks.Add(new ThinkingBlockParam { Thinking = thinkingBlock.Thinking, Signature = thinkingBlock.Signature });
+                    else if (block.TryPickText(out var respText))
+                        assistantBlocks.Add(new TextBlockParam { Text = respText.Text });
+                    else if (block.TryPickToolUse(out var toolUse))
+                        assistantBlocks.Add(new ToolUseBlockParam { ID = toolUse.ID, Name = toolUse.Name, Input = toolUse.Input });
+                }
+                anthropicMessages.Add(new MessageParam
+                {
+                    Role = global::Anthropic.Models.Messages.Role.Assistant,
+                    Content = assistantBlocks
+                });
+
+                // The results go back as tool_result blocks in one user message.
+                if (toolAdapter.BuildToolResultMessage(results) is List<ContentBlockParam> toolResultBlocks)
                     anthropicMessages.Add(new MessageParam
                     {
-                        Role = global::Anthropic.Models.Messages.Role.Assistant,
-                        Content = respText.Text
+                        Role = global::Anthropic.Models.Messages.Role.User,
+                        Content = toolResultBlocks
                     });
-                }
-
-                if (toolAdapter.BuildToolResultMessage(results) is IEnumerable<MessageParam> toolResultMessages)
-                    anthropicMessages.AddRange(toolResultMessages);
 
                 // Counts executed tool rounds. ToolIterations is reported only when at least one
                 // ran.
@@ -348,10 +357,7 @@ internal class AnthropicProviderHandler : ILLMProviderHandler
         var hasError = false;
         try
         {
-            var client = new AnthropicClient(new global::Anthropic.Core.ClientOptions
-            {
-                ApiKey = _configuration.AnthropicApiKey
-            });
+            var client = CreateClient();
 
             var messages = new List<MessageParam>();
             var systemContent = string.Empty;
@@ -421,6 +427,17 @@ internal class AnthropicProviderHandler : ILLMProviderHandler
                 }
             }
         }
+    }
+
+    /// <summary>
+    /// AnthropicEndpoint, when set, replaces the SDK's default host.
+    /// </summary>
+    private AnthropicClient CreateClient()
+    {
+        var options = new global::Anthropic.Core.ClientOptions { ApiKey = _configuration.AnthropicApiKey };
+        if (!string.IsNullOrWhiteSpace(_configuration.AnthropicEndpoint))
+            options.BaseUrl = _configuration.AnthropicEndpoint;
+        return new AnthropicClient(options);
     }
 
     public Task<int> CountTokensAsync(string text, string? model = null, CancellationToken ct = default)

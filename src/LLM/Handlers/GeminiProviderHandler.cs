@@ -52,7 +52,11 @@ internal class GeminiProviderHandler : ILLMProviderHandler
             return $"https://{location}-aiplatform.googleapis.com/v1/projects/{project}/locations/{location}/publishers/google/models/{model}:{action}";
         }
 
-        return $"{GeminiRestApiBase}{model}:{action}?key={_configuration.GoogleGeminiApiKey}";
+        // GoogleGeminiEndpoint, when set, replaces the host of GeminiRestApiBase.
+        var restBase = string.IsNullOrWhiteSpace(_configuration.GoogleGeminiEndpoint)
+            ? GeminiRestApiBase
+            : $"{_configuration.GoogleGeminiEndpoint.TrimEnd('/')}/v1beta/models/";
+        return $"{restBase}{model}:{action}?key={_configuration.GoogleGeminiApiKey}";
     }
 
     /// <summary>
@@ -104,8 +108,11 @@ internal class GeminiProviderHandler : ILLMProviderHandler
                 location: _configuration.GoogleCloudLocation);
         }
 
-        // Studio mode
-        return new Client(apiKey: _configuration.GoogleGeminiApiKey);
+        // Studio mode (GoogleGeminiEndpoint, when set, replaces the default host)
+        return new Client(apiKey: _configuration.GoogleGeminiApiKey,
+            httpOptions: string.IsNullOrWhiteSpace(_configuration.GoogleGeminiEndpoint)
+                ? null
+                : new Google.GenAI.Types.HttpOptions { BaseUrl = _configuration.GoogleGeminiEndpoint });
     }
 
     /// <summary>
