@@ -271,6 +271,8 @@ internal class AnthropicProviderHandler : ILLMProviderHandler
                         Role = global::Anthropic.Models.Messages.Role.User,
                         Content = toolResultBlocks
                     });
+                // The params keep a copy of the list they were given, so the next call takes the grown one.
+                parameters = parameters with { Messages = anthropicMessages };
 
                 // Counts executed tool rounds. ToolIterations is reported only when at least one
                 // ran.
@@ -292,7 +294,7 @@ internal class AnthropicProviderHandler : ILLMProviderHandler
             {
                 Success = true,
                 Content = content,
-                Model = response?.Model?.ToString(),
+                Model = response?.Model?.Raw(),
                 PromptTokens = (int)(response?.Usage.InputTokens ?? 0),
                 CompletionTokens = (int)(response?.Usage.OutputTokens ?? 0),
                 TotalTokens = (int)((response?.Usage.InputTokens ?? 0) + (response?.Usage.OutputTokens ?? 0)),
@@ -300,7 +302,7 @@ internal class AnthropicProviderHandler : ILLMProviderHandler
                 // Metadatos de Tools
                 ToolCalls = allToolCalls.Any() ? allToolCalls : null,
                 ToolResults = allToolResults.Any() ? allToolResults : null,
-                FinishReason = response?.StopReason?.ToString(),
+                FinishReason = response?.StopReason?.Raw(),
                 ToolIterations = toolIteration > 0 ? toolIteration : null
             };
 
