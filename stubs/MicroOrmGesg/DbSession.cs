@@ -10,6 +10,7 @@ public sealed class DbSession : IDbSession
 {
     private readonly string _connectionString;
     private NpgsqlConnection? _connection;
+    private bool _disposed;
 
     public DbSession(string connectionString) =>
         _connectionString = connectionString ?? throw new ArgumentNullException(nameof(connectionString));
@@ -18,6 +19,7 @@ public sealed class DbSession : IDbSession
 
     public async Task<NpgsqlConnection> OpenAsync(CancellationToken ct = default)
     {
+        ObjectDisposedException.ThrowIf(_disposed, this);
         _connection ??= new NpgsqlConnection(_connectionString);
         if (_connection.State != ConnectionState.Open)
             await _connection.OpenAsync(ct).ConfigureAwait(false);
@@ -68,6 +70,7 @@ public sealed class DbSession : IDbSession
 
     public async ValueTask DisposeAsync()
     {
+        _disposed = true;
         await ClearTransactionAsync().ConfigureAwait(false);
         if (_connection != null) await _connection.DisposeAsync().ConfigureAwait(false);
         _connection = null;
@@ -75,6 +78,7 @@ public sealed class DbSession : IDbSession
 
     public void Dispose()
     {
+        _disposed = true;
         Transaction?.Dispose();
         Transaction = null;
         _connection?.Dispose();

@@ -321,15 +321,15 @@ public static class ConversionExtensions
 
         // Proveedor is stored as the lowercase enum name, for example "openai".
         return new TurnoContexto(
-            ConversacionId: conversacionId,
-            Proveedor: request.Provider.ToString().ToLowerInvariant(),
-            Modelo: request.Model,
-            Resultado: resultado,
-            TokensEntrada: tokensEntrada,
-            TokensSalida: tokensSalidaReales,
-            CosteEstimadoCents: costeCentimos,
-            LatenciaMs: (int)latenciaMs,
-            Mensajes: mensajesInteraccion
+            conversacionId: conversacionId,
+            proveedor: request.Provider.ToString().ToLowerInvariant(),
+            modelo: request.Model,
+            estado: resultado,
+            tokensEntrada: tokensEntrada,
+            tokensSalida: tokensSalidaReales,
+            costeCentimos: costeCentimos,
+            latenciaMs: (int)latenciaMs,
+            mensajes: mensajesInteraccion
         );
     }
 

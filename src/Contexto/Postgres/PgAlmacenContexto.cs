@@ -27,6 +27,10 @@ public sealed class PgAlmacenContexto : IAlmacenContexto
     private readonly IDbSession _db;
     private readonly IDataFunctions _funcs;
 
+    // ConversacionManager guarda el resumen condensado en segundo plano con esta misma instancia,
+    // es decir, con la única conexión de la sesión: las operaciones se turnan para no pisarse.
+    private readonly SemaphoreSlim _enUso = new(1, 1);
+
     public PgAlmacenContexto(IDbSession db, IDataFunctions funcs)
     {
         _db    = db    ?? throw new ArgumentNullException(nameof(db));
@@ -42,6 +46,7 @@ public sealed class PgAlmacenContexto : IAlmacenContexto
         Guid conversacionId,
         CancellationToken ct = default)
     {
+        using var uso = await EntrarAsync(ct).ConfigureAwait(false);
         const string sql = @"
 SELECT ultimo_turno_id, mensajes_ventana, tokens_entrada_total, resumen_pasado
 FROM ventana_contexto
@@ -62,7 +67,7 @@ WHERE conversacion_id = @conversacionId;";
                 Guid.Empty,
                 Array.Empty<MensajeContexto>(),
                 0,
-                ResumenPasado: null);
+                resumenPasado: null);
         }
 
         // mensajes_ventana must hold a JSON array at its root. DeserializarMensajes enumerates it
@@ -74,7 +79,7 @@ WHERE conversacion_id = @conversacionId;";
             (Guid)row.ultimo_turno_id,
             mensajes,
             (int)row.tokens_entrada_total,
-            ResumenPasado: row.resumen_pasado as string);
+            resumenPasado: row.resumen_pasado as string);
     }
 
     /// <summary>
@@ -88,6 +93,7 @@ WHERE conversacion_id = @conversacionId;";
         string? nuevoResumenPasado = null,
         CancellationToken ct = default)
     {
+        using var uso = await EntrarAsync(ct).ConfigureAwait(false);
         var conn = await _db.OpenAsync(ct).ConfigureAwait(false);
         // Every command below passes _db.Transaction. That way the turn, its messages and the
         // window rebuild commit or roll back together.
@@ -184,6 +190,7 @@ FOR UPDATE;", new { cid = turno.ConversacionId }, transaction: _db.Transaction).
         ObservacionEntrada obs,
         CancellationToken ct = default)
     {
+        using var uso = await EntrarAsync(ct).ConfigureAwait(false);
         var conn = await _db.OpenAsync(ct).ConfigureAwait(false);
 
         const string sql = @"
@@ -219,6 +226,7 @@ VALUES
         string resumen,
         CancellationToken ct = default)
     {
+        using var uso = await EntrarAsync(ct).ConfigureAwait(false);
         var conn = await _db.OpenAsync(ct).ConfigureAwait(false);
 
         // Only the row with the latest creado_en is updated. If the conversation has no window
@@ -236,6 +244,17 @@ AND id = (
 
         await conn.ExecuteAsync(sql,
             param: new { conversacionId, resumen }).ConfigureAwait(false);
+    }
+
+    private async Task<IDisposable> EntrarAsync(CancellationToken ct)
+    {
+        await _enUso.WaitAsync(ct).ConfigureAwait(false);
+        return new Salida(_enUso);
+    }
+
+    private sealed class Salida(SemaphoreSlim enUso) : IDisposable
+    {
+        public void Dispose() => enUso.Release();
     }
 
     /// <summary>

@@ -289,15 +289,15 @@ namespace ValdeMex.Contexto.Services
 
                 // Crear turno fallido
                 var turno = new TurnoContexto(
-                    ConversacionId: conversacionId,
-                    Proveedor: request.Provider.ToString().ToLowerInvariant(),
-                    Modelo: request.Model,
-                    FinishReason: "error",
-                    TokensEntrada: 0,
-                    TokensSalida: 0,
-                    TotalTokens: 0,
-                    LatenciaMs: (int)latenciaMs,
-                    Mensajes: mensajes);
+                    conversacionId: conversacionId,
+                    proveedor: request.Provider.ToString().ToLowerInvariant(),
+                    modelo: request.Model,
+                    estado: "error",
+                    tokensEntrada: 0,
+                    tokensSalida: 0,
+                    costeCentimos: 0,
+                    latenciaMs: (int)latenciaMs,
+                    mensajes: mensajes);
 
                 // Guardar sin actualizar resumen
                 await _almacen.GuardarTurnoAsync(turno, null, ct);
@@ -306,11 +306,11 @@ namespace ValdeMex.Contexto.Services
                 await _almacen.AgregarObservacionAsync(
                     conversacionId,
                     new ObservacionEntrada(
-                        Categoria: "system",
-                        Tipo: "issue",
-                        Visibilidad: "private",
-                        Contenido: $"Error en LLM: {response.ErrorMessage}",
-                        Tags: new[] { "error", "llm" }
+                        autor: "system",
+                        tipo: "issue",
+                        visibilidad: "private",
+                        texto: $"Error en LLM: {response.ErrorMessage}",
+                        etiquetas: new[] { "error", "llm" }
                     ),
                     ct);
             }
@@ -352,12 +352,12 @@ namespace ValdeMex.Contexto.Services
                 await _almacen.AgregarObservacionAsync(
                     conversacionId,
                     new ObservacionEntrada(
-                        Categoria: "system",
-                        Tipo: "eval",
-                        Visibilidad: "team",
-                        Contenido: resumenGuards,
-                        Tags: new[] { "guards", "security" },
-                        TurnoRelacionado: turnoId),
+                        autor: "system",
+                        tipo: "eval",
+                        visibilidad: "team",
+                        texto: resumenGuards,
+                        etiquetas: new[] { "guards", "security" },
+                        turnoId: turnoId),
                     ct);
             }
             catch (Exception ex)
@@ -381,11 +381,11 @@ namespace ValdeMex.Contexto.Services
                 await _almacen.AgregarObservacionAsync(
                     conversacionId,
                     new ObservacionEntrada(
-                        Categoria: "system",
-                        Tipo: "issue",
-                        Visibilidad: "private",
-                        Contenido: $"Excepción: {ex.Message}",
-                        Tags: new[] { "exception", "critical" }
+                        autor: "system",
+                        tipo: "issue",
+                        visibilidad: "private",
+                        texto: $"Excepción: {ex.Message}",
+                        etiquetas: new[] { "exception", "critical" }
                     ),
                     ct);
             }
