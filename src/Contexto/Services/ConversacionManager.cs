@@ -280,7 +280,7 @@ namespace ValdeMex.Contexto.Services
             CancellationToken ct)
         {
             // The failed turn keeps only the request messages, with every token count at 0 and
-            // finish reason "error". Failures here are logged and swallowed so the caller still
+            // estado "error". Failures here are logged and swallowed so the caller still
             // gets the failed response.
             try
             {
