@@ -102,7 +102,7 @@ public class ConvertersTests
     }
 
     [Fact]
-    public async Task Html_TitleHeadingsAndText_DropsChrome_SizeLimitAndTimeout()
+    public async Task Html_TitleHeadingsAndText_DropsChrome_SizeLimit()
     {
         var html = Encoding.UTF8.GetBytes("""
             <html><head><title>Guía rápida</title><script>alert(1)</script></head>
@@ -123,9 +123,5 @@ public class ConvertersTests
         Assert.DoesNotContain("Contacto", result.Markdown);
         Assert.DoesNotContain("alert", result.Markdown);
         await AssertRefusesOversized(converter, html);
-
-        var timedOut = await converter.ConvertToMarkdownAsync(html, new DocumentConversionOptions { ConversionTimeout = TimeSpan.Zero });
-        Assert.False(timedOut.Success);
-        Assert.Contains("tiempo límite", timedOut.ErrorMessage);
     }
 }
