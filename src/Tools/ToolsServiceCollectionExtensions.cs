@@ -2,6 +2,7 @@ using System;
 using Microsoft.Extensions.DependencyInjection;
 using ValdeMex.Tools.Execution;
 using ValdeMex.Tools.Interfaces;
+using ValdeMex.Tools.Metrics;
 using ValdeMex.Tools.Registry;
 
 namespace ValdeMex.Tools
@@ -24,6 +25,9 @@ namespace ValdeMex.Tools
             
             // Executor as scoped (may need per-request context)
             services.AddScoped<IToolExecutor, ToolExecutor>();
+
+            // Metrics of agent tools and graph runs (resolved by the builders and the runner)
+            services.AddSingleton<IAgentMetricsAggregator, AgentMetricsAggregator>();
             
             return services;
         }

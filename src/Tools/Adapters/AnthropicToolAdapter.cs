@@ -57,7 +57,7 @@ public class AnthropicToolAdapter : IToolAdapter
         {
             if (content.TryPickToolUse(out var toolUse))
             {
-                var raw = toolUse.Input?.ToString();
+                var raw = toolUse.Input is null ? null : System.Text.Json.JsonSerializer.Serialize(toolUse.Input);
                 JObject argsJ;
                 // Missing or whitespace input is treated as a call with no arguments.
                 if (string.IsNullOrWhiteSpace(raw))

@@ -53,6 +53,11 @@ public sealed class AgentGraphRunner
             options.MetricsAggregator
             ?? services.GetService(typeof(IAgentMetricsAggregator)) as IAgentMetricsAggregator;
 
+        // Nodes resolve the aggregator from their services, so one given in the options is
+        // handed on to them there.
+        if (options.MetricsAggregator is not null)
+            services = new ServicesWithAggregator(services, options.MetricsAggregator);
+
         // Copied once, so every node sees the same metadata even if the caller's dictionary
         // changes during the run.
         Dictionary<string, string> metadata = options.Metadata is null
@@ -210,5 +215,11 @@ public sealed class AgentGraphRunner
         {
             skipped.Add(node.NodeId);
         }
+    }
+
+    private sealed class ServicesWithAggregator(IServiceProvider inner, IAgentMetricsAggregator aggregator) : IServiceProvider
+    {
+        public object? GetService(Type serviceType) =>
+            serviceType == typeof(IAgentMetricsAggregator) ? aggregator : inner.GetService(serviceType);
     }
 }
