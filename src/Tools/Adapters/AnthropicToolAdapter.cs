@@ -11,7 +11,7 @@ namespace ValdeMex.Tools.Adapters;
 /// Adapter for Anthropic Claude that exchanges requests with the LLM using the wire format
 /// documented at https://docs.anthropic.com/en/api/messages. Tool schemas follow the
 /// canonical {name, description, input_schema} shape (provider-specific serialization is
-/// owned by Anthropic.Models.Messages, which the adapter targets via Newtonsoft.Json).
+/// owned by Anthropic.Models.Messages; the adapter shapes it with Newtonsoft.Json).
 /// </summary>
 public class AnthropicToolAdapter : IToolAdapter
 {
@@ -35,9 +35,9 @@ public class AnthropicToolAdapter : IToolAdapter
                 input_schema = inputSchema?.ToObject<object>()
             };
             // Round-trips through JSON to get the SDK Tool type from a plain shape whose
-            // snake_case names match the wire format.
+            // snake_case names match the wire format; the SDK type reads it with System.Text.Json.
             var toolJson = JsonConvert.SerializeObject(toolData);
-            var anthropicTool = JsonConvert.DeserializeObject<Tool>(toolJson)!;
+            var anthropicTool = System.Text.Json.JsonSerializer.Deserialize<Tool>(toolJson)!;
             anthropicTools.Add(anthropicTool);
         }
         return anthropicTools;
