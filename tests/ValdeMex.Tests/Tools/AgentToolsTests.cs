@@ -1,6 +1,8 @@
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
+using ValdeMex.Contexto.Interfaces;
 using ValdeMex.LLM.Interfaces;
+using ValdeMex.Tests.Contexto;
 using ValdeMex.Tests.Llm;
 using ValdeMex.Tools.Builders;
 using ValdeMex.Tools.Execution;
@@ -97,5 +99,35 @@ public class AgentToolsTests
         Assert.Equal(2, result.MetricsSummary!.ByAgent["perito"].Invocations);
         Assert.Equal(2, own.GetAll().Count);
         Assert.Empty(sp.GetRequiredService<IAgentMetricsAggregator>().GetAll());
+    }
+
+    [Fact]
+    public async Task StatefulAgentTool_KeepsItsConversationInContexto()
+    {
+        await using var sp = ContextoServicios.Build();
+        await using var scope = sp.CreateAsyncScope();
+        var manager = scope.ServiceProvider.GetRequiredService<IConversacionManager>();
+        var (id, _) = await scope.ServiceProvider.GetRequiredService<IConversacionesService>()
+            .CrearConversacionAsync(1, mensajeSistema: "Llevas expedientes.");
+        var caso = Guid.NewGuid().ToString("N");
+        sp.GetRequiredService<IToolRegistry>().Register(StatefulAgentBuilder.CreateStatefulToolFromAgent(
+            "Expediente", "Lleva un expediente",
+            JObject.Parse("""{"type":"object","properties":{"nota":{"type":"string"}},"required":["nota"]}"""),
+            (_, args) => $"Caso {caso}: {args["nota"]}", manager, (_, _) => id, Blueprint()));
+
+        var first = await Run(scope.ServiceProvider, "expediente", new JObject { ["nota"] = "alta" });
+        var second = await Run(scope.ServiceProvider, "expediente", new JObject { ["nota"] = "cierre" });
+
+        Assert.True(second.Success, second.Error);
+        Assert.Equal(id, (Guid)second.Result["conversacion_id"]!);
+        Assert.Equal($"Respuesta a: Caso {caso}: cierre", (string)second.Result["response"]!);
+        Assert.True((bool)second.Result["all_guards_passed"]!);
+        // The sub-agent's request carries its prompt as Prompt, so each turn stores the reply.
+        var contexto = await manager.ObtenerContextoAsync(id);
+        Assert.Equal(new[] { "system:Llevas expedientes.", $"assistant:Respuesta a: Caso {caso}: alta",
+                $"assistant:Respuesta a: Caso {caso}: cierre" },
+            contexto.Mensajes.Select(m => $"{m.Rol}:{m.ObtenerTextoCompleto()}"));
+        Assert.Equal(2, sp.GetRequiredService<IAgentMetricsAggregator>().GetByAgent("expediente").Count(m => m.Success));
+        Assert.True(first.Success);
     }
 }
