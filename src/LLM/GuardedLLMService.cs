@@ -86,6 +86,7 @@ namespace ValdeMex.LLM
             var stopwatch = System.Diagnostics.Stopwatch.StartNew();
             var guardedResponse = new GuardedResponse();
             int attempt = 1;
+            string? correctionMessage = null;
 
             while (attempt <= _retryStrategy.MaxRetries + 1)
             {
@@ -99,6 +100,10 @@ namespace ValdeMex.LLM
                         AttemptNumber = attempt,
                         CancellationToken = cancellationToken
                     };
+
+                    // El mensaje de corrección del intento anterior se envía al LLM con este.
+                    if (correctionMessage != null)
+                        AddCorrectionMessage(context.CurrentRequest, correctionMessage);
 
                     if (request.EnableDebugLogging)
                     {
@@ -173,6 +178,7 @@ namespace ValdeMex.LLM
                         {
                             // Aplicar estrategia de reintentos
                             await ApplyRetryStrategyAsync(context, guardedResponse, attempt);
+                            correctionMessage = context.SharedData.GetValueOrDefault("CorrectionMessage") as string;
                             attempt++;
                             continue;
                         }
@@ -506,6 +512,14 @@ namespace ValdeMex.LLM
         private static GenericRequest CloneRequest(GenericRequest request)
         {
             return request.Clone();
+        }
+
+        private static void AddCorrectionMessage(GenericRequest request, string correctionMessage)
+        {
+            if (request.Messages is { Count: > 0 })
+                request.Messages.Add(new Message { Role = "user", Content = correctionMessage });
+            else
+                request.Prompt = $"{request.Prompt}\n\n{correctionMessage}";
         }
 
         #endregion

@@ -116,6 +116,8 @@ public class GuardedLLMServiceTests
         Assert.Equal(new[] { GuardFailureAction.Retry, GuardFailureAction.Block },
             result.PostOutputGuardResults.Select(r => r.Result.FailureAction));
         Assert.Equal(2, ChatRequestsHolding("Dame el nombre de una ciudad muy lejana"));
+        // The retry carries the strategy's correction message.
+        Assert.Equal(1, ChatRequestsHolding("Dame el nombre de una ciudad muy lejana\\n\\nLa respuesta anterior fue"));
     }
 
     [Fact]
