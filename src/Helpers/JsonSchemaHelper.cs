@@ -65,6 +65,31 @@ internal static class JsonSchemaHelper
         return schema.Evaluate(document.RootElement).IsValid;
     }
 
+    /// <summary>
+    /// Completa la salida estructurada de una respuesta: StructuredData con el JSON extraído del
+    /// contenido e IsValidJson (JSON válido y, si hay schema, conforme a él).
+    /// </summary>
+    internal static GenericResponse WithStructuredData(GenericResponse response, string? jsonSchema)
+    {
+        var json = ExtractJson(response.Content ?? string.Empty);
+        response.IsValidJson = IsValidJson(json);
+        if (response.IsValidJson == true)
+        {
+            response.StructuredData = Newtonsoft.Json.Linq.JToken.Parse(json);
+            if (!string.IsNullOrWhiteSpace(jsonSchema)) response.IsValidJson = ValidateAgainstSchema(json, jsonSchema);
+        }
+        return response;
+    }
+
+    /// <summary>
+    /// El formato de respuesta de la API de chat de OpenAI para la salida estructurada: el schema
+    /// cuando lo hay, si no un objeto JSON.
+    /// </summary>
+    internal static OpenAI.Chat.ChatResponseFormat OpenAIResponseFormat(string? jsonSchema) =>
+        string.IsNullOrWhiteSpace(jsonSchema)
+            ? OpenAI.Chat.ChatResponseFormat.CreateJsonObjectFormat()
+            : OpenAI.Chat.ChatResponseFormat.CreateJsonSchemaFormat("respuesta", BinaryData.FromString(jsonSchema));
+
     /// <summary>Quita del schema, a cualquier profundidad, las palabras clave que Gemini rechaza.</summary>
     internal static string CleanSchemaForGemini(string jsonSchema)
     {

@@ -77,6 +77,10 @@ public sealed partial class StandInServer
         {
             content = Answers.JsonForSchema(schema, userText)?.ToJsonString() ?? "null";
         }
+        else if (body["response_format"]?["type"]?.ToString() == "json_object")
+        {
+            content = Answers.JsonExampleInText(userText).ToJsonString();
+        }
         else
         {
             content = Answers.Reply(userText, images);

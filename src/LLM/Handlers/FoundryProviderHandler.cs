@@ -87,6 +87,7 @@ internal class FoundryProviderHandler : ILLMProviderHandler
                 options.Temperature = request.Temperature.HasValue ? (float?)request.Temperature.Value : null;
                 options.MaxOutputTokenCount = request.MaxTokens;
             }
+            if (request.UseStructuredOutput) options.ResponseFormat = JsonSchemaHelper.OpenAIResponseFormat(request.JsonSchema);
 
             // Tools are offered only when the request enables them, an IToolExecutor and an
             // IToolRegistry are registered, and the registry lists at least one tool. Otherwise no
@@ -153,7 +154,7 @@ internal class FoundryProviderHandler : ILLMProviderHandler
 
                 // Only the first content part is read. A completion with no content parts throws,
                 // and the catch below returns it as a failure.
-                return new GenericResponse
+                var response = new GenericResponse
                 {
                     Success = true,
                     Content = completion.Content[0].Text,
@@ -163,6 +164,7 @@ internal class FoundryProviderHandler : ILLMProviderHandler
                     TotalTokens = completion.Usage.TotalTokenCount,
                     Provider = LLMProvider.AzureFoundry
                 };
+                return request.UseStructuredOutput ? JsonSchemaHelper.WithStructuredData(response, request.JsonSchema) : response;
             }
         }
         catch (Exception ex)

@@ -88,6 +88,7 @@ internal class OpenAIProviderHandler : ILLMProviderHandler
             options.Temperature = (float?)request.Temperature;
             options.MaxOutputTokenCount = request.MaxTokens;
         }
+        if (request.UseStructuredOutput) options.ResponseFormat = JsonSchemaHelper.OpenAIResponseFormat(request.JsonSchema);
 
         // Tools are sent only if ToolsEnabled is set and both IToolRegistry and IToolExecutor
         // resolve from the provider; ToolNames, when given, picks the registered tools to offer.
@@ -111,7 +112,7 @@ internal class OpenAIProviderHandler : ILLMProviderHandler
                 // A completion with no tool calls ends the loop. Usage is read null-conditionally
                 // here, unlike the plain path below.
                 if (completion.ToolCalls.Count == 0)
-                    return new GenericResponse { Success = true, Content = completion.Content[0].Text, Model = completion.Model, PromptTokens = completion.Usage?.InputTokenCount, CompletionTokens = completion.Usage?.OutputTokenCount, TotalTokens = completion.Usage?.TotalTokenCount, FinishReason = completion.FinishReason.ToString(), Provider = LLMProvider.OpenAI };
+                    return Structured(new GenericResponse { Success = true, Content = completion.Content[0].Text, Model = completion.Model, PromptTokens = completion.Usage?.InputTokenCount, CompletionTokens = completion.Usage?.OutputTokenCount, TotalTokens = completion.Usage?.TotalTokenCount, FinishReason = completion.FinishReason.ToString(), Provider = LLMProvider.OpenAI }, request);
                 // The assistant message holding the calls must precede their results, because each
                 // ToolChatMessage refers to one of its call ids.
                 messages.Add(new OpenAI.Chat.AssistantChatMessage(completion.ToolCalls));
@@ -130,7 +131,7 @@ internal class OpenAIProviderHandler : ILLMProviderHandler
 
         var completionResult = await chatClient.CompleteChatAsync(messages, options, cancellationToken).ConfigureAwait(false);
         var completionValue = completionResult.Value;
-        return new GenericResponse
+        return Structured(new GenericResponse
         {
             Success = true,
             Content = completionValue.Content[0].Text,
@@ -140,8 +141,11 @@ internal class OpenAIProviderHandler : ILLMProviderHandler
             CompletionTokens = completionValue.Usage.OutputTokenCount,
             TotalTokens = completionValue.Usage.TotalTokenCount,
             Provider = LLMProvider.OpenAI
-        };
+        }, request);
     }
+
+    private static GenericResponse Structured(GenericResponse response, GenericRequest request) =>
+        request.UseStructuredOutput ? JsonSchemaHelper.WithStructuredData(response, request.JsonSchema) : response;
 
     /// <summary>
     /// The same message and option rules as ChatCompletionAsync apply here, but tools are never

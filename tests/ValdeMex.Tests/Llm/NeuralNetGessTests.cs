@@ -84,6 +84,8 @@ public class NeuralNetGessTests
     }
 
     [Theory]
+    [InlineData(LLMProvider.OpenAI, "gpt-5-mini")]
+    [InlineData(LLMProvider.AzureFoundry, "gpt-4o-mini")]
     [InlineData(LLMProvider.Grok, "grok-3")]
     [InlineData(LLMProvider.Groq, "llama-3.3-70b")]
     [InlineData(LLMProvider.Spark, "")]

@@ -42,20 +42,21 @@ public class RagAgentTests
     }
 
     [Fact]
-    public async Task SelfQueryingAndGraphExtraction_AskForTheirJson_AndFallBackWhenTheAnswerHoldsNone()
+    public async Task SelfQueryingAndGraphExtraction_ParseTheJsonTheyAskFor()
     {
         using var sp = RagTestHost.Build();
         var selfQuerying = sp.GetRequiredService<ISelfQueryingAgent>();
         var graph = sp.GetRequiredService<IGraphExtractionAgent>();
 
-        // Their prompts carry the JSON shape in the user text, with no schema, so the stand-in answers in prose.
+        // In JSON mode the stand-in answers the example object each prompt shows.
         var query = await selfQuerying.ExtractFiltersAsync("ordenanzas marcaselfq del 2024", "year: number");
-        Assert.Equal(("ordenanzas marcaselfq del 2024", 0), (query.OptimizedQuery, query.ExtractedFilters.Count));
-        Assert.NotEmpty(RagTestHost.Sent("/chat/completions", "ExtractedFilters", "year: number", "marcaselfq"));
+        Assert.Equal("cadena de busqueda limpia", query.OptimizedQuery);
+        Assert.Equal(("nombre_del_campo", "valor"), (query.ExtractedFilters[0].Key, query.ExtractedFilters[0].Value?.ToString()));
+        Assert.NotEmpty(RagTestHost.Sent("/chat/completions", "ExtractedFilters", "year: number", "marcaselfq", "json_object"));
 
         var extracted = await graph.ExtractGraphAsync("El alcalde marcagraph dirige el ayuntamiento.", "doc-1");
-        Assert.Empty(extracted.Nodes);
-        Assert.Empty(extracted.Relationships);
+        Assert.Equal("satya_nadella", extracted.Nodes[0].Id);
+        Assert.Equal("ES_CEO_DE", extracted.Relationships[0].Type);
         Assert.NotEmpty(RagTestHost.Sent("/chat/completions", "SourceNodeId", "marcagraph"));
 
         Assert.Empty((await graph.ExtractGraphAsync("  ", "doc-2")).Nodes);

@@ -40,8 +40,8 @@ public class RagIngestionTests
         Assert.Equal(dry.ChunksCreated, indexed.ChunksCreated);
         Assert.Equal(1, indexed.ChunksDuplicadosDescartados);
         Assert.Equal((2, 1), (indexed.ChunksCreated, indexed.EmbeddingBatches));
-        // The graph agent ran; the stand-in's plain answer to its prompt holds no graph.
-        Assert.Contains("La extracción de grafo no arrojó nodos ni relaciones.", indexed.Warnings);
+        // The graph agent ran; in JSON mode the stand-in answers the example graph of its prompt.
+        Assert.True(indexed.GraphNodesExtracted > 0);
         var stored = await store.GetChunksByDocumentIndicesAsync(clientId, identidad, collectionId, "ordenanza", Enumerable.Range(0, 10));
         Assert.Equal(indexed.ChunksCreated, stored.Count);
         Assert.Contains(stored, c => c.Content.Contains("terrazas de los bares"));

@@ -30,7 +30,9 @@ public class RagRetrievalTests
         var embeddings = sp.GetRequiredService<IEmbeddingService>();
         var parent = new RagChunk { DocumentId = "guia", ChunkIndex = 0, Content = "Guia de convivencia: mascotas, parques y limpieza de la via publica." };
         var child = new RagChunk { DocumentId = "guia", ChunkIndex = 1, Content = "El perro debe ir con correa en los parques.", Metadata = new() { ["parentId"] = parent.Id.ToString() } };
-        var chunks = Ordenanza.Select((c, i) => new RagChunk { DocumentId = "ordenanza", ChunkIndex = i, Content = c }).Append(parent).Append(child).ToList();
+        // The last chunk carries the metadata of the filter the stand-in's self-querying answer holds.
+        var chunks = Ordenanza.Select((c, i) => new RagChunk { DocumentId = "ordenanza", ChunkIndex = i, Content = c, Metadata = i == 4 ? new() { ["nombre_del_campo"] = "valor" } : new() })
+            .Append(parent).Append(child).ToList();
         var vectors = await embeddings.EmbedBatchAsync(chunks.Select(c => c.Content));
         for (var i = 0; i < chunks.Count; i++) chunks[i].Embedding = vectors[i];
         await sp.GetRequiredService<IRagStore>().IndexChunksAsync(clientId, identidad, collectionId, chunks);
@@ -76,7 +78,7 @@ public class RagRetrievalTests
         Assert.StartsWith("Guia de convivencia", big.Results[0].Content);
 
         var selfQueried = await retriever.RetrieveAsync(With(baseRequest, q + " marcaself", r => r.UseSelfQuerying = true));
-        Assert.Equal(Ordenanza[1], selfQueried.Results[0].Content);
+        Assert.Equal(Ordenanza[4], Assert.Single(selfQueried.Results).Content);
         Assert.NotEmpty(RagTestHost.Sent("/chat/completions", "Consulta original", "marcaself"));
 
         // CRAG grades each fragment through a provider that returns structured output.
