@@ -121,7 +121,7 @@ public class AnthropicToolAdapter : IToolAdapter
     public string? GetFinishReason(object providerResponse)
     {
         if (providerResponse is not Anthropic.Models.Messages.Message msg) return null;
-        return msg.StopReason?.ToString();
+        return msg.StopReason?.Raw();
     }
 
     public IReadOnlyList<ToolCallDelta> ExtractToolDeltas(object streamChunk)
@@ -135,7 +135,7 @@ public class AnthropicToolAdapter : IToolAdapter
         // Anthropic usa "tool_use" como stop reason
         if (providerResponse is Anthropic.Models.Messages.Message msg)
         {
-            var stopReason = msg.StopReason?.ToString();
+            var stopReason = msg.StopReason?.Raw();
             // "tool_use" is mapped to "tool_calls" so callers can test one value across providers.
             // Other reasons pass through unchanged, and null becomes "".
             return stopReason == "tool_use" ? "tool_calls" : stopReason ?? "";

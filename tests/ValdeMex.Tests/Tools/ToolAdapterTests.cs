@@ -56,6 +56,7 @@ public class ToolAdapterTests
         };
 
         Assert.True(adapter.HasToolCalls(response));
+        if (provider == LLMProvider.Anthropic) Assert.Equal("tool_use", adapter.GetFinishReason(response));
         var calls = adapter.ExtractToolCalls(response);
         var call = calls[0];
         Assert.Equal(("calculate", "call_1", "call_1", 0), (call.Name, call.CallId, call.ProviderCallId, call.Index));
