@@ -117,7 +117,12 @@ public class SecretRedactorGuard : IPostOutputGuard
                 Model = context.Response.Model,
                 Provider = context.Response.Provider,
                 StructuredData = context.Response.StructuredData,
-                IsValidJson = context.Response.IsValidJson
+                IsValidJson = context.Response.IsValidJson,
+                ReasoningTokens = context.Response.ReasoningTokens,
+                ToolCalls = context.Response.ToolCalls,
+                ToolResults = context.Response.ToolResults,
+                FinishReason = context.Response.FinishReason,
+                ToolIterations = context.Response.ToolIterations
             });
 
             redactedResponse.Metadata["secrets_detected"] = detections;

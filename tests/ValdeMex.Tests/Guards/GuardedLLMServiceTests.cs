@@ -75,11 +75,16 @@ public class GuardedLLMServiceTests
     {
         var guarded = WithOutputGuards(new SecretRedactorGuard(), new ModerationGuard());
 
-        var result = await guarded.ChatCompletionAsync(Chat($"guarda la clave {OpenAiKey}"));
+        // Anthropic's handler reports the stop reason, which the redacted copy keeps.
+        var request = Chat($"guarda la clave {OpenAiKey}");
+        request.Provider = LLMProvider.Anthropic;
+        request.Model = "claude-sonnet-4-5";
+        var result = await guarded.ChatCompletionAsync(request);
 
         Assert.True(result.AllGuardsPassed);
         Assert.True(result.WasModified);
         Assert.Equal("Respuesta a: guarda la clave [REDACTED_SECRET]", result.Response.Content);
+        Assert.Equal("end_turn", result.Response.FinishReason);
     }
 
     [Fact]
