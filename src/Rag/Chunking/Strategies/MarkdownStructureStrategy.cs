@@ -432,7 +432,7 @@ public class MarkdownStructureStrategy : IChunkingStrategy
                 Content = piece.Trim(),
                 TokenCount = pieceTokens,
                 ContextHeaders = contextHeaders,
-                ChunkIndex = 0,
+                ChunkIndex = startChunkIndex++,
                 StrategyUsed = Name,
                 Metadata = new Dictionary<string, object>(options.DefaultMetadata)
                 {

@@ -54,6 +54,12 @@ public class ChunkingTests
         var install = small.Chunks.Single(c => c.Content.Contains("Ejecute"));
         Assert.DoesNotContain("Ejecute", download.Content);
         Assert.StartsWith("la empresa.", install.Content.TrimStart()); // overlap from the chunk just before
+
+        // Paragraphs past MaxTokens are cut into pieces that keep numbering the chunks.
+        var split = await agent.ProcessDocumentAsync(Structured, "Manual",
+            new ChunkingOptions { MaxTokens = 8, MinTokens = 1, MinTokensBeforeBoundary = 1, OverlapTokens = 0 });
+        Assert.Contains(split.Chunks, c => c.Metadata.ContainsKey("splitFromLargeBlock"));
+        Assert.Equal(Enumerable.Range(0, split.TotalChunks), split.Chunks.Select(c => c.ChunkIndex));
     }
 
     [Fact]
