@@ -98,6 +98,8 @@ namespace ValdeMex.Rag.Chunking.Strategies
 
             var chunkIndex = 0;
             StringBuilder bufferBuilder = new StringBuilder();
+            // How much of the buffer is only the overlap carried from the last emitted chunk.
+            var overlapLength = 0;
 
             await foreach (var chunk in SplitRecursivelyAsync(markdown, options, Separators, ct).ConfigureAwait(false))
             {
@@ -150,15 +152,16 @@ namespace ValdeMex.Rag.Chunking.Strategies
                     // this chunk has no more tokens than that, all of it is repeated.
                     var overlapText = GetOverlapText(chunk.Content, options.OverlapTokens);
                     bufferBuilder.Append(overlapText);
+                    overlapLength = bufferBuilder.Length;
                 }
             }
 
-            // Don't forget remaining buffer
-            if (bufferBuilder.Length > 0)
+            // Don't forget remaining buffer (an overlap alone repeats text already emitted)
+            if (bufferBuilder.Length > overlapLength)
             {
                 var finalContent = bufferBuilder.ToString().Trim();
                 // Leftover under MinTokens is dropped unless nothing, parents included, has been
-                // yielded yet. After the last flush the buffer may hold only overlap text.
+                // yielded yet.
                 var finalTokens = _tokenCounter.CountTokens(finalContent);
                 
                 // Only yield if it meets minimum or it's the only chunk

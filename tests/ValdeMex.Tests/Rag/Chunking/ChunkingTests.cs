@@ -71,6 +71,7 @@ public class ChunkingTests
         var plain = await agent.ProcessDocumentAsync(text, "Manual");
         Assert.Equal("RecursiveFallback", plain.StrategyUsed);
         Assert.True(plain.UsedFallback);
+        Assert.Equal(text, Assert.Single(plain.Chunks).Content); // the carried overlap is no chunk of its own
         Assert.Equal("RecursiveFallback", agent.SelectStrategy(Structured, DocumentTypes.Noticia).SelectedStrategy);
 
         var options = new ChunkingOptions { MaxTokens = 40, MinTokens = 5, OverlapTokens = 0, EnableSmallToBig = true, ParentTokensMultiplier = 4 };
