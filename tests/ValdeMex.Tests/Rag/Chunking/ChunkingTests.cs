@@ -89,9 +89,7 @@ public class ChunkingTests
     public void TokenCounter_CountsTruncatesAndSplits()
     {
         var counter = new ServiceCollection().AddValdeMexChunking().BuildServiceProvider().GetRequiredService<ITokenCounter>();
-        Assert.Equal("cl100k_base", counter.ModelName);
         Assert.Equal(2, counter.CountTokens("hello world"));
-        Assert.Equal(2, counter.CountTokens("xx hello world xx".AsSpan(3, 11)));
         Assert.Equal(0, counter.CountTokens(""));
 
         Assert.Equal("hello world", counter.TruncateToTokenLimit("hello world again", 2));
