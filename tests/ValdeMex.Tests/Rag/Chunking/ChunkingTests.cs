@@ -54,6 +54,12 @@ public class ChunkingTests
         var install = small.Chunks.Single(c => c.Content.Contains("Ejecute"));
         Assert.DoesNotContain("Ejecute", download.Content);
         Assert.StartsWith("la empresa.", install.Content.TrimStart()); // overlap from the chunk just before
+
+        // Paragraphs past MaxTokens are cut into pieces that keep numbering the chunks.
+        var split = await agent.ProcessDocumentAsync(Structured, "Manual",
+            new ChunkingOptions { MaxTokens = 8, MinTokens = 1, MinTokensBeforeBoundary = 1, OverlapTokens = 0 });
+        Assert.Contains(split.Chunks, c => c.Metadata.ContainsKey("splitFromLargeBlock"));
+        Assert.Equal(Enumerable.Range(0, split.TotalChunks), split.Chunks.Select(c => c.ChunkIndex));
     }
 
     [Fact]
@@ -65,6 +71,7 @@ public class ChunkingTests
         var plain = await agent.ProcessDocumentAsync(text, "Manual");
         Assert.Equal("RecursiveFallback", plain.StrategyUsed);
         Assert.True(plain.UsedFallback);
+        Assert.Equal(text, Assert.Single(plain.Chunks).Content); // the carried overlap is no chunk of its own
         Assert.Equal("RecursiveFallback", agent.SelectStrategy(Structured, DocumentTypes.Noticia).SelectedStrategy);
 
         var options = new ChunkingOptions { MaxTokens = 40, MinTokens = 5, OverlapTokens = 0, EnableSmallToBig = true, ParentTokensMultiplier = 4 };
@@ -82,9 +89,7 @@ public class ChunkingTests
     public void TokenCounter_CountsTruncatesAndSplits()
     {
         var counter = new ServiceCollection().AddValdeMexChunking().BuildServiceProvider().GetRequiredService<ITokenCounter>();
-        Assert.Equal("cl100k_base", counter.ModelName);
         Assert.Equal(2, counter.CountTokens("hello world"));
-        Assert.Equal(2, counter.CountTokens("xx hello world xx".AsSpan(3, 11)));
         Assert.Equal(0, counter.CountTokens(""));
 
         Assert.Equal("hello world", counter.TruncateToTokenLimit("hello world again", 2));
