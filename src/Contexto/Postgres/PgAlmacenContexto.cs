@@ -79,7 +79,13 @@ WHERE conversacion_id = @conversacionId;";
             (Guid)row.ultimo_turno_id,
             mensajes,
             (int)row.tokens_entrada_total,
-            resumenPasado: row.resumen_pasado as string);
+            resumenPasado: row.resumen_pasado as string)
+        {
+            // La ventana configurada de la conversación: ConversacionManager condensa al 80% de ella.
+            VentanaTokens = await conn.ExecuteScalarAsync<int>(
+                "SELECT ventana_tokens_max FROM conversacion WHERE id = @conversacionId;",
+                new { conversacionId }).ConfigureAwait(false)
+        };
     }
 
     /// <summary>

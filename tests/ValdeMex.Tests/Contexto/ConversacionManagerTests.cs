@@ -107,9 +107,10 @@ group by t.id, t.iniciado_en order by min(m.orden)", new { conversacionId });
         await using var sp = ContextoServicios.Build();
         await using var scope = sp.CreateAsyncScope();
         var manager = scope.ServiceProvider.GetRequiredService<IConversacionManager>();
-        // ~5000 tokens of system message: past 80% of the default 6000-token window.
-        var sistema = "Regla: responde siempre en español. " + string.Concat(Enumerable.Repeat("contexto ", 2300));
-        var id = await CrearAsync(scope.ServiceProvider, sistema, ventanaTokens: 20000);
+        // ~1700 tokens of system message: past 80% of the conversation's 2000-token window (the
+        // default 6000 would not reach its threshold).
+        var sistema = "Regla: responde siempre en español. " + string.Concat(Enumerable.Repeat("contexto ", 750));
+        var id = await CrearAsync(scope.ServiceProvider, sistema, ventanaTokens: 2000);
 
         await manager.EnviarMensajeAsync(id, "Primera pregunta", LLMProvider.OpenAI, Modelo);
         Assert.Null((await manager.ObtenerContextoAsync(id)).ResumenPasado);
