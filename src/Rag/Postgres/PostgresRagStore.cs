@@ -45,6 +45,10 @@ namespace ValdeMex.Rag.Postgres
             _db = null!; // No se usa en este constructor
         }
 
+        // Con IDbSession todas las consultas usan su única conexión, y el retriever lanza varias
+        // búsquedas a la vez (query expansion): se turnan hasta ReleaseConnectionAsync.
+        private readonly SemaphoreSlim _sesionEnUso = new(1, 1);
+
         private async Task<NpgsqlConnection> GetConnectionAsync(CancellationToken ct)
         {
             if (_dataSource != null)
@@ -53,7 +57,9 @@ namespace ValdeMex.Rag.Postgres
                 // and ReleaseConnectionAsync disposes it.
                 return await _dataSource.OpenConnectionAsync(ct);
             }
-            return await _db.OpenAsync(ct);
+            await _sesionEnUso.WaitAsync(ct);
+            try { return await _db.OpenAsync(ct); }
+            catch { _sesionEnUso.Release(); throw; }
         }
 
         private async ValueTask ReleaseConnectionAsync(NpgsqlConnection conn)
@@ -65,6 +71,10 @@ namespace ValdeMex.Rag.Postgres
                 // Session connections are not disposed here because the session owns them and may
                 // reuse them for its unit of work.
                 await conn.DisposeAsync();
+            }
+            else
+            {
+                _sesionEnUso.Release();
             }
         }
 

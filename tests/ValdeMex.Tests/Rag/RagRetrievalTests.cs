@@ -1,9 +1,11 @@
+using MicroOrmGesg;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using ValdeMex.LLM.Interfaces;
 using ValdeMex.Rag.Agents;
 using ValdeMex.Rag.Interfaces;
 using ValdeMex.Rag.Models;
+using ValdeMex.Rag.Postgres;
 using ValdeMex.Rag.Querying;
 using ValdeMex.Rag.Tools;
 using ValdeMex.Tools.Interfaces;
@@ -65,6 +67,13 @@ public class RagRetrievalTests
         var expanded = await retriever.RetrieveAsync(With(baseRequest, q + " marcaexpand", r => r.UseQueryExpansion = true));
         Assert.Equal(Ordenanza[1], expanded.Results[0].Content);
         Assert.NotEmpty(RagTestHost.Sent("/chat/completions", "formulaciones alternativas", "marcaexpand"));
+        // An array in the query comes back in the echoed answer as the alternatives, searched at once,
+        // here through a store on a host's IDbSession (one connection).
+        await using var session = new DbSession(TestHost.PgConnectionString);
+        var onSession = new ValdeMex.DefaultRagRetriever(sp.GetRequiredService<IEmbeddingService>(), new PostgresRagStore(session), sp.GetRequiredService<ILLMService>(), null);
+        var alternatives = await onSession.RetrieveAsync(With(baseRequest, q + " [\"marcaalt sanciones\", \"marcaalt terrazas\"]", r => r.UseQueryExpansion = true));
+        Assert.Equal(2, alternatives.Results.Count);
+        Assert.Equal(3, RagTestHost.Sent("/embeddings", "marcaalt").Count);
 
         var hybrid = await retriever.RetrieveAsync(With(baseRequest, "sanciones euros", r => r.UseHybridSearch = true));
         Assert.Equal(Ordenanza[3], hybrid.Results[0].Content);
