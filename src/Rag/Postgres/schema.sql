@@ -45,8 +45,8 @@ CREATE TABLE IF NOT EXISTS rag_graph_node (
 
 CREATE TABLE IF NOT EXISTS rag_graph_edge (
     id             bigserial PRIMARY KEY,
-    source_node_id text NOT NULL REFERENCES rag_graph_node (id) ON DELETE CASCADE,
-    target_node_id text NOT NULL REFERENCES rag_graph_node (id) ON DELETE CASCADE,
+    source_node_id text NOT NULL,
+    target_node_id text NOT NULL,
     type           text NOT NULL,
     description    text,
     properties     jsonb NOT NULL DEFAULT '{}',

@@ -42,6 +42,7 @@ public class RagIngestionTests
         Assert.Equal((2, 1), (indexed.ChunksCreated, indexed.EmbeddingBatches));
         // The graph agent ran; in JSON mode the stand-in answers the example graph of its prompt.
         Assert.True(indexed.GraphNodesExtracted > 0);
+        Assert.DoesNotContain(indexed.Warnings, w => w.StartsWith("Error extrayendo grafo"));
         var stored = await store.GetChunksByDocumentIndicesAsync(clientId, identidad, collectionId, "ordenanza", Enumerable.Range(0, 10));
         Assert.Equal(indexed.ChunksCreated, stored.Count);
         Assert.Contains(stored, c => c.Content.Contains("terrazas de los bares"));
