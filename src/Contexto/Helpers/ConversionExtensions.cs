@@ -236,6 +236,13 @@ public static class ConversionExtensions
         // Extraer system prompt
         request.SystemPrompt = contexto.Mensajes.ExtraerSystemPrompt();
 
+        // El resumen de la memoria condensada acompaña al system prompt.
+        if (!string.IsNullOrWhiteSpace(contexto.ResumenPasado))
+        {
+            var resumen = "### RESUMEN DE LA CONVERSACIÓN ANTERIOR:\n" + contexto.ResumenPasado;
+            request.SystemPrompt = string.IsNullOrEmpty(request.SystemPrompt) ? resumen : $"{request.SystemPrompt}\n\n{resumen}";
+        }
+
         // Construir mensajes del contexto
         var messages = contexto.Mensajes
             .Where(m => m.Rol != "system")

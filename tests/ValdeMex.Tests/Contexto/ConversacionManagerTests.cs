@@ -121,5 +121,12 @@ group by t.id, t.iniciado_en order by min(m.orden)", new { conversacionId });
             resumen = (await manager.ObtenerContextoAsync(id)).ResumenPasado;
         // The stand-in answers the condenser's prompt, which lists the oldest half of the window.
         Assert.StartsWith("Respuesta a: ### NUEVA CONVERSACIÓN A RESUMIR:\n[SYSTEM]: Regla: responde siempre en español.", resumen);
+
+        // The next turn sends the summary with the system prompt.
+        var marca = "Tercera pregunta " + id;
+        await manager.EnviarMensajeAsync(id, marca, LLMProvider.OpenAI, Modelo);
+        lock (TestHost.StandIn.Received)
+            Assert.Contains(TestHost.StandIn.Received, r => r.Body?.ToJsonString() is { } b
+                && b.Contains(marca) && b.Contains("### RESUMEN DE LA CONVERSACI"));
     }
 }
