@@ -128,5 +128,7 @@ group by t.id, t.iniciado_en order by min(m.orden)", new { conversacionId });
         lock (TestHost.StandIn.Received)
             Assert.Contains(TestHost.StandIn.Received, r => r.Body?.ToJsonString() is { } b
                 && b.Contains(marca) && b.Contains("### RESUMEN DE LA CONVERSACI"));
+        // That turn condenses again in the background: the session must outlive its summary write.
+        for (var i = 0; i < 100 && (await manager.ObtenerContextoAsync(id)).ResumenPasado == resumen; i++) await Task.Delay(100);
     }
 }
