@@ -41,8 +41,23 @@ internal class AnthropicProviderHandler : ILLMProviderHandler
 
     public async Task<GenericResponse> AnalyzeImageAsync(GenericRequest request, CancellationToken ct)
     {
-        // Goes through the same chat path as text, with no image-specific handling here.
+        // Goes through the chat path, which attaches the images to the last user turn.
         return await ChatCompletionAsync(request, ct).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// The text alone, or, when the request has images, one image block per image (base64 PNG for
+    /// ImagesData, URL source for ImageUrls) followed by the text.
+    /// </summary>
+    private static MessageParamContent WithImages(GenericRequest request, string text)
+    {
+        if (!request.HasImages) return text;
+        var blocks = request.ImagesData
+            .Select(data => new ContentBlockParam(new ImageBlockParam { Source = new Base64ImageSource { Data = Convert.ToBase64String(data), MediaType = MediaType.ImagePng } }))
+            .Concat(request.ImageUrls.Select(url => new ContentBlockParam(new ImageBlockParam { Source = new UrlImageSource { Url = url } })))
+            .Append(new ContentBlockParam(new TextBlockParam { Text = text }))
+            .ToList();
+        return blocks;
     }
 
     public async Task<GenericResponse> ChatCompletionAsync(
@@ -70,6 +85,7 @@ internal class AnthropicProviderHandler : ILLMProviderHandler
 
             if (request.Messages?.Any() == true)
             {
+                var lastUser = request.Messages.LastOrDefault(m => m.Role.ToLower() == "user");
                 foreach (var msg in request.Messages)
                 {
                     // System-role messages are dropped. Role matching ignores case, and any role
@@ -89,7 +105,7 @@ internal class AnthropicProviderHandler : ILLMProviderHandler
                     anthropicMessages.Add(new MessageParam
                     {
                         Role = msg.Role.ToLower() == "user" ? global::Anthropic.Models.Messages.Role.User : global::Anthropic.Models.Messages.Role.Assistant,
-                        Content = fullContent
+                        Content = msg == lastUser ? WithImages(request, fullContent) : fullContent
                     });
                 }
             }
@@ -100,7 +116,7 @@ internal class AnthropicProviderHandler : ILLMProviderHandler
                 anthropicMessages.Add(new MessageParam
                 {
                     Role = global::Anthropic.Models.Messages.Role.User,
-                    Content = systemContent + request.Prompt
+                    Content = WithImages(request, systemContent + request.Prompt)
                 });
             }
 

@@ -536,13 +536,27 @@ internal class GeminiProviderHandler : ILLMProviderHandler
 
         var httpClient = await GetAuthenticatedHttpClientAsync();
 
-        // The stream request carries only Prompt, as a single user turn. Messages, SystemPrompt,
-        // images and tools are not sent, and the model name is used as given. If Prompt is empty,
-        // contents is empty.
+        // Messages take priority over Prompt, with roles mapped as in ChatCompletionAsync and
+        // system-role messages folded into the system text after SystemPrompt. Images and tools
+        // are not sent, and the model name is used as given.
         var contents = new List<object>();
+        var systemInstruction = request.SystemPrompt;
 
-        // Agregar prompt del usuario
-        if (!string.IsNullOrWhiteSpace(request.Prompt))
+        if (request.Messages != null && request.Messages.Any())
+        {
+            foreach (var message in request.Messages)
+            {
+                if (message.Role.ToLower() == "system")
+                    systemInstruction = string.IsNullOrEmpty(systemInstruction) ? message.Content : $"{systemInstruction}\n\n{message.Content}";
+                else
+                    contents.Add(new
+                    {
+                        role = message.Role.ToLower() == "assistant" ? "model" : "user",
+                        parts = new[] { new { text = message.Content } }
+                    });
+            }
+        }
+        else if (!string.IsNullOrWhiteSpace(request.Prompt))
             contents.Add(new
             {
                 role = "user",
@@ -571,6 +585,8 @@ internal class GeminiProviderHandler : ILLMProviderHandler
             ["contents"] = contents,
             ["generationConfig"] = generationConfig
         };
+        if (!string.IsNullOrEmpty(systemInstruction))
+            requestBody["systemInstruction"] = new { parts = new[] { new { text = systemInstruction } } };
 
         var content = new StringContent(
             System.Text.Json.JsonSerializer.Serialize(requestBody),

@@ -91,17 +91,18 @@ public class AnthropicTests
     }
 
     [Fact]
-    public async Task Images_AnalysisAnswersThroughChatAndGenerationIsUnsupported()
+    public async Task Images_AnalysisSendsTheImagesAndGenerationIsUnsupported()
     {
         var llm = LlmTestServices.Llm();
         var analyze = Request("Describe la foto");
         analyze.ImageData = Answers.Png("foto");
+        analyze.ImageUrls.Add("https://example.com/foto.png");
 
         var analysis = await llm.AnalyzeImageAsync(analyze);
         var generation = await llm.GenerateImageAsync(Request("Un gato"));
 
         Assert.True(analysis.Success, analysis.ErrorMessage);
-        Assert.Equal(Answers.Reply("Describe la foto"), analysis.Content);
+        Assert.Equal(Answers.Reply("Describe la foto", 2), analysis.Content);
         Assert.False(generation.Success);
         Assert.Equal(LLMProvider.Anthropic, generation.Provider);
         Assert.False(string.IsNullOrEmpty(generation.ErrorMessage));

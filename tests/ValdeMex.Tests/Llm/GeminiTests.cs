@@ -1,4 +1,7 @@
 using LlmStandIn;
+using Microsoft.Extensions.AI;
+using Newtonsoft.Json.Linq;
+using ValdeMex.LLM.Adapters;
 using ValdeMex.LLM.Interfaces;
 using Xunit;
 
@@ -37,6 +40,30 @@ public class GeminiTests
 
         Assert.True(chunks.Count > 1);
         Assert.Equal(Answers.Reply("Cuenta hasta tres por favor"), string.Concat(chunks));
+    }
+
+    [Fact]
+    public async Task Stream_SendsTheMessagesAndTheSystemText()
+    {
+        var llm = LlmTestServices.Llm();
+        var request = new GenericRequest
+        {
+            Provider = LLMProvider.GoogleGemini, Model = Model,
+            SystemPrompt = """Responde con {"type":"object","properties":{"tema":{"type":"string"}}}""",
+            Messages = [new() { Role = "user", Content = "Hola" }, new() { Role = "assistant", Content = "Dime" },
+                new() { Role = "user", Content = "Habla del riego" }]
+        };
+        var json = "";
+        await foreach (var chunk in llm.ChatCompletionStreamAsync(request))
+            json += chunk;
+        Assert.Equal("Habla del riego", (string)JObject.Parse(json)["tema"]);
+
+        // AsChatClient streams its messages as Messages, the system one as the system text.
+        var text = "";
+        await foreach (var update in llm.AsChatClient(LLMProvider.GoogleGemini, Model).GetStreamingResponseAsync(
+            [new ChatMessage(ChatRole.System, "Sé breve"), new ChatMessage(ChatRole.User, "¿Qué tal?")]))
+            text += update.Text;
+        Assert.Equal(Answers.Reply("¿Qué tal?"), text);
     }
 
     [Fact]
