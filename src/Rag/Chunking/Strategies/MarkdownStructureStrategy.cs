@@ -140,6 +140,10 @@ public class MarkdownStructureStrategy : IChunkingStrategy
         int chunkStartPosition = 0;
         int chunkIndex = 0;
         string overlap = string.Empty;
+        // Where the headings just appended start in the buffer (-1 when the last block was no
+        // heading), their tokens and source offset, and the header path before them.
+        int pendingHeadingsAt = -1, pendingHeadingTokens = 0, pendingHeadingsStart = 0;
+        var headersBeforePending = new Stack<(int level, string text)>();
 
         foreach (var block in document)
         {
@@ -168,7 +172,7 @@ public class MarkdownStructureStrategy : IChunkingStrategy
                     var chunk = CreateChunk(
                         contentText, 
                         headerStack, 
-                        chunkIndex++, 
+                        chunkIndex, 
                         chunkStartPosition,
                         heading.Span.Start, // Chunk ends where this heading starts
                         options,
@@ -176,6 +180,7 @@ public class MarkdownStructureStrategy : IChunkingStrategy
                     
                     if (chunk != null)
                     {
+                        chunkIndex++;
                         yield return chunk;
                     }
 
@@ -192,12 +197,21 @@ public class MarkdownStructureStrategy : IChunkingStrategy
                     chunkStartPosition = heading.Span.Start;
                 }
                 
+                if (pendingHeadingsAt < 0 || shouldEmit)
+                {
+                    pendingHeadingsAt = currentContent.Length;
+                    pendingHeadingTokens = 0;
+                    pendingHeadingsStart = heading.Span.Start;
+                    headersBeforePending = new Stack<(int level, string text)>(headerStack.Reverse());
+                }
+
                 // Update header stack
                 UpdateHeaderStack(headerStack, headingLevel, headingText);
                 
                 // Add heading to current content
                 currentContent.AppendLine(headingText);
                 accumulatedTokens += headingTokens;
+                pendingHeadingTokens += headingTokens;
             }
             else
             {
@@ -217,7 +231,7 @@ public class MarkdownStructureStrategy : IChunkingStrategy
                         var chunk = CreateChunk(
                             contentText,
                             headerStack,
-                            chunkIndex++,
+                            chunkIndex,
                             chunkStartPosition,
                             block.Span.Start,
                             options,
@@ -225,6 +239,7 @@ public class MarkdownStructureStrategy : IChunkingStrategy
                         
                         if (chunk != null)
                         {
+                            chunkIndex++;
                             yield return chunk;
                         }
 
@@ -246,6 +261,7 @@ public class MarkdownStructureStrategy : IChunkingStrategy
                         // recounted because that prefix can push a piece past MaxTokens.
                         splitChunk.Content = string.IsNullOrEmpty(overlap) ? splitChunk.Content : overlap + splitChunk.Content;
                         splitChunk.TokenCount = tokenCounter.CountTokens(splitChunk.Content);
+                        (splitChunk.SourceStartPosition, splitChunk.SourceEndPosition) = (block.Span.Start, block.Span.End);
                         yield return splitChunk;
                         chunkIndex++;
                     }
@@ -256,31 +272,37 @@ public class MarkdownStructureStrategy : IChunkingStrategy
                 else
                 {
                     // Check if adding this block would exceed the target
-                    bool shouldEmitBeforeAdding = accumulatedTokens > 0 && 
+                    // A buffer of nothing but headings just appended is not flushed.
+                    bool shouldEmitBeforeAdding = accumulatedTokens > 0 && pendingHeadingsAt != 0 &&
                         (accumulatedTokens + blockTokens) > options.TargetTokens;
                     
                     // Emitting here keeps chunks near TargetTokens; MaxTokens only caps a single
-                    // block.
+                    // block. Headings just appended stay for the block that follows them: the
+                    // chunk ends before them, under the header path it was written under.
                     if (shouldEmitBeforeAdding)
                     {
+                        var headingsKept = pendingHeadingsAt > 0;
+                        var contentText = currentContent.ToString(0, headingsKept ? pendingHeadingsAt : currentContent.Length);
+                        var endPosition = headingsKept ? pendingHeadingsStart : block.Span.Start;
                         var chunk = CreateChunk(
-                            currentContent.ToString(),
-                            headerStack,
-                            chunkIndex++,
+                            contentText,
+                            headingsKept ? headersBeforePending : headerStack,
+                            chunkIndex,
                             chunkStartPosition,
-                            block.Span.Start,
+                            endPosition,
                             options,
                             overlap);
                         
                         if (chunk != null)
                         {
+                            chunkIndex++;
                             yield return chunk;
                         }
                         
-                        overlap = GetOverlapText(currentContent.ToString(), options.OverlapTokens);
-                        currentContent.Clear();
-                        accumulatedTokens = 0;
-                        chunkStartPosition = block.Span.Start;
+                        overlap = GetOverlapText(contentText, options.OverlapTokens);
+                        currentContent.Remove(0, contentText.Length);
+                        accumulatedTokens = headingsKept ? pendingHeadingTokens : 0;
+                        chunkStartPosition = endPosition;
                     }
                     
                     // Append raw markdown when toggle is on , plain text when off
@@ -298,13 +320,16 @@ public class MarkdownStructureStrategy : IChunkingStrategy
                             var chunk = CreateChunk(
                                 contentText,
                                 headerStack,
-                                chunkIndex++,
+                                chunkIndex,
                                 chunkStartPosition,
                                 block.Span.Start,
                                 options,
                                 overlap);
                             if (chunk != null)
+                            {
+                                chunkIndex++;
                                 yield return chunk;
+                            }
                             overlap = GetOverlapText(contentText, options.OverlapTokens);
                             currentContent.Clear();
                             accumulatedTokens = 0;
@@ -319,6 +344,7 @@ public class MarkdownStructureStrategy : IChunkingStrategy
                         {
                             splitChunk.Content = string.IsNullOrEmpty(overlap) ? splitChunk.Content : overlap + splitChunk.Content;
                             splitChunk.TokenCount = tokenCounter.CountTokens(splitChunk.Content);
+                            (splitChunk.SourceStartPosition, splitChunk.SourceEndPosition) = (block.Span.Start, block.Span.End);
                             yield return splitChunk;
                             chunkIndex++;
                         }
@@ -336,6 +362,7 @@ public class MarkdownStructureStrategy : IChunkingStrategy
                         accumulatedTokens += blockTokenCount;
                     }
                 }
+                pendingHeadingsAt = -1;
             }
         }
 
@@ -381,7 +408,7 @@ public class MarkdownStructureStrategy : IChunkingStrategy
         if (tokenCount < options.MinTokens && chunkIndex > 0)
         {
             // Chunk index 0 is always kept, however small. A dropped chunk's text is lost, since
-            // callers clear their buffer whatever this returns, and its index is still consumed.
+            // callers clear their buffer whatever this returns; only a kept chunk takes an index.
             return null;
         }
 

@@ -148,10 +148,11 @@ namespace ValdeMex.Rag.Chunking.Strategies
                 // Add overlap for next chunk
                 if (options.OverlapTokens > 0)
                 {
-                    // The next chunk starts with the last OverlapTokens tokens of this one. If
-                    // this chunk has no more tokens than that, all of it is repeated.
+                    // The next chunk starts with the last OverlapTokens tokens of this one, then a
+                    // space before its own text. If this chunk has no more tokens than that, all
+                    // of it is repeated.
                     var overlapText = GetOverlapText(chunk.Content, options.OverlapTokens);
-                    bufferBuilder.Append(overlapText);
+                    bufferBuilder.Append(overlapText).Append(' ');
                     overlapLength = bufferBuilder.Length;
                 }
             }
@@ -204,8 +205,8 @@ namespace ValdeMex.Rag.Chunking.Strategies
 
             // A parent is emitted only for text between MaxTokens (exclusive) and MaxTokens ×
             // ParentTokensMultiplier, e.g. 1001–3000 with 1000 and 3. Larger text gets no parent
-            // here, but its pieces may become parents deeper down. Once a parent is out, the flag
-            // stops nested parents below it.
+            // here: its pieces are grouped up to the parent size below, and each group becomes a
+            // parent deeper down. Once a parent is out, the flag stops nested parents below it.
             if (options.EnableSmallToBig && !parentAlreadyYielded && textTokens > options.MaxTokens && textTokens <= maxParentTokens)
             {
                 var parentChunk = new DocumentChunk
@@ -280,7 +281,8 @@ namespace ValdeMex.Rag.Chunking.Strategies
                 yield break;
             }
 
-            // Accumulate pieces until we reach MaxTokens
+            // Accumulate pieces until we reach MaxTokens (the parent size while a parent is due)
+            var groupLimit = options.EnableSmallToBig && !parentAlreadyYielded ? maxParentTokens : options.MaxTokens;
             var accumulator = new StringBuilder();
             var accumulatedTokens = 0;
 
@@ -291,7 +293,7 @@ namespace ValdeMex.Rag.Chunking.Strategies
                 var pieceTokens = _tokenCounter.CountTokens(piece);
 
                 // If adding this piece would exceed limit, yield accumulated content
-                if (accumulatedTokens > 0 && accumulatedTokens + pieceTokens > options.MaxTokens)
+                if (accumulatedTokens > 0 && accumulatedTokens + pieceTokens > groupLimit)
                 {
                     var content = accumulator.ToString();
                     
@@ -321,7 +323,7 @@ namespace ValdeMex.Rag.Chunking.Strategies
                 }
 
                 // If single piece exceeds limit, recursively split it
-                if (pieceTokens > options.MaxTokens)
+                if (pieceTokens > groupLimit)
                 {
                     // Flush accumulator first
                     if (accumulator.Length > 0)

@@ -60,6 +60,44 @@ public class ChunkingTests
             new ChunkingOptions { MaxTokens = 8, MinTokens = 1, MinTokensBeforeBoundary = 1, OverlapTokens = 0 });
         Assert.Contains(split.Chunks, c => c.Metadata.ContainsKey("splitFromLargeBlock"));
         Assert.Equal(Enumerable.Range(0, split.TotalChunks), split.Chunks.Select(c => c.ChunkIndex));
+        Assert.All(split.Chunks.Where(c => c.Metadata.ContainsKey("splitFromLargeBlock")),
+            c => Assert.True(c.SourceStartPosition > 0 && c.SourceEndPosition > c.SourceStartPosition)); // the split block's span
+    }
+
+    [Fact]
+    public async Task Structure_KeepsEachHeadingWithItsTextAndNumbersOnlyKeptChunks()
+    {
+        const string ordenanza = """
+            # Ordenanza de riego
+
+            ## Artículo 1
+
+            Los turnos de riego se asignan cada semana por la comunidad de regantes del valle.
+
+            ## Artículo 2
+
+            Derogado.
+
+            ## Artículo 3
+
+            Las acequias se limpian cada primavera con la ayuda de todos los vecinos del pueblo.
+
+            ## Artículo 4
+
+            Las multas por regar fuera de turno se pagan en la oficina de la comunidad.
+            """;
+        var options = new ChunkingOptions { TargetTokens = 20, MinTokens = 10, OverlapTokens = 0 };
+
+        var result = await Agent().ProcessDocumentAsync(ordenanza, DocumentTypes.Ordenanza, options);
+
+        Assert.Equal("MarkdownStructure", result.StrategyUsed);
+        Assert.Equal(Enumerable.Range(0, result.TotalChunks), result.Chunks.Select(c => c.ChunkIndex)); // "Derogado." is dropped
+        foreach (var (article, text) in new[] { ("Artículo 1", "turnos"), ("Artículo 3", "acequias"), ("Artículo 4", "multas") })
+        {
+            var chunk = Assert.Single(result.Chunks, c => c.Content.Contains(text));
+            Assert.Contains(article, chunk.Content);
+            Assert.Equal("Ordenanza de riego > " + article, chunk.ContextPath);
+        }
     }
 
     [Fact]
@@ -83,6 +121,23 @@ public class ChunkingTests
         Assert.True(children.Count >= 4);
         Assert.All(children, c => Assert.Equal(parent.Id, c.ParentId));
         Assert.All(children, c => Assert.InRange(c.TokenCount, options.MinTokens, options.MaxTokens));
+
+        // A text past the parent size is grouped into several parents, each with its children.
+        options.ParentTokensMultiplier = 2;
+        var grouped = await agent.ProcessDocumentAsync(text, "Manual", options);
+        var parents = grouped.Chunks.Where(c => c.IsParentChunk).ToList();
+        Assert.True(parents.Count >= 2);
+        Assert.All(parents, p => Assert.Contains(grouped.Chunks, c => c.ParentId == p.Id));
+        Assert.All(grouped.Chunks.Where(c => !c.IsParentChunk), c => Assert.Contains(parents, p => p.Id == c.ParentId));
+
+        // The overlap carried into the next chunk is not glued to its first word.
+        options.EnableSmallToBig = false;
+        options.OverlapTokens = 6;
+        var overlapped = await agent.ProcessDocumentAsync(text, "Manual", options);
+        Assert.True(overlapped.TotalChunks > 1);
+        var words = text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).ToHashSet();
+        Assert.All(overlapped.Chunks.SelectMany(c => c.Content.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Skip(1)),
+            w => Assert.Contains(w, words));
     }
 
     [Fact]
