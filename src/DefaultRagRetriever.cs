@@ -446,7 +446,9 @@ public class DefaultRagRetriever : IRagRetriever
                     finalResults.Add(res);
                 }
             }
-            else
+            // A hit that is itself a parent counts as included: it is added once, whichever way
+            // it is reached first.
+            else if (includedParents.Add(res.ChunkId))
             {
                 finalResults.Add(res);
             }

@@ -77,6 +77,7 @@ public static class RagServiceCollectionExtensions
         services.AddScoped<ISelfQueryingAgent, SelfQueryingAgent>();
         services.AddScoped<IGraphExtractionAgent, GraphExtractionAgent>();
         services.AddScoped<ICragEvaluatorAgent, CragEvaluatorAgent>();
+        services.AddScoped<IRagRouterAgent, SemanticRouterAgent>();
 
         // 6. Registrar servicio de ingesta
         if (options.RegisterIngestionService && options.RegisterChunkingServices)

@@ -604,13 +604,13 @@ namespace ValdeMex.Rag.Postgres
                         {
                             case MetadataFilterOperator.Equals:
                                 filterSql.Append($" AND metadata->>'{escapedKey}' = {paramRef}");
-                                parameters.Add(paramName, filter.Value?.ToString());
+                                parameters.Add(paramName, FilterText(filter.Value));
                                 break;
                             case MetadataFilterOperator.NotEquals:
                                 // When the key is missing, ->> yields NULL and NULL != value is
                                 // not true, so rows without the key are excluded, not kept.
                                 filterSql.Append($" AND metadata->>'{escapedKey}' != {paramRef}");
-                                parameters.Add(paramName, filter.Value?.ToString());
+                                parameters.Add(paramName, FilterText(filter.Value));
                                 break;
                             case MetadataFilterOperator.GreaterThan:
                                 // Both sides are cast to numeric. A row whose value under this key
@@ -644,17 +644,17 @@ namespace ValdeMex.Rag.Postgres
                                 filterSql.Append($" AND metadata->>'{escapedKey}' = ANY({paramRef})");
                                 // A string is also IEnumerable (of char), so it is excluded here
                                 // and bound as a single-element array instead of being split into
-                                // characters. Items are compared as text through ToString, and
+                                // characters. Items are compared as text through FilterText, and
                                 // null items stay null.
                                 if (filter.Value is System.Collections.IEnumerable enumerable && filter.Value is not string)
                                 {
                                     var list = new List<string?>();
-                                    foreach (var item in enumerable) list.Add(item?.ToString());
+                                    foreach (var item in enumerable) list.Add(FilterText(item));
                                     parameters.Add(paramName, list.ToArray());
                                 }
                                 else
                                 {
-                                    parameters.Add(paramName, new[] { filter.Value?.ToString() });
+                                    parameters.Add(paramName, new[] { FilterText(filter.Value) });
                                 }
                                 break;
                         }
@@ -1130,6 +1130,18 @@ LIMIT @topK;");
         private static readonly Regex JsonKeyAllowlist = GuardRegex.Create(
             @"^[\p{L}\p{Nd}_.\- ]{1,128}$",
             RegexOptions.None);
+
+        /// <summary>
+        /// Valor de filtro como texto, tal como la ingesta guarda los metadatos: booleanos como los
+        /// escribe JSON ("true"/"false") y números en la cultura invariante.
+        /// </summary>
+        private static string? FilterText(object? value) => value switch
+        {
+            bool b => b ? "true" : "false",
+            sbyte or byte or short or ushort or int or uint or long or ulong or float or double or decimal
+                => Convert.ToString(value, CultureInfo.InvariantCulture),
+            _ => value?.ToString()
+        };
 
         /// <summary>
         /// Valida una clave de filtro de metadatos y devuelve su forma segura para interpolar

@@ -35,7 +35,7 @@ public class PostgresRagStoreTests
         {
             DocumentId = "a", ChunkIndex = i, LocalTitle = "Ordenanza",
             Content = i == 11 ? "Bases de la subvención municipal" : $"Artículo {i} sobre licencias de obra",
-            Metadata = new() { ["tipo"] = i % 2 == 0 ? "par" : "impar", ["anio"] = (2014 + i).ToString() },
+            Metadata = new() { ["tipo"] = i % 2 == 0 ? "par" : "impar", ["anio"] = (2014 + i).ToString(), ["vigente"] = i < 2 ? "true" : "false" },
             Embedding = Angle(i)
         }).ToList();
         var b = Enumerable.Range(0, 2).Select(i => new RagChunk { DocumentId = "b", ChunkIndex = i, Content = $"Acta {i}", Embedding = new[] { 0f, 0f, 1f } }).ToList();
@@ -63,6 +63,9 @@ public class PostgresRagStoreTests
         Assert.Equal(new[] { 9, 10, 11 }, await Search(new RagSearchFilters { AdvancedFilters = new() { new MetadataFilter { Key = "anio", Operator = MetadataFilterOperator.GreaterThanOrEqual, Value = 2023 } } }));
         Assert.Equal(new[] { 3, 5 }, await Search(new RagSearchFilters { AdvancedFilters = new() { new MetadataFilter { Key = "anio", Operator = MetadataFilterOperator.In, Value = new[] { "2017", "2019" } } } }));
         Assert.Equal(new[] { 1, 2 }, await Search(new RagSearchFilters { AdvancedFilters = new() { new MetadataFilter { Key = "anio", Operator = MetadataFilterOperator.NotEquals, Value = "2014" } } }, 2));
+        // Booleans are compared as ingestion stores them ("true"/"false").
+        Assert.Equal(new[] { 0, 1 }, await Search(new RagSearchFilters { AdvancedFilters = new() { new MetadataFilter { Key = "vigente", Operator = MetadataFilterOperator.Equals, Value = true } } }));
+        Assert.Equal(new[] { 2, 3, 4 }, await Search(new RagSearchFilters { AdvancedFilters = new() { new MetadataFilter { Key = "vigente", Operator = MetadataFilterOperator.In, Value = new[] { false } } } }));
         await Assert.ThrowsAsync<ArgumentException>(() => Search(new RagSearchFilters { MetadataEquals = new() { ["a'b"] = "x" } }));
 
         var byIndex = await store.GetChunksByDocumentIndicesAsync(clientId, identidad, collectionId, "a", new[] { 3, 1, 99 });

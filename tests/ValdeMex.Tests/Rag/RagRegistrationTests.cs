@@ -28,6 +28,7 @@ public class RagRegistrationTests
         Assert.IsType<SelfQueryingAgent>(s.GetRequiredService<ISelfQueryingAgent>());
         Assert.IsType<GraphExtractionAgent>(s.GetRequiredService<IGraphExtractionAgent>());
         Assert.IsType<CragEvaluatorAgent>(s.GetRequiredService<ICragEvaluatorAgent>());
+        Assert.IsType<SemanticRouterAgent>(s.GetRequiredService<IRagRouterAgent>());
 
         var embeddings = s.GetRequiredService<IEmbeddingService>();
         Assert.Equal(service, embeddings.GetType().Name);

@@ -82,8 +82,9 @@ public class RagRetrievalTests
         var stitched = await retriever.RetrieveAsync(With(baseRequest, q, r => { r.TopK = 1; r.UseStitching = true; }));
         Assert.Equal($"[...contexto previo...]\n{Ordenanza[0]}\n\n{Ordenanza[1]}\n\n{Ordenanza[2]}\n[...contexto siguiente...]", stitched.Results[0].Content);
 
-        var big = await retriever.RetrieveAsync(With(baseRequest, "perro con correa en los parques", r => { r.TopK = 1; r.UseSmallToBig = true; }));
-        Assert.Equal(parentId, big.Results[0].ChunkId);
+        // The parent is reached through its child and is itself a hit: it comes back once.
+        var big = await retriever.RetrieveAsync(With(baseRequest, "perro con correa en los parques, mascotas y limpieza", r => r.UseSmallToBig = true));
+        Assert.Equal(parentId, Assert.Single(big.Results).ChunkId);
         Assert.StartsWith("Guia de convivencia", big.Results[0].Content);
 
         var selfQueried = await retriever.RetrieveAsync(With(baseRequest, q + " marcaself", r => r.UseSelfQuerying = true));
