@@ -63,9 +63,9 @@ CREATE TABLE IF NOT EXISTS ventana_contexto (
     creado_en            timestamptz NOT NULL DEFAULT now()
 );
 
--- Reescribe la ventana de la conversación con los mensajes más recientes (de turnos correctos) cuya
--- suma de tokens cabe en tokens_max, del más antiguo al más reciente. Un resumen null conserva el
--- resumen_pasado que hubiera.
+-- Reescribe la ventana de la conversación con los mensajes de sistema, siempre, y los más recientes
+-- (de turnos correctos) cuya suma de tokens, con la de los de sistema, cabe en tokens_max, del más
+-- antiguo al más reciente. Un resumen null conserva el resumen_pasado que hubiera.
 CREATE OR REPLACE FUNCTION reconstruir_ventana_contexto(
     conversacion_id uuid,
     turno_id        uuid,
@@ -75,7 +75,7 @@ RETURNS void
 LANGUAGE sql AS $$
     WITH recientes AS (
         SELECT m.id, m.rol, m.content_parts, m.tokens_estimados, m.orden,
-               sum(m.tokens_estimados) OVER (ORDER BY m.orden DESC) AS acumulado
+               sum(m.tokens_estimados) OVER (ORDER BY m.rol = 'system' DESC, m.orden DESC) AS acumulado
         FROM mensaje m
         JOIN turno t ON t.id = m.turno_id
         WHERE m.conversacion_id = reconstruir_ventana_contexto.conversacion_id
@@ -94,7 +94,7 @@ LANGUAGE sql AS $$
            reconstruir_ventana_contexto.resumen,
            now()
     FROM recientes r
-    WHERE r.acumulado <= reconstruir_ventana_contexto.tokens_max
+    WHERE r.rol = 'system' OR r.acumulado <= reconstruir_ventana_contexto.tokens_max
     ON CONFLICT (conversacion_id) DO UPDATE SET
         ultimo_turno_id      = EXCLUDED.ultimo_turno_id,
         mensajes_ventana     = EXCLUDED.mensajes_ventana,

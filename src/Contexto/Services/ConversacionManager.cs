@@ -186,6 +186,17 @@ namespace ValdeMex.Contexto.Services
                 }
             }
 
+            // 2. A request without Messages is sent with the conversation: the history, then its
+            // Prompt as the new user text, and the conversation's system text where it has none.
+            // It keeps its own settings (tools, structured output, thinking, guards).
+            if (request.Messages is not { Count: > 0 })
+            {
+                var conContexto = contextoActual.CrearRequestConContexto(request.Prompt, request.Provider, request.Model);
+                request = request.Clone();
+                request.Messages = conContexto.Messages;
+                if (string.IsNullOrWhiteSpace(request.SystemPrompt)) request.SystemPrompt = conContexto.SystemPrompt;
+            }
+
             // 3. Ejecutar request con guards
             try
             {

@@ -27,13 +27,15 @@ public class AlmacenContextoTests
         await almacen.GuardarTurnoAsync(Turno(usuario, llamada));
         var ultimo = await almacen.GuardarTurnoAsync(Turno(resultado, respuesta));
 
-        // 10 + 4 × 30 tokens don't fit in 100: the three newest do, oldest first.
+        // 10 + 4 × 30 tokens don't fit in 100: the system message always stays, and with it the
+        // three newest, oldest first.
         var contexto = await almacen.CargarAsync(id);
         Assert.Equal(ultimo, contexto.UltimoTurnoId);
-        Assert.Equal(90, contexto.TokensEntradaTotal);
+        Assert.Equal(100, contexto.TokensEntradaTotal);
+        Assert.Equal(("system", 10), (contexto.Mensajes.First().Rol, contexto.Mensajes.First().TokensEstimados));
         var esperados = new[] { llamada, resultado, respuesta };
-        Assert.Equal(esperados.Select(m => (m.Id, m.Rol, m.TokensEstimados)), contexto.Mensajes.Select(m => (m.Id, m.Rol, m.TokensEstimados)));
-        Assert.Equal(esperados.SelectMany(m => m.Partes), contexto.Mensajes.SelectMany(m => m.Partes));
+        Assert.Equal(esperados.Select(m => (m.Id, m.Rol, m.TokensEstimados)), contexto.Mensajes.Skip(1).Select(m => (m.Id, m.Rol, m.TokensEstimados)));
+        Assert.Equal(esperados.SelectMany(m => m.Partes), contexto.Mensajes.Skip(1).SelectMany(m => m.Partes));
 
         // A turn saved without a summary keeps the stored one; one saved with a summary replaces it.
         await almacen.ActualizarResumenPasadoAsync(id, "resumen 1");

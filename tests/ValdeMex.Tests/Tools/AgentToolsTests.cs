@@ -122,10 +122,15 @@ public class AgentToolsTests
         Assert.Equal(id, (Guid)second.Result["conversacion_id"]!);
         Assert.Equal($"Respuesta a: Caso {caso}: cierre", (string)second.Result["response"]!);
         Assert.True((bool)second.Result["all_guards_passed"]!);
-        // The sub-agent's request carries its prompt as Prompt, so each turn stores the reply.
+        // The second call sends the first exchange, and each turn stores the user's text and the reply.
+        System.Text.Json.Nodes.JsonNode sent;
+        lock (TestHost.StandIn.Received)
+            sent = TestHost.StandIn.Received.Last(r => r.Body?.ToJsonString().Contains($"Caso {caso}: cierre") == true).Body!;
+        Assert.Equal(new[] { "system:Eres un perito.", $"user:Caso {caso}: alta", $"assistant:Respuesta a: Caso {caso}: alta", $"user:Caso {caso}: cierre" },
+            sent["messages"]!.AsArray().Select(m => $"{m!["role"]}:{m["content"]}"));
         var contexto = await manager.ObtenerContextoAsync(id);
-        Assert.Equal(new[] { "system:Llevas expedientes.", $"assistant:Respuesta a: Caso {caso}: alta",
-                $"assistant:Respuesta a: Caso {caso}: cierre" },
+        Assert.Equal(new[] { "system:Llevas expedientes.", $"user:Caso {caso}: alta", $"assistant:Respuesta a: Caso {caso}: alta",
+                $"user:Caso {caso}: cierre", $"assistant:Respuesta a: Caso {caso}: cierre" },
             contexto.Mensajes.Select(m => $"{m.Rol}:{m.ObtenerTextoCompleto()}"));
         Assert.Equal(2, sp.GetRequiredService<IAgentMetricsAggregator>().GetByAgent("expediente").Count(m => m.Success));
         Assert.True(first.Success);
