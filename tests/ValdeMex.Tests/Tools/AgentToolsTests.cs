@@ -4,6 +4,7 @@ using ValdeMex.Contexto.Interfaces;
 using ValdeMex.LLM.Interfaces;
 using ValdeMex.Tests.Contexto;
 using ValdeMex.Tests.Llm;
+using ValdeMex.Tests.Rag;
 using ValdeMex.Tools.Builders;
 using ValdeMex.Tools.Execution;
 using ValdeMex.Tools.Interfaces;
@@ -123,9 +124,7 @@ public class AgentToolsTests
         Assert.Equal($"Respuesta a: Caso {caso}: cierre", (string)second.Result["response"]!);
         Assert.True((bool)second.Result["all_guards_passed"]!);
         // The second call sends the first exchange, and each turn stores the user's text and the reply.
-        System.Text.Json.Nodes.JsonNode sent;
-        lock (TestHost.StandIn.Received)
-            sent = TestHost.StandIn.Received.Last(r => r.Body?.ToJsonString().Contains($"Caso {caso}: cierre") == true).Body!;
+        var sent = System.Text.Json.Nodes.JsonNode.Parse(RagTestHost.Sent("/chat/completions", $"Caso {caso}: cierre").Last())!;
         Assert.Equal(new[] { "system:Eres un perito.", $"user:Caso {caso}: alta", $"assistant:Respuesta a: Caso {caso}: alta", $"user:Caso {caso}: cierre" },
             sent["messages"]!.AsArray().Select(m => $"{m!["role"]}:{m["content"]}"));
         var contexto = await manager.ObtenerContextoAsync(id);

@@ -141,8 +141,8 @@ public class MarkdownStructureStrategy : IChunkingStrategy
         int chunkIndex = 0;
         string overlap = string.Empty;
         // Where the headings just appended start in the buffer (-1 when the last block was no
-        // heading), their tokens and source offset, and the header path before them.
-        int pendingHeadingsAt = -1, pendingHeadingTokens = 0, pendingHeadingsStart = 0;
+        // heading), the tokens and source offset before them, and the header path before them.
+        int pendingHeadingsAt = -1, tokensBeforePending = 0, pendingHeadingsStart = 0;
         var headersBeforePending = new Stack<(int level, string text)>();
 
         foreach (var block in document)
@@ -200,7 +200,7 @@ public class MarkdownStructureStrategy : IChunkingStrategy
                 if (pendingHeadingsAt < 0 || shouldEmit)
                 {
                     pendingHeadingsAt = currentContent.Length;
-                    pendingHeadingTokens = 0;
+                    tokensBeforePending = accumulatedTokens;
                     pendingHeadingsStart = heading.Span.Start;
                     headersBeforePending = new Stack<(int level, string text)>(headerStack.Reverse());
                 }
@@ -211,7 +211,6 @@ public class MarkdownStructureStrategy : IChunkingStrategy
                 // Add heading to current content
                 currentContent.AppendLine(headingText);
                 accumulatedTokens += headingTokens;
-                pendingHeadingTokens += headingTokens;
             }
             else
             {
@@ -301,7 +300,7 @@ public class MarkdownStructureStrategy : IChunkingStrategy
                         
                         overlap = GetOverlapText(contentText, options.OverlapTokens);
                         currentContent.Remove(0, contentText.Length);
-                        accumulatedTokens = headingsKept ? pendingHeadingTokens : 0;
+                        accumulatedTokens = headingsKept ? accumulatedTokens - tokensBeforePending : 0;
                         chunkStartPosition = endPosition;
                     }
                     
