@@ -51,7 +51,7 @@ public static class ConversionExtensions
             // Agregar imágenes si las hay
             foreach (var url in request.ImageUrls)
             {
-                // Blank URLs get no part here, but they are still included in totalImagenes below.
+                // Blank URLs get no part here, and so no image tokens below.
                 if (!string.IsNullOrWhiteSpace(url))
                 {
                     partes.Add(new ImagenParte(url, null, null));
@@ -80,7 +80,7 @@ public static class ConversionExtensions
             );
 
             // Agregar tokens de imágenes
-            var totalImagenes = request.ImageUrls.Count + request.ImagesData.Count;
+            var totalImagenes = partes.OfType<ImagenParte>().Count();
             if (totalImagenes > 0)
             {
                 tokensEstimados += TokenizadorHelper.EstimarTokensImagen(request.Provider)

@@ -216,12 +216,10 @@ public static class TokenizadorHelper
         }
 
         // Imagenes
-        if (!string.IsNullOrEmpty(request.ImageUrl) || request.ImageData != null)
-        {
-            // At most one image is counted, from ImageUrl or ImageData. The ImageUrls list adds
-            // nothing here.
-            totalTokens += EstimarTokensImagen(request.Provider);
-        }
+        // Each non-blank URL of ImageUrls and each non-empty entry of ImagesData is counted.
+        totalTokens += EstimarTokensImagen(request.Provider)
+            * (request.ImageUrls.Count(u => !string.IsNullOrWhiteSpace(u))
+               + request.ImagesData.Count(d => d != null && d.Length > 0));
 
         return totalTokens;
     }
