@@ -193,9 +193,10 @@ namespace ValdeMex.LLM
                         }
                     }
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (ex is not OperationCanceledException
+                    && !guardedResponse.GetFailedGuards().Any(g => g.Result.FailureAction == ValdeMex.Guards.Models.GuardFailureAction.Throw))
                 {
-                    // Error durante la ejecución
+                    // Error durante la ejecución (la cancelación y el Throw de un guard llegan al caller)
                     guardedResponse.Response = new GenericResponse
                     {
                         Success = false,

@@ -196,7 +196,12 @@ public class SchemaValidatorGuard : IPostOutputGuard
                     Provider = response.Provider,
                     // Update StructuredData and IsValidJson with guard validation
                     StructuredData = parsedJson,
-                    IsValidJson = true
+                    IsValidJson = true,
+                    ReasoningTokens = response.ReasoningTokens,
+                    ToolCalls = response.ToolCalls,
+                    ToolResults = response.ToolResults,
+                    FinishReason = response.FinishReason,
+                    ToolIterations = response.ToolIterations
                 });
 
             finalResult.Metadata["json_validated"] = true;

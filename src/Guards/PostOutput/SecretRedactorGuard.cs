@@ -51,8 +51,11 @@ public class SecretRedactorGuard : IPostOutputGuard
         @"\bBearer\s+([A-Za-z0-9\-._~+/.]+=*)",
         System.Text.RegularExpressions.RegexOptions.None);
 
+    /// <summary>
+    /// Matches the whole block through its END line (or the end of a cut-short text), key material included.
+    /// </summary>
     internal static readonly System.Text.RegularExpressions.Regex PrivateKeyRegex = GuardRegex.Create(
-        @"-----BEGIN (?:RSA |EC |OPENSSH )?PRIVATE KEY-----",
+        @"-----BEGIN (?:RSA |EC |OPENSSH )?PRIVATE KEY-----[\s\S]*?(?:-----END (?:RSA |EC |OPENSSH )?PRIVATE KEY-----|\z)",
         System.Text.RegularExpressions.RegexOptions.None);
 
     internal static readonly System.Text.RegularExpressions.Regex SlackTokenRegex = GuardRegex.Create(
