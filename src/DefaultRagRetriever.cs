@@ -260,8 +260,8 @@ public class DefaultRagRetriever : IRagRetriever
             return null;
         }
 
-        // Any exception, cancellation included, is logged and turned into null, so retrieval
-        // continues with the single query.
+        // Any exception but cancellation is logged and turned into null, so retrieval continues
+        // with the single query.
         try
         {
             var prompt =
@@ -292,7 +292,7 @@ public class DefaultRagRetriever : IRagRetriever
 
             return ParseExpandedQueriesResponse(response.Content!, request.MaxExpandedQueries);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _logger.LogError("Excepcion inesperada al generar expansiones de consulta: {Error}",
                 ValdeMex.Helpers.SafeLog.Redact(ex));
@@ -429,6 +429,8 @@ public class DefaultRagRetriever : IRagRetriever
                         var expandedRes = new RagSearchResult
                         {
                             ChunkId = parentChunk.Id,
+                            ClientId = res.ClientId,
+                            Identidad = res.Identidad,
                             DocumentId = parentChunk.DocumentId,
                             ChunkIndex = parentChunk.ChunkIndex,
                             Content = parentChunk.Content,
@@ -543,7 +545,8 @@ public class DefaultRagRetriever : IRagRetriever
 
             // Reordenar según los índices del LLM
             var reranked = new List<RagSearchResult>();
-            foreach (var idx in rankedIndices)
+            // Duplicate indices from the model are dropped, so a fragment never appears twice.
+            foreach (var idx in rankedIndices.Distinct())
             {
                 if (idx >= 0 && idx < results.Count)
                 {
@@ -572,7 +575,7 @@ public class DefaultRagRetriever : IRagRetriever
 
             return reranked;
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _logger.LogError("Error durante reranking semantico. Retornando orden original: {Error}",
                 ValdeMex.Helpers.SafeLog.Redact(ex));

@@ -199,7 +199,7 @@ public class DefaultRagRetriever : IRagRetriever
 
             return rerankedResults;
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _logger.LogError(ex, "Error durante reranking semantico. Retornando orden original.");
             return results;

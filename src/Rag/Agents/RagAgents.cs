@@ -119,8 +119,7 @@ Tu salida debe ajustarse ESPECÍFICAMENTE al esquema JSON.
 
         try
         {
-            // A cancellation during this call is caught below like any other exception, so the
-            // fragment is kept and the cancellation does not surface from this method.
+            // A cancellation during this call is not caught below, so it surfaces from this method.
             var response = await _llmService.ChatCompletionAsync(request, ct).ConfigureAwait(false);
             
             if (response.Success && response.IsValidJson == true && response.StructuredData != null)
@@ -146,7 +145,7 @@ Tu salida debe ajustarse ESPECÍFICAMENTE al esquema JSON.
                 accumulator.Add(chunkData);
             }
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _logger?.LogError("Error al evaluar con CRAG el DocumentId: {DocId}: {Error}", 
                 chunkData.DocumentId, SafeLog.Redact(ex));
@@ -248,8 +247,8 @@ Escribe SIEMPRE tu salida usando el JSON Schema requerido. Incluye el 'Reasoning
 
         try
         {
-            // A cancellation here is also caught below and turns into the fallback decision rather
-            // than an exception.
+            // A cancellation here is not caught below, so it surfaces as an exception rather than
+            // the fallback decision.
             var response = await _llmService.ChatCompletionAsync(request, ct).ConfigureAwait(false);
 
             // Failure resolves to searching rather than answering directly, so a query is never
@@ -268,7 +267,7 @@ Escribe SIEMPRE tu salida usando el JSON Schema requerido. Incluye el 'Reasoning
 
             return decision;
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _logger?.LogError("Excepción inesperada en SemanticRouterAgent. Fallback a SearchCollection: {Error}",
                 SafeLog.Redact(ex));

@@ -66,8 +66,8 @@ namespace ValdeMex.Rag.Graph
             }
 
             // Every failure in this block is logged and turned into an empty result, so one bad
-            // chunk does not stop the caller. Cancellation through ct also lands in the catch and
-            // comes back as an empty result, not as an exception.
+            // chunk does not stop the caller. Cancellation through ct is excluded from the catch and
+            // reaches the caller as an exception.
             try
             {
                 var prompt = BuildExtractionPrompt(text, schemaDefinition);
@@ -98,7 +98,7 @@ namespace ValdeMex.Rag.Graph
 
                 return ParseResponse(response.Content, documentId);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 _logger.LogError("Error durante Graph Extraction para el documento '{DocumentId}': {Error}", documentId, SafeLog.Redact(ex));
                 return new GraphExtractionResult();

@@ -633,12 +633,10 @@ namespace ValdeMex.Rag.Postgres
                                 parameters.Add(paramName, filter.Value);
                                 break;
                             case MetadataFilterOperator.Contains:
-                                // El valor se serializa como array JSON.
-                                filterSql.Append($" AND metadata->'{escapedKey}' @> {paramRef}::jsonb");
-                                // The value is wrapped in a one-element JSON array, so for Value
-                                // "x" the condition is metadata->'key' @> '["x"]'.
-                                var valuesJson = JsonSerializer.Serialize(new[] { filter.Value });
-                                parameters.Add(paramName, valuesJson);
+                                // Stored metadata values are text, so Contains matches a row whose
+                                // value under the key contains Value as a substring ("ab" in "xaby").
+                                filterSql.Append($" AND strpos(metadata->>'{escapedKey}', {paramRef}) > 0");
+                                parameters.Add(paramName, FilterText(filter.Value));
                                 break;
                             case MetadataFilterOperator.In:
                                 filterSql.Append($" AND metadata->>'{escapedKey}' = ANY({paramRef})");

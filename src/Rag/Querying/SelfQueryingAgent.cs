@@ -71,7 +71,7 @@ public class SelfQueryingAgent : ISelfQueryingAgent
 
             return ParseResponse(response.Content, query);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _logger?.LogError(ex, "Error durante Self-Querying en la query '{Query}'", query);
             return new SelfQueryingResult { OptimizedQuery = query };

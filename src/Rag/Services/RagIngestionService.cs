@@ -334,7 +334,7 @@ public class RagIngestionService : IRagIngestionService
                         warnings.Add("La extracción de grafo no arrojó nodos ni relaciones.");
                     }
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (ex is not OperationCanceledException)
                 {
                     // Degradación elegante: el índice vectorial ya está completo.
                     _logger?.LogWarning(ex, "Falló la extracción del grafo para '{DocumentId}'. El documento se indexó de todos modos.", request.DocumentId);

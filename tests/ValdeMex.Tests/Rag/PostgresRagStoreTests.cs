@@ -63,6 +63,8 @@ public class PostgresRagStoreTests
         Assert.Equal(new[] { 9, 10, 11 }, await Search(new RagSearchFilters { AdvancedFilters = new() { new MetadataFilter { Key = "anio", Operator = MetadataFilterOperator.GreaterThanOrEqual, Value = 2023 } } }));
         Assert.Equal(new[] { 3, 5 }, await Search(new RagSearchFilters { AdvancedFilters = new() { new MetadataFilter { Key = "anio", Operator = MetadataFilterOperator.In, Value = new[] { "2017", "2019" } } } }));
         Assert.Equal(new[] { 1, 2 }, await Search(new RagSearchFilters { AdvancedFilters = new() { new MetadataFilter { Key = "anio", Operator = MetadataFilterOperator.NotEquals, Value = "2014" } } }, 2));
+        // Contains looks for the text inside the stored value: "mpa" is only in "impar".
+        Assert.Equal(new[] { 1, 3, 5 }, await Search(new RagSearchFilters { AdvancedFilters = new() { new MetadataFilter { Key = "tipo", Operator = MetadataFilterOperator.Contains, Value = "mpa" } } }));
         // Booleans are compared as ingestion stores them ("true"/"false").
         Assert.Equal(new[] { 0, 1 }, await Search(new RagSearchFilters { AdvancedFilters = new() { new MetadataFilter { Key = "vigente", Operator = MetadataFilterOperator.Equals, Value = true } } }));
         Assert.Equal(new[] { 2, 3, 4 }, await Search(new RagSearchFilters { AdvancedFilters = new() { new MetadataFilter { Key = "vigente", Operator = MetadataFilterOperator.In, Value = new[] { false } } } }));
