@@ -50,7 +50,7 @@ public partial class DocxToMarkdownConverter : IDocumentConverter
 
     public IReadOnlyCollection<string> SupportedExtensions => _supportedExtensions;
 
-    private static readonly string[] _supportedExtensions = [".docx", ".doc"];
+    private static readonly string[] _supportedExtensions = [".docx"];
 
     public bool SupportsExtension(string extension)
     {
@@ -317,9 +317,14 @@ public partial class DocxToMarkdownConverter : IDocumentConverter
         return runs.All(run =>
         {
             var props = run.RunProperties;
-            return props?.Bold != null || props?.BoldComplexScript != null;
+            return IsOn(props?.Bold) || IsOn(props?.BoldComplexScript);
         });
     }
+
+    /// <summary>
+    /// A toggle property is on when present, unless its val turns it off (w:val="0"/"false").
+    /// </summary>
+    private static bool IsOn(OnOffType? property) => property != null && (property.Val?.Value ?? true);
 
     private string GetParagraphText(Paragraph paragraph)
     {
@@ -372,9 +377,9 @@ public partial class DocxToMarkdownConverter : IDocumentConverter
             var text_content = EscapeHtml(runContent.ToString());
 
             // Aplicar formato - el HTML intermedio se genera para procesar con ReverseMarkdown
-            var isBold = props?.Bold != null || props?.BoldComplexScript != null;
-            var isItalic = props?.Italic != null || props?.ItalicComplexScript != null;
-            var isStrike = props?.Strike != null;
+            var isBold = IsOn(props?.Bold) || IsOn(props?.BoldComplexScript);
+            var isItalic = IsOn(props?.Italic) || IsOn(props?.ItalicComplexScript);
+            var isStrike = IsOn(props?.Strike);
             var isUnderline = props?.Underline?.Val?.Value != null &&
                               props.Underline.Val.Value != UnderlineValues.None;
 
@@ -496,16 +501,16 @@ public partial class DocxToMarkdownConverter : IDocumentConverter
 
         var isFirstRow = true;
 
-        // Descendants also returns rows and cells of nested tables, so their content is flattened
-        // into this table.
-        foreach (var row in table.Descendants<TableRow>())
+        // Only this table's own rows and cells are walked. A nested table's text is flattened
+        // into the cell that holds it, through the cell's paragraphs.
+        foreach (var row in table.Elements<TableRow>())
         {
             sb.AppendLine("<tr>");
 
             // Only the first row in document order is emitted as header cells.
             var tag = isFirstRow ? "th" : "td";
 
-            foreach (var cell in row.Descendants<TableCell>())
+            foreach (var cell in row.Elements<TableCell>())
             {
                 var cellContent = new StringBuilder();
 
@@ -583,11 +588,11 @@ public partial class DocxToMarkdownConverter : IDocumentConverter
 
     private static string CleanupMarkdown(string markdown)
     {
-        // Eliminar múltiples líneas en blanco consecutivas
-        markdown = _multipleBlankLinesPattern.Replace(markdown, "\n\n");
-
         // Eliminar espacios al final de las líneas
         markdown = _trailingWhitespacePattern.Replace(markdown, "\n");
+
+        // Eliminar múltiples líneas en blanco consecutivas
+        markdown = _multipleBlankLinesPattern.Replace(markdown, "\n\n");
 
         // Leading and trailing whitespace of the whole document is removed after the blank-line
         // and trailing-space passes.

@@ -295,11 +295,12 @@ public class HtmlToMarkdownConverter : IDocumentConverter
     {
         // Line endings are normalised first so the \n patterns below also match CRLF input.
         markdown = markdown.Replace("\r\n", "\n");
-        // Three or more newlines collapse to a single blank line.
-        markdown = _multipleBlankLinesPattern.Replace(markdown, "\n\n");
         markdown = _trailingWhitespacePattern.Replace(markdown, "\n");
         // Lines holding only backslashes are emptied, and their newline is kept.
         markdown = _escapeOnlyLinesPattern.Replace(markdown, "");
+        // Three or more newlines collapse to a single blank line, after the passes above have
+        // emptied the lines they clean.
+        markdown = _multipleBlankLinesPattern.Replace(markdown, "\n\n");
         // Back-to-back rules with no blank line between them become one, for example "---\n---\n"
         // becomes "---\n".
         markdown = _duplicateHorizontalRulesPattern.Replace(markdown, "---\n");

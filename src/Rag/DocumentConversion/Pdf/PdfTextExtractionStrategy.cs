@@ -208,11 +208,23 @@ internal class PdfTextExtractionStrategy
             return [];
         }
 
-        // Sort top-to-bottom (Y descending in PDF coords), then left-to-right (X ascending).
-        var sorted = _rawBlocks
-            .OrderByDescending(b => b.Y)
-            .ThenBy(b => b.X)
-            .ToList();
+        // Sort top-to-bottom (Y descending in PDF coords), then left-to-right (X ascending) within
+        // each line: blocks within LINE_TOLERANCE of the line's top block belong to that line, so
+        // descenders (slightly lower bottoms) do not reorder words on the same line.
+        var sorted = new List<PdfTextBlock>();
+        var line = new List<PdfTextBlock>();
+        foreach (var block in _rawBlocks.OrderByDescending(b => b.Y))
+        {
+            if (line.Count > 0 && line[0].Y - block.Y > LINE_TOLERANCE)
+            {
+                sorted.AddRange(line.OrderBy(b => b.X));
+                line.Clear();
+            }
+
+            line.Add(block);
+        }
+
+        sorted.AddRange(line.OrderBy(b => b.X));
 
         var merged = new List<PdfTextBlock>();
         PdfTextBlock? current = null;

@@ -482,7 +482,7 @@ public class PdfToMarkdownConverter : IDocumentConverter
             // Obtener el bloque principal (el que tiene más texto)
             var primaryBlock = line.Blocks.OrderByDescending(b => b.Text.Length).First();
             // Each fragment is escaped before joining, so text from the PDF cannot form tags.
-            var text = string.Join(" ", line.Blocks.Select(b => EscapeHtml(b.Text.Trim())));
+            var text = string.Join(" ", line.Blocks.OrderBy(b => b.X).Select(b => EscapeHtml(b.Text.Trim())));
 
             // Manejar listas
             if (inList && primaryBlock.BlockType != PdfBlockType.ListItem)
@@ -626,11 +626,11 @@ public class PdfToMarkdownConverter : IDocumentConverter
 
     private string CleanupMarkdown(string markdown)
     {
-        // Eliminar múltiples líneas en blanco
-        markdown = _multipleBlankLinesPattern.Replace(markdown, "\n\n");
-
         // Eliminar espacios trailing
         markdown = _trailingWhitespacePattern.Replace(markdown, "\n");
+
+        // Eliminar múltiples líneas en blanco
+        markdown = _multipleBlankLinesPattern.Replace(markdown, "\n\n");
 
         // Eliminar líneas horizontales duplicadas
         markdown = _duplicateHorizontalRulesPattern.Replace(markdown, "---\n");

@@ -54,7 +54,26 @@ public class ConvertersTests
     }
 
     [Fact]
-    public async Task Docx_TitleHeadingsListsAndFormatting_AndSizeLimit()
+    public async Task Pdf_SameLineWordsOnSlightlyDifferentBaselines_KeepReadingOrder()
+    {
+        var builder = new PdfDocumentBuilder();
+        var regular = builder.AddStandard14Font(Standard14Font.Helvetica);
+        var bold = builder.AddStandard14Font(Standard14Font.HelveticaBold);
+        var page = builder.AddPage(UglyToad.PdfPig.Content.PageSize.A4);
+        // Bold "Riesgo" sits 0.8pt below the regular text set tight after it: one line, since the
+        // bottoms differ by less than the 3pt line tolerance.
+        var end = page.AddText("Riesgo", 11, new PdfPoint(50, 699.2), bold)[^1].BoundingBox.Right;
+        var colonLeft = page.MeasureText(":", 11, new PdfPoint(0, 700), regular)[0].BoundingBox.Left;
+        page.AddText(": alto para todos los pacientes", 11, new PdfPoint(end + 0.3 - colonLeft, 700), regular);
+
+        var result = await new PdfToMarkdownConverter().ConvertToMarkdownAsync(builder.Build());
+
+        Assert.True(result.Success, result.ErrorMessage);
+        Assert.Contains("Riesgo: alto para todos los pacientes", result.Markdown);
+    }
+
+    [Fact]
+    public async Task Docx_TitleHeadingsListsAndFormatting_SupportedExtensions_AndSizeLimit()
     {
         var stream = new MemoryStream();
         using (var doc = WordprocessingDocument.Create(stream, WordprocessingDocumentType.Document))
@@ -98,6 +117,9 @@ public class ConvertersTests
         Assert.Contains("## Requisitos", md);
         Assert.Contains("### Nota importante", md); // short all-bold paragraph taken as a heading
         Assert.Contains("Se necesita .NET 10.", md);
+        Assert.True(converter.SupportsExtension("DOCX"));
+        Assert.False(converter.SupportsExtension(".doc")); // legacy binary Word is not an Open XML package
+        Assert.DoesNotContain(".doc", converter.SupportedExtensions);
         await AssertRefusesOversized(converter, docx);
     }
 
