@@ -278,9 +278,9 @@ public class GeminiToolAdapter : IToolAdapter
             if (parts is null || parts.Count == 0)
                 return string.Empty;
 
-            // Whitespace-only parts are dropped and the rest are joined with no separator. For
-            // example, "Hola", " ", "mundo" gives "Holamundo".
-            var joined = string.Join("", parts.Where(p => !string.IsNullOrWhiteSpace(p.Text)).Select(p => p.Text));
+            // Parts without text are dropped and the rest are joined with no separator. For
+            // example, "Hola", " ", "mundo" gives "Hola mundo".
+            var joined = string.Join("", parts.Where(p => !string.IsNullOrEmpty(p.Text)).Select(p => p.Text));
 
             return joined;
         }

@@ -117,7 +117,7 @@ namespace ValdeMex.Tools.Builders
                         ?? context.Services?.GetService(typeof(IAgentMetricsAggregator)) as IAgentMetricsAggregator;
 
                     // 1. Extracción de la consulta generada por el agente principal
-                    string evaluatedQuery = context.Arguments["query"]?.ToString() ?? "Analiza esta situación.";
+                    string evaluatedQuery = context.Arguments["query"] is { Type: not JTokenType.Null } query ? query.ToString() : "Analiza esta situación.";
 
                     // 2. Clonación con inyección de contexto
                     var customEmployeeRequest = new GenericRequest

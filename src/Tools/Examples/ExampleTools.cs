@@ -29,19 +29,19 @@ namespace ValdeMex.Tools.Examples
                 // Calls that omit the argument fall back to "UTC". The tool is marked
                 // non-idempotent because every call reads the clock.
                 var timezone = ToolHelpers.TryGetArgument<string>(context, "timezone") ?? "UTC";
-                // Only "UTC", in any casing, selects UtcNow. Every other value yields the server's
-                // local clock, and the given name is still echoed back unchanged in the result.
+                // "UTC", in any casing, selects UtcNow. Every other value is looked up as a system
+                // time zone and the clock is converted to it; an unknown name throws.
+                var utcNow = DateTime.UtcNow;
                 var now = timezone.ToUpperInvariant() == "UTC"
-                    ? DateTime.UtcNow
-                    : DateTime.Now;
+                    ? utcNow
+                    : TimeZoneInfo.ConvertTimeBySystemTimeZoneId(utcNow, timezone);
 
-                // unix_timestamp is the same instant either way. DateTimeOffset takes its offset
-                // from the DateTime kind: zero for Utc, the local offset for Local.
+                // unix_timestamp is the same instant either way, taken from the UTC clock.
                 var result = new
                 {
                     current_time = now.ToString("o"),
                     timezone = timezone,
-                    unix_timestamp = new DateTimeOffset(now).ToUnixTimeSeconds()
+                    unix_timestamp = new DateTimeOffset(utcNow).ToUnixTimeSeconds()
                 };
 
                 return ToolHelpers.CreateSuccess(context.ToolName, context.ToolName, result);
@@ -116,6 +116,7 @@ namespace ValdeMex.Tools.Examples
             {
                 // The mock table is rebuilt on every call, so nothing persists between calls.
                 var id = ToolHelpers.GetArgument<string>(context, "id");
+                var fields = ToolHelpers.TryGetArgument<string[]>(context, "fields");
 
                 // Simulación de búsqueda en BD
                 var mockDatabase = new Dictionary<string, object>
@@ -139,7 +140,9 @@ namespace ValdeMex.Tools.Examples
                 await Task.Delay(100, context.CancellationToken); // Simular latencia
 
                 return ToolHelpers.CreateSuccess(context.ToolName, context.ToolName,
-                    new { id, found = true, data = record });
+                    new { id, found = true, data = fields is { Length: > 0 }
+                        ? new JObject(JObject.FromObject(record).Properties().Where(p => fields.Contains(p.Name)))
+                        : record });
             },
             SideEffects = ToolSideEffects.ReadOnly,
             Idempotent = true,

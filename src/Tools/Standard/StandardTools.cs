@@ -25,6 +25,7 @@ namespace ValdeMex.Tools.Standard
                 string? timezone = ToolHelpers.TryGetArgument<string>(context, "timezone");
                 DateTime localTime;
                 string finalTimezone;
+                TimeZoneInfo zone = TimeZoneInfo.Utc;
 
                 try
                 {
@@ -32,6 +33,7 @@ namespace ValdeMex.Tools.Standard
                     {
                         localTime = DateTime.Now;
                         finalTimezone = TimeZoneInfo.Local.Id;
+                        zone = TimeZoneInfo.Local;
                     }
                     else if (timezone.Equals("utc", StringComparison.OrdinalIgnoreCase))
                     {
@@ -43,6 +45,7 @@ namespace ValdeMex.Tools.Standard
                         TimeZoneInfo tz = TimeZoneInfo.FindSystemTimeZoneById(timezone);
                         localTime = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, tz);
                         finalTimezone = tz.Id;
+                        zone = tz;
                     }
                 }
                 catch (TimeZoneNotFoundException)
@@ -60,7 +63,7 @@ namespace ValdeMex.Tools.Standard
                         date = localTime.ToString("yyyy-MM-dd"),
                         time = localTime.ToString("HH:mm:ss"),
                         day_of_week = localTime.DayOfWeek.ToString(),
-                        is_daylight_saving = localTime.IsDaylightSavingTime(),
+                        is_daylight_saving = zone.IsDaylightSavingTime(localTime),
                         timezone = finalTimezone,
                         os = System.Runtime.InteropServices.RuntimeInformation.OSArchitecture.ToString(),
                         os_description = System.Runtime.InteropServices.RuntimeInformation.OSDescription
@@ -74,6 +77,13 @@ namespace ValdeMex.Tools.Standard
     }
     public static class FileSystemTools
     {
+        // Las rutas se resuelven contra el directorio actual del proceso y no pueden salir de él.
+        private static bool IsOutsideBaseDirectory(string path)
+        {
+            string relative = Path.GetRelativePath(Directory.GetCurrentDirectory(), Path.GetFullPath(path));
+            return relative == ".." || relative.StartsWith(".." + Path.DirectorySeparatorChar) || Path.IsPathRooted(relative);
+        }
+
         public static LLMToolDescriptor ReadTextFile => new()
         {
             Name = "read_text_file",
@@ -86,6 +96,11 @@ namespace ValdeMex.Tools.Standard
             {
                 string filePath = ToolHelpers.GetArgument<string>(context, "file_path");
                 
+                if (IsOutsideBaseDirectory(filePath))
+                {
+                    return ToolHelpers.CreateError(context.ToolName, context.ToolName, $"Path outside the base directory: {filePath}");
+                }
+
                 if (!File.Exists(filePath))
                 {
                     return ToolHelpers.CreateError(context.ToolName, context.ToolName, $"File not found: {filePath}");
@@ -120,6 +135,11 @@ namespace ValdeMex.Tools.Standard
                 string filePath = ToolHelpers.GetArgument<string>(context, "file_path");
                 string content = ToolHelpers.GetArgument<string>(context, "content");
                 bool append = ToolHelpers.TryGetArgument<bool>(context, "append", false);
+
+                if (IsOutsideBaseDirectory(filePath))
+                {
+                    return ToolHelpers.CreateError(context.ToolName, context.ToolName, $"Path outside the base directory: {filePath}");
+                }
 
                 try
                 {
@@ -169,6 +189,11 @@ namespace ValdeMex.Tools.Standard
                 await Task.Yield();
                 string dirPath = ToolHelpers.GetArgument<string>(context, "directory_path");
                 
+                if (IsOutsideBaseDirectory(dirPath))
+                {
+                    return ToolHelpers.CreateError(context.ToolName, context.ToolName, $"Path outside the base directory: {dirPath}");
+                }
+
                 if (!Directory.Exists(dirPath))
                 {
                     return ToolHelpers.CreateError(context.ToolName, context.ToolName, $"Directory not found: {dirPath}");
