@@ -120,6 +120,11 @@ public class TokenCounterService : ITokenCounter
                 yield return segmentText;
             }
 
+            // A segment that reached the last token ends the split; the next one would hold only
+            // overlap tokens already in this segment.
+            if (position + tokensPerSegment >= allTokens.Length)
+                break;
+
             position += step;
 
             if (step <= 0)

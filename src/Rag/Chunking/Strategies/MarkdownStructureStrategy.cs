@@ -178,23 +178,26 @@ public class MarkdownStructureStrategy : IChunkingStrategy
                         options,
                         overlap);
                     
+                    // A chunk under MinTokens is not emitted; its text stays in the buffer and
+                    // goes on with the text after this heading.
+                    shouldEmit = chunk != null;
                     if (chunk != null)
                     {
                         chunkIndex++;
                         yield return chunk;
-                    }
 
-                    // The overlap comes from the raw accumulated text, not from the chunk content
-                    // that already starts with the previous overlap, so overlap never compounds
-                    // across chunks.
-                    overlap = GetOverlapText(contentText, options.OverlapTokens);
-                    
-                    // Reset accumulation for new chunk
-                    currentContent.Clear();
-                    accumulatedTokens = 0;
-                    // The boundary heading becomes the first line of the next chunk, so that chunk
-                    // starts at the heading's source offset.
-                    chunkStartPosition = heading.Span.Start;
+                        // The overlap comes from the raw accumulated text, not from the chunk
+                        // content that already starts with the previous overlap, so overlap never
+                        // compounds across chunks.
+                        overlap = GetOverlapText(contentText, options.OverlapTokens);
+
+                        // Reset accumulation for new chunk
+                        currentContent.Clear();
+                        accumulatedTokens = 0;
+                        // The boundary heading becomes the first line of the next chunk, so that
+                        // chunk starts at the heading's source offset.
+                        chunkStartPosition = heading.Span.Start;
+                    }
                 }
                 
                 if (pendingHeadingsAt < 0 || shouldEmit)
@@ -234,7 +237,8 @@ public class MarkdownStructureStrategy : IChunkingStrategy
                             chunkStartPosition,
                             block.Span.Start,
                             options,
-                            overlap);
+                            overlap,
+                            keepShort: true);
                         
                         if (chunk != null)
                         {
@@ -292,16 +296,18 @@ public class MarkdownStructureStrategy : IChunkingStrategy
                             options,
                             overlap);
                         
+                        // A chunk under MinTokens is not emitted; its text stays in the buffer
+                        // and goes on with this block.
                         if (chunk != null)
                         {
                             chunkIndex++;
                             yield return chunk;
+
+                            overlap = GetOverlapText(contentText, options.OverlapTokens);
+                            currentContent.Remove(0, contentText.Length);
+                            accumulatedTokens = headingsKept ? accumulatedTokens - tokensBeforePending : 0;
+                            chunkStartPosition = endPosition;
                         }
-                        
-                        overlap = GetOverlapText(contentText, options.OverlapTokens);
-                        currentContent.Remove(0, contentText.Length);
-                        accumulatedTokens = headingsKept ? accumulatedTokens - tokensBeforePending : 0;
-                        chunkStartPosition = endPosition;
                     }
                     
                     // Append raw markdown when toggle is on , plain text when off
@@ -323,7 +329,8 @@ public class MarkdownStructureStrategy : IChunkingStrategy
                                 chunkStartPosition,
                                 block.Span.Start,
                                 options,
-                                overlap);
+                                overlap,
+                                keepShort: true);
                             if (chunk != null)
                             {
                                 chunkIndex++;
@@ -377,7 +384,8 @@ public class MarkdownStructureStrategy : IChunkingStrategy
                 chunkStartPosition,
                 markdown.Length,
                 options,
-                overlap);
+                overlap,
+                keepShort: true);
             
             if (chunk != null)
             {
@@ -396,18 +404,20 @@ public class MarkdownStructureStrategy : IChunkingStrategy
         int startPosition,
         int endPosition,
         ChunkingOptions options,
-        string overlap)
+        string overlap,
+        bool keepShort = false)
     {
         // The token count includes the overlap prefix, so the MinTokens check below measures
         // overlap plus content.
         content = string.IsNullOrEmpty(overlap) ? content.Trim() : overlap + content.Trim();
         var tokenCount = _tokenCounter.CountTokens(content);
         
-        // Skip chunks that are too small (unless it's the only chunk)
-        if (tokenCount < options.MinTokens && chunkIndex > 0)
+        // Skip chunks that are too small (unless it's the only chunk, or keepShort: no later chunk
+        // can take the text)
+        if (tokenCount < options.MinTokens && chunkIndex > 0 && !keepShort)
         {
-            // Chunk index 0 is always kept, however small. A dropped chunk's text is lost, since
-            // callers clear their buffer whatever this returns; only a kept chunk takes an index.
+            // Chunk index 0 is always kept, however small. On null callers keep the text in their
+            // buffer for the next chunk; only a kept chunk takes an index.
             return null;
         }
 

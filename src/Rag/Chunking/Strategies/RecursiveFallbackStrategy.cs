@@ -161,12 +161,12 @@ namespace ValdeMex.Rag.Chunking.Strategies
             if (bufferBuilder.Length > overlapLength)
             {
                 var finalContent = bufferBuilder.ToString().Trim();
-                // Leftover under MinTokens is dropped unless nothing, parents included, has been
-                // yielded yet.
+                // Leftover under MinTokens is yielded too: it is the document's last text, with no
+                // later chunk to merge into.
                 var finalTokens = _tokenCounter.CountTokens(finalContent);
                 
-                // Only yield if it meets minimum or it's the only chunk
-                if (finalTokens >= options.MinTokens || chunkIndex == 0)
+                // Only yield if more than whitespace follows the carried overlap
+                if (!string.IsNullOrWhiteSpace(bufferBuilder.ToString(overlapLength, bufferBuilder.Length - overlapLength)))
                 {
                     yield return new DocumentChunk
                     {

@@ -85,19 +85,34 @@ public class ChunkingTests
             ## Artículo 4
 
             Las multas por regar fuera de turno se pagan en la oficina de la comunidad.
+
+            ## Artículo 5
+
+            Sin efecto.
             """;
         var options = new ChunkingOptions { TargetTokens = 20, MinTokens = 10, OverlapTokens = 0 };
 
         var result = await Agent().ProcessDocumentAsync(ordenanza, DocumentTypes.Ordenanza, options);
 
         Assert.Equal("MarkdownStructure", result.StrategyUsed);
-        Assert.Equal(Enumerable.Range(0, result.TotalChunks), result.Chunks.Select(c => c.ChunkIndex)); // "Derogado." is dropped
+        Assert.Equal(Enumerable.Range(0, result.TotalChunks), result.Chunks.Select(c => c.ChunkIndex));
+        // Text under MinTokens is kept: in the next chunk, or alone at the end or before a split block.
+        Assert.Contains(result.Chunks, c => c.Content.Contains("Derogado."));
+        Assert.EndsWith("Artículo 5\nSin efecto.", result.Chunks[^1].Content);
         foreach (var (article, text) in new[] { ("Artículo 1", "turnos"), ("Artículo 3", "acequias"), ("Artículo 4", "multas") })
         {
             var chunk = Assert.Single(result.Chunks, c => c.Content.Contains(text));
             Assert.Contains(article, chunk.Content);
             Assert.Equal("Ordenanza de riego > " + article, chunk.ContextPath);
         }
+
+        options.MinTokensBeforeBoundary = 5; // "Derogado." now closes at a heading boundary
+        Assert.Contains((await Agent().ProcessDocumentAsync(ordenanza, DocumentTypes.Ordenanza, options)).Chunks, c => c.Content.Contains("Derogado."));
+        var obra = "Las obras de la presa se pagan entre todos los regantes según las hanegadas que riega cada uno.";
+        // A lone heading before a block past MaxTokens
+        var anexos = await Agent().ProcessDocumentAsync($"# Anexos\n\n## Anexo I\n\n{obra}\n\n## Anexo II\n\n{obra}",
+            DocumentTypes.Ordenanza, new ChunkingOptions { MaxTokens = 15, MinTokens = 10, OverlapTokens = 0 });
+        Assert.Contains(anexos.Chunks, c => c.Content.Contains("Anexo II"));
     }
 
     [Fact]
@@ -121,6 +136,10 @@ public class ChunkingTests
         Assert.True(children.Count >= 4);
         Assert.All(children, c => Assert.Equal(parent.Id, c.ParentId));
         Assert.All(children, c => Assert.InRange(c.TokenCount, options.MinTokens, options.MaxTokens));
+
+        // A last piece under MinTokens after other chunks is still emitted.
+        var ended = await agent.ProcessDocumentAsync(text + "\n\nFin.", "Manual", new ChunkingOptions { MaxTokens = 36, MinTokens = 5, OverlapTokens = 0 });
+        Assert.Equal("Fin.", ended.Chunks[^1].Content);
 
         // A text past the parent size is grouped into several parents, each with its children.
         options.ParentTokensMultiplier = 2;
@@ -152,7 +171,8 @@ public class ChunkingTests
 
         const string text = "one two three four five six seven eight nine ten";
         var segments = counter.SplitByTokens(text, 4, 1).ToList();
-        Assert.Equal(new[] { "one two three four", " four five six seven", " seven eight nine ten", " ten" }, segments);
+        Assert.Equal(new[] { "one two three four", " four five six seven", " seven eight nine ten" }, segments); // no trailing overlap-only segment
+        Assert.Equal(new[] { "one two three four" }, counter.SplitByTokens("one two three four", 4, 1));
         Assert.Throws<ArgumentException>(() => counter.SplitByTokens(text, 4, 4).ToList());
 
         // The other encodings load their data packages at run time.
