@@ -1,7 +1,8 @@
 // Part of the LLM stand-in (see StandInServer.cs): Anthropic's Messages protocol (POST /v1/messages,
 // plain or streamed as server-sent events, and /v1/messages/count_tokens). Answers come from
 // Answers.cs: a tool_use block when tools are offered and the user text names one, the answer to a
-// tool_result built from that result, JSON of the schema written in the prompt, else the reply.
+// tool_result built from that result (or the tool again, when the result asks for it), JSON of the
+// schema written in the prompt, else the reply; with thinking on, a thinking block first.
 using System.Text.Json.Nodes;
 
 namespace LlmStandIn;
@@ -19,6 +20,16 @@ public sealed partial class StandInServer
     {
         var body = ex.Body!;
         var model = body["model"]?.ToString() ?? "";
+        // As the API does, a thinking budget must stay under max_tokens.
+        if (body["thinking"]?["budget_tokens"]?.GetValue<long>() >= body["max_tokens"]?.GetValue<long>())
+        {
+            await ex.JsonAsync(new JsonObject
+            {
+                ["type"] = "error",
+                ["error"] = new JsonObject { ["type"] = "invalid_request_error", ["message"] = "max_tokens must be greater than thinking.budget_tokens" }
+            }, 400);
+            return;
+        }
         var content = AnthropicWire.Answer(body, out var stopReason);
         var inputTokens = Answers.CountTokens(AnthropicWire.AllText(body));
         var outputTokens = Answers.CountTokens(content.ToJsonString());
@@ -26,6 +37,9 @@ public sealed partial class StandInServer
 
         if (body["stream"]?.GetValue<bool>() != true)
         {
+            // With thinking on, the reply opens with a thinking block.
+            if (body["thinking"]?["type"]?.ToString() == "enabled")
+                content.Insert(0, new JsonObject { ["type"] = "thinking", ["thinking"] = "Pensando la respuesta.", ["signature"] = "sig_" + id });
             await ex.JsonAsync(AnthropicWire.Message(id, model, content, stopReason, inputTokens, outputTokens));
             return;
         }
@@ -90,9 +104,12 @@ internal static class AnthropicWire
         var blocks = Blocks(last?["content"]);
         stopReason = "end_turn";
 
-        // A tool_result answers the tool_use of the same id in an earlier assistant turn.
+        // A tool_result answers the tool_use of the same id in an earlier assistant turn, unless it
+        // asks for a tool again (see Answers.ToolToCallAgain).
+        var offered = (body["tools"]?.AsArray() ?? new JsonArray()).Select(t => t?["name"]?.ToString() ?? "");
         var toolResult = blocks.FirstOrDefault(b => b["type"]?.ToString() == "tool_result");
-        if (toolResult != null)
+        var again = toolResult == null ? null : Answers.ToolToCallAgain(offered, ResultText(toolResult["content"]));
+        if (toolResult != null && again == null)
         {
             var useId = toolResult["tool_use_id"]?.ToString();
             var toolName = messages
@@ -104,8 +121,7 @@ internal static class AnthropicWire
         var userText = string.Join("\n", blocks.Where(b => b["type"]?.ToString() == "text").Select(b => b["text"]?.ToString()));
         var images = blocks.Count(b => b["type"]?.ToString() == "image");
 
-        var offered = (body["tools"]?.AsArray() ?? new JsonArray()).Select(t => t?["name"]?.ToString() ?? "");
-        var tool = Answers.ToolToCall(offered, userText);
+        var tool = again ?? Answers.ToolToCall(offered, userText);
         if (tool != null)
         {
             stopReason = "tool_use";

@@ -48,7 +48,9 @@ public sealed partial class StandInServer
             : messages.Where(m => m["role"]?.ToString() is "system" or "developer")
                 .Select(m => Answers.SchemaInText(TextOf(m["content"]))).LastOrDefault(s => s != null);
 
-        if (toolResults.Count > 0)
+        // A tool result may ask for a tool again (see Answers.ToolToCallAgain).
+        var again = Answers.ToolToCallAgain(offered, string.Join("\n", toolResults.Select(r => TextOf(r["content"]))));
+        if (toolResults.Count > 0 && again == null)
         {
             // The answer after the tools ran is built from their results.
             var calls = messages.SelectMany(m => m["tool_calls"]?.AsArray() ?? new JsonArray()).ToList();
@@ -59,7 +61,7 @@ public sealed partial class StandInServer
                 return Answers.AfterToolResult(name, TextOf(r["content"]));
             }));
         }
-        else if (body["tool_choice"]?.ToString() != "none" && Answers.ToolToCall(offered, userText) is { } tool)
+        else if (body["tool_choice"]?.ToString() != "none" && (again ?? Answers.ToolToCall(offered, userText)) is { } tool)
         {
             content = null;
             toolCalls = new JsonArray(new JsonObject

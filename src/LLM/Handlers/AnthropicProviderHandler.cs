@@ -137,11 +137,14 @@ internal class AnthropicProviderHandler : ILLMProviderHandler
                     _ => new ThinkingConfigParam(new ThinkingConfigAdaptive())
                 };
             }
+            // La API exige budget_tokens < max_tokens: sin MaxTokens, el límite deja 4096 tokens de
+            // respuesta además del presupuesto de pensamiento.
+            var maxTokens = request.MaxTokens ?? 4096 + (thinking?.TryPickEnabled(out var enabledThinking) == true ? enabledThinking.BudgetTokens : 0);
 
             var parameters = new MessageCreateParams
             {
                 Model = request.Model,
-                MaxTokens = request.MaxTokens ?? 4096,
+                MaxTokens = maxTokens,
                 Temperature = thinkingEnabled ? null : request.Temperature,
                 System = null, // El prompt ya se inyecta dentro de los mensajes
                 Messages = anthropicMessages,
@@ -206,7 +209,7 @@ internal class AnthropicProviderHandler : ILLMProviderHandler
                             parameters = new MessageCreateParams
                             {
                                 Model = request.Model,
-                                MaxTokens = request.MaxTokens ?? 4096,
+                                MaxTokens = maxTokens,
                                 Temperature = thinkingEnabled ? null : request.Temperature,
                                 System = null,
                                 Messages = anthropicMessages,
@@ -295,13 +298,17 @@ internal class AnthropicProviderHandler : ILLMProviderHandler
                 toolIteration++;
             }
 
+            // Every allowed round asked for more tools: the last reply is a tool_use turn, not an answer.
+            if (response != null && toolIteration >= request.MaxToolIterations)
+                return new GenericResponse { Success = false, ErrorMessage = "La respuesta de herramientas excedió el límite de iteraciones.", Provider = LLMProvider.Anthropic };
+
             string? content = null;
-            // Only the first content block is read, and only if it is text. Any other kind of
-            // block leaves Content null.
-            var textBlock = response?.Content?.FirstOrDefault();
-            if (textBlock != null && textBlock.TryPickText(out var textContent))
+            // The text blocks are read (a thinking block may come first). With no text block,
+            // Content stays null.
+            var textBlocks = response?.Content?.Select(b => b.TryPickText(out var t) ? t.Text : null).Where(t => t != null).ToList();
+            if (textBlocks?.Count > 0)
             {
-                content = textContent.Text;
+                content = string.Concat(textBlocks);
             }
 
             // Extracción de UsageMetadata de Anthropic

@@ -40,10 +40,10 @@ internal sealed class CabecerasAtribucionSpark : PipelinePolicy
         if (!string.IsNullOrWhiteSpace(_clientEnv)) mensaje.Request.Headers.Set("X-Client-Env", Sanear(_clientEnv, 8));
         if (!string.IsNullOrWhiteSpace(_clientOp)) mensaje.Request.Headers.Set("X-Client-Op", Sanear(_clientOp, 32));
         if (!string.IsNullOrWhiteSpace(_batchId)) mensaje.Request.Headers.Set("X-Batch-Id", Sanear(_batchId, 36));
-        // X-Silbo-Operation reuses _clientOp.
+        // X-Silbo-Operation reuses _clientOp, sanitized as for X-Client-Op.
         if (_silbo)
         {
-            mensaje.Request.Headers.Set("X-Silbo-Operation", _clientOp);
+            mensaje.Request.Headers.Set("X-Silbo-Operation", Sanear(_clientOp, 32));
             mensaje.Request.Headers.Set("X-Silbo-Service-Class", _silboServiceClass);
             mensaje.Request.Headers.Set("X-Silbo-Entity-Id", _silboEntityId);
         }

@@ -535,6 +535,9 @@ internal class GeminiProviderHandler : ILLMProviderHandler
         var endpoint = BuildRestEndpoint(request.Model, "streamGenerateContent") + (IsVertexAI ? "?alt=sse" : "&alt=sse");
 
         var httpClient = await GetAuthenticatedHttpClientAsync();
+        // Only the client created for this call under Vertex is disposed, however the enumeration
+        // ends. The shared static client stays open.
+        using var vertexClient = IsVertexAI ? httpClient : null;
 
         // Messages take priority over Prompt, with roles mapped as in ChatCompletionAsync and
         // system-role messages folded into the system text after SystemPrompt. Images and tools
@@ -616,11 +619,6 @@ internal class GeminiProviderHandler : ILLMProviderHandler
                 }
             }
         }
-
-        // Only the client created for this call under Vertex is disposed. The shared static client
-        // stays open.
-        if (IsVertexAI)
-            httpClient.Dispose();
     }
 
     /// <summary>
@@ -652,6 +650,7 @@ internal class GeminiProviderHandler : ILLMProviderHandler
         try
         {
             var httpClient = await GetAuthenticatedHttpClientAsync();
+            using var vertexClient = IsVertexAI ? httpClient : null; // the shared client stays open
             var endpoint = BuildRestEndpoint(request.Model, "generateContent");
 
             // Gemini 3 Pro / Nano Banana usan responseModalities TEXT, IMAGE
@@ -747,6 +746,7 @@ internal class GeminiProviderHandler : ILLMProviderHandler
             // The client is obtained after the downloads, so image URLs are always fetched through
             // the shared client without the Vertex token.
             var httpClient = await GetAuthenticatedHttpClientAsync();
+            using var vertexClient = IsVertexAI ? httpClient : null; // the shared client stays open
             var response = await httpClient.PostAsync(
                 endpoint,
                 new StringContent(
@@ -797,6 +797,7 @@ internal class GeminiProviderHandler : ILLMProviderHandler
             var endpoint = BuildRestEndpoint(modelName, "countTokens");
 
             var httpClient = await GetAuthenticatedHttpClientAsync();
+            using var vertexClient = IsVertexAI ? httpClient : null; // the shared client stays open
             var requestBody = new
             {
                 contents = new[]

@@ -158,7 +158,8 @@ internal class GrokProviderHandler : ILLMProviderHandler
 
             // The loop allows at most MaxToolIterations rounds, and each round resends the whole
             // growing history. If MaxToolIterations is zero or less, no request is sent,
-            // completionResult stays null and the failure response below is returned.
+            // completionResult stays null and the failure response below is returned. If every
+            // allowed round asked for tools, the call fails as well.
             while (iterations < request.MaxToolIterations)
             {
                 completionResult = await chatClient.CompleteChatAsync(messages, chatOptions, cancellationToken).ConfigureAwait(false);
@@ -211,8 +212,7 @@ internal class GrokProviderHandler : ILLMProviderHandler
                 }
 
                 // This counts only rounds in which tools ran. If the cap is reached right after a
-                // tool round, no further request is made, so the returned completion is the one
-                // that asked for tools.
+                // tool round, no further request is made and the call fails below.
                 iterations++;
             }
 
@@ -222,6 +222,17 @@ internal class GrokProviderHandler : ILLMProviderHandler
                 {
                     Success = false,
                     ErrorMessage = "No se pudo obtener respuesta de Grok",
+                    Provider = LLMProvider.Grok
+                };
+            }
+
+            // The last completion asked for tools whose results were never sent: no answer yet.
+            if (iterations >= request.MaxToolIterations)
+            {
+                return new GenericResponse
+                {
+                    Success = false,
+                    ErrorMessage = "La respuesta de herramientas excedió el límite de iteraciones.",
                     Provider = LLMProvider.Grok
                 };
             }
@@ -305,9 +316,8 @@ internal class GrokProviderHandler : ILLMProviderHandler
             messages.Add(new SystemChatMessage(request.SystemPrompt));
         }
 
-        // Here a non-null but empty Messages list still suppresses Prompt, whereas
-        // ChatCompletionAsync falls back to Prompt in that case.
-        if (request.Messages != null)
+        // As in ChatCompletionAsync, Prompt is used when Messages is null or empty.
+        if (request.Messages != null && request.Messages.Any())
         {
             foreach (var msg in request.Messages)
             {

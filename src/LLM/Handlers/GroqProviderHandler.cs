@@ -176,8 +176,8 @@ namespace ValdeMex.LLM.Handlers
 
                 // Each pass sends the whole conversation so far. The loop ends when a reply has no
                 // tool calls to run, or once MaxToolIterations tool rounds have run. If the limit
-                // is reached right after a tool round, no follow-up request is sent. The returned
-                // completion is then the one that asked for tools, and its text may be empty.
+                // is reached right after a tool round, no follow-up request is sent and the call
+                // fails below.
                 while (toolIteration < request.MaxToolIterations)
                 {
                     completion = await chatClient.CompleteChatAsync(
@@ -250,6 +250,17 @@ namespace ValdeMex.LLM.Handlers
                     {
                         Success = false,
                         ErrorMessage = "No se pudo obtener respuesta de Groq",
+                        Provider = LLMProvider.Groq
+                    };
+                }
+
+                // The last completion asked for tools whose results were never sent: no answer yet.
+                if (toolIteration >= request.MaxToolIterations)
+                {
+                    return new GenericResponse
+                    {
+                        Success = false,
+                        ErrorMessage = "La respuesta de herramientas excedió el límite de iteraciones.",
                         Provider = LLMProvider.Groq
                     };
                 }
@@ -335,7 +346,7 @@ namespace ValdeMex.LLM.Handlers
             if (!string.IsNullOrWhiteSpace(request.SystemPrompt))
                 chatMessages.Add(new SystemChatMessage(request.SystemPrompt));
 
-            if (request.Messages != null)
+            if (request.Messages != null && request.Messages.Any())
             {
                 foreach (var msg in request.Messages)
                 {

@@ -293,10 +293,8 @@ namespace ValdeMex.LLM.Handlers
                 string? finalFinishReason = null;
 
                 // A value of 0 or less becomes 1. When the limit is reached right after a round of
-                // tool execution, the loop ends without another model call. The returned
-                // completion is then the one that requested the tools, and the model never sees
-                // their results. With a limit of 1, that means one call, tools run, and the
-                // response carries ToolResults but the tool-call completion's content.
+                // tool execution, the loop ends without another model call, and the call fails
+                // below, since the model never saw the results of the tools it asked for.
                 var maxToolIterations = request.MaxToolIterations > 0 ? request.MaxToolIterations : 1;
                 while (toolIteration < maxToolIterations)
                 {
@@ -448,6 +446,17 @@ namespace ValdeMex.LLM.Handlers
                     {
                         Success = false,
                         ErrorMessage = "No se pudo obtener respuesta del Spark (vLLM)",
+                        Provider = LLMProvider.Spark
+                    };
+                }
+
+                // The last completion asked for tools whose results were never sent: no answer yet.
+                if (toolIteration >= maxToolIterations)
+                {
+                    return new GenericResponse
+                    {
+                        Success = false,
+                        ErrorMessage = "La respuesta de herramientas excedió el límite de iteraciones.",
                         Provider = LLMProvider.Spark
                     };
                 }

@@ -91,6 +91,22 @@ public class AnthropicTests
     }
 
     [Fact]
+    public async Task Thinking_LeavesRoomForTheBudgetAndReadsTheTextAfterTheThinkingBlock()
+    {
+        var llm = LlmTestServices.Llm();
+        foreach (var level in new[] { NivelDePensamiento.Minimo, NivelDePensamiento.Medio, NivelDePensamiento.Maximo })
+        {
+            var request = Request("Piensa antes de responder");
+            request.NivelPensamiento = level;
+
+            var response = await llm.ChatCompletionAsync(request);
+
+            Assert.True(response.Success, $"{level}: {response.ErrorMessage}");
+            Assert.Equal(Answers.Reply("Piensa antes de responder"), response.Content);
+        }
+    }
+
+    [Fact]
     public async Task Images_AnalysisSendsTheImagesAndGenerationIsUnsupported()
     {
         var llm = LlmTestServices.Llm();

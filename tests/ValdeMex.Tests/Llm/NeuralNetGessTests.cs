@@ -67,6 +67,44 @@ public class NeuralNetGessTests
         Assert.Contains("\"suma\":5", response.Content);
     }
 
+    [Theory]
+    [InlineData(LLMProvider.Grok, "grok-3")]
+    [InlineData(LLMProvider.Groq, "llama-3.3-70b")]
+    [InlineData(LLMProvider.Spark, "")]
+    [InlineData(LLMProvider.Anthropic, "claude-sonnet-4-5")]
+    public async Task ToolCall_AskedForInEveryAllowedRound_FailsInsteadOfReturningTheToolTurn(LLMProvider provider, string model)
+    {
+        // The tool's result asks for it again, so the stand-in does in every round.
+        var llm = LlmTestServices.Llm(registry => registry.Register(new LLMToolDescriptor
+        {
+            Name = "repetir",
+            Description = "Pide que se repita",
+            ParametersSchema = JObject.Parse("""{"type":"object","properties":{}}"""),
+            Executor = ctx => Task.FromResult(ToolHelpers.CreateSuccess(ctx.ToolName, ctx.ToolName, new { siguiente = "otra vez repetir" }))
+        }));
+
+        var response = await llm.ChatCompletionAsync(new GenericRequest
+        {
+            Provider = provider, Model = model, Prompt = "Usa repetir", ToolsEnabled = true, MaxToolIterations = 2
+        });
+
+        Assert.False(response.Success);
+        Assert.False(string.IsNullOrEmpty(response.ErrorMessage));
+    }
+
+    [Theory]
+    [InlineData(LLMProvider.Grok, "grok-3")]
+    [InlineData(LLMProvider.Groq, "llama-3.3-70b")]
+    public async Task Streaming_WithAnEmptyMessageList_SendsThePrompt(LLMProvider provider, string model)
+    {
+        var llm = LlmTestServices.Llm();
+        var streamed = "";
+        await foreach (var piece in llm.ChatCompletionStreamAsync(new GenericRequest { Provider = provider, Model = model, Prompt = "Hola", Messages = new() }))
+            streamed += piece;
+
+        Assert.Equal("Respuesta a: Hola", streamed);
+    }
+
     [Fact]
     public async Task ToolCall_OffersOnlyEnabledAndNamedTools()
     {
