@@ -139,11 +139,11 @@ namespace ValdeMex.Contexto.Services
             if (contextoActual.TokensEntradaTotal > umbralCondensacion || contextoActual.Mensajes.Count >= 20)
             {
                 // Condensamos lo más viejo. Tomamos la mitad de los mensajes ACTUALES como histórico a eliminar.
-                int numMensajesCondesar = contextoActual.Mensajes.Count / 2;
+                int numMensajesCondensar = contextoActual.Mensajes.Count / 2;
                 // Integer division takes the oldest half: 21 messages give 10, and 1 message gives
                 // 0. ToList copies the selection so the background task does not enumerate the
                 // live context.
-                var mensajesACondensar = contextoActual.Mensajes.Take(numMensajesCondesar).ToList();
+                var mensajesACondensar = contextoActual.Mensajes.Take(numMensajesCondensar).ToList();
                 // The summary is captured before the task starts, so the condenser merges with the
                 // summary as it was at load time.
                 var resumenActual = contextoActual.ResumenPasado;
@@ -165,14 +165,14 @@ namespace ValdeMex.Contexto.Services
                             // CancellationToken.None is used because the task outlives this call.
                             // A request token cancelled after the response returns must not abort
                             // the summary.
-                            var nuevoResumenExt = await _condenser.CondenseMessagesAsync(mensajesACondensar, resumenActual, CancellationToken.None);
+                            var nuevoResumen = await _condenser.CondenseMessagesAsync(mensajesACondensar, resumenActual, CancellationToken.None);
 
                             // The condenser returns the previous summary on empty input, failure
                             // or exception. This equality check turns those cases into no write at
                             // all.
-                            if (!string.IsNullOrWhiteSpace(nuevoResumenExt) && nuevoResumenExt != resumenActual)
+                            if (!string.IsNullOrWhiteSpace(nuevoResumen) && nuevoResumen != resumenActual)
                             {
-                                await _almacen.ActualizarResumenPasadoAsync(conversacionId, nuevoResumenExt, CancellationToken.None);
+                                await _almacen.ActualizarResumenPasadoAsync(conversacionId, nuevoResumen, CancellationToken.None);
                                 _logger?.LogInformation("Resumen en background guardado exitosamente para conversación {Id}", conversacionId);
                             }
                         }
