@@ -341,12 +341,12 @@ AND id = (
             var rol = element.GetProperty("rol").GetString()!;
             var tokens = element.TryGetProperty("tokens_estimados", out var te) ? te.GetInt32() : 0;
 
-            var partsElement = element.GetProperty("content_parts");
+            var contentPartsElement = element.GetProperty("content_parts");
             JsonElement partesElement;
 
             // Soportar formato {"partes": [...]} y formato [...]
-            if (partsElement.ValueKind == JsonValueKind.Object &&
-                partsElement.TryGetProperty("partes", out partesElement))
+            if (contentPartsElement.ValueKind == JsonValueKind.Object &&
+                contentPartsElement.TryGetProperty("partes", out partesElement))
             {
                 // formato con wrapper
             }
@@ -355,7 +355,7 @@ AND id = (
                 // Anything other than an object carrying "partes" is used as given. It must then
                 // be a bare array, because an object without "partes" makes the enumeration below
                 // throw.
-                partesElement = partsElement;
+                partesElement = contentPartsElement;
             }
 
             var partes = DeserializarPartes(partesElement);
