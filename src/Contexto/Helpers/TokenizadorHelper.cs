@@ -91,8 +91,7 @@ public static class TokenizadorHelper
                     _encodingCache[encodingName] = encoding;
                 }
 
-                var tokens = encoding.Encode(texto);
-                return tokens.Count;
+                return encoding.Encode(texto).Count;
             }
         }
         catch

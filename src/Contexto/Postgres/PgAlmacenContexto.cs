@@ -328,9 +328,7 @@ AND id = (
     /// </summary>
     internal static IReadOnlyList<MensajeContexto> DeserializarMensajes(string json)
     {
-        var options = ValdeMex.Helpers.HardenedJson.DocumentOptionsEsquemas;
-
-        using var doc = JsonDocument.Parse(json, options);
+        using var doc = JsonDocument.Parse(json, ValdeMex.Helpers.HardenedJson.DocumentOptionsEsquemas);
         var result = new List<MensajeContexto>();
 
         // Each array element needs "id", "rol" and "content_parts". A missing one throws. A
