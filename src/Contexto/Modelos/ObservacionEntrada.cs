@@ -7,7 +7,7 @@ namespace ValdeMex.Contexto.Modelos;
 /// una nota interna, una corrección sobre respuestas previas, un agrupador
 /// de temas, el resultado de una consulta externa (web, DB) o un adjunto
 /// relevante. Se inyecta en el TL vía
-/// <see cref="Repository.IConversacionesRepository.AnexarObservacionAsync"/>
+/// <see cref="Interfaces.IAlmacenContexto.AgregarObservacionAsync"/>
 /// y se evalúa en los siguientes turnos según su tipo + visibilidad.
 ///
 /// Las observaciones son la forma de NEURA de "recordar" conclusiones de
