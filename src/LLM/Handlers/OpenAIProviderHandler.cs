@@ -47,11 +47,11 @@ internal class OpenAIProviderHandler : ILLMProviderHandler
     public async Task<GenericResponse> ChatCompletionAsync(GenericRequest request, CancellationToken cancellationToken)
     {
         var client = CreateClient();
-                var chatClient = client.GetChatClient(request.Model);
-                
-                // Construir mensajes
-                var messages = new List<OpenAI.Chat.ChatMessage>();
-        
+        var chatClient = client.GetChatClient(request.Model);
+
+        // Construir mensajes
+        var messages = new List<OpenAI.Chat.ChatMessage>();
+
         // The system prompt is added first so it precedes any history.
         if (!string.IsNullOrWhiteSpace(request.SystemPrompt))
         {
@@ -123,7 +123,7 @@ internal class OpenAIProviderHandler : ILLMProviderHandler
                 // Results are matched to calls by id with ordinal comparison, so the order
                 // ExecuteBatchAsync returns them in does not matter. Each one becomes JSON of the
                 // form {success, data} or {success, error}.
-                foreach (var calls in completion.ToolCalls) { var resultado = resultados.First(item => string.Equals(item.CallId, calls.Id, StringComparison.Ordinal)); messages.Add(new OpenAI.Chat.ToolChatMessage(calls.Id, resultado.Success ? new JObject { ["success"] = true, ["data"] = resultado.Result }.ToString(Newtonsoft.Json.Formatting.None) : new JObject { ["success"] = false, ["error"] = resultado.Error }.ToString(Newtonsoft.Json.Formatting.None))); }
+                foreach (var llamada in completion.ToolCalls) { var resultado = resultados.First(item => string.Equals(item.CallId, llamada.Id, StringComparison.Ordinal)); messages.Add(new OpenAI.Chat.ToolChatMessage(llamada.Id, resultado.Success ? new JObject { ["success"] = true, ["data"] = resultado.Result }.ToString(Newtonsoft.Json.Formatting.None) : new JObject { ["success"] = false, ["error"] = resultado.Error }.ToString(Newtonsoft.Json.Formatting.None))); }
             }
             // This is reached only when every allowed round asked for more tools.
             return new GenericResponse { Success = false, ErrorMessage = "La respuesta de herramientas excedió el límite de iteraciones.", Provider = LLMProvider.OpenAI };
@@ -154,8 +154,8 @@ internal class OpenAIProviderHandler : ILLMProviderHandler
     public async IAsyncEnumerable<string> ChatCompletionStreamAsync(GenericRequest request, [EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
         var client = CreateClient();
-                var chatClient = client.GetChatClient(request.Model);
-        
+        var chatClient = client.GetChatClient(request.Model);
+
         var messages = new List<OpenAI.Chat.ChatMessage>();
         
         if (!string.IsNullOrWhiteSpace(request.SystemPrompt))
