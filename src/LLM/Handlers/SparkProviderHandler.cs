@@ -105,7 +105,7 @@ namespace ValdeMex.LLM.Handlers
                 var client = new OpenAIClient(new ApiKeyCredential(_configuration.SparkApiKey), options);
 
                 // Seleccionar modelo: según request o configuración por defecto
-                 var modelId = string.IsNullOrWhiteSpace(request.Model) ? 
+                var modelId = string.IsNullOrWhiteSpace(request.Model) ?
                     _configuration.SparkModel ?? "Qwen/Qwen3.5-35B-A3B" : request.Model;
 
                 // The model is request.Model when non-blank, else SparkModel, else the built-in
@@ -464,7 +464,7 @@ namespace ValdeMex.LLM.Handlers
                 // Content takes only the first content part. Token counts come from the last
                 // completion only, not summed across rounds: calls with 1,000, 1,400 and 1,800
                 // prompt tokens report PromptTokens 1,800.
-                var response2 = new GenericResponse
+                var result = new GenericResponse
                 {
                     Success = true,
                     Content = completion.Content.Count > 0 ? completion.Content[0].Text : string.Empty,
@@ -483,26 +483,26 @@ namespace ValdeMex.LLM.Handlers
                 // response_format could not be set. In those cases only JSON validity is checked.
                 if (request.UseStructuredOutput)
                 {
-                    var rawPayload = response2.Content ?? string.Empty;
+                    var rawPayload = result.Content ?? string.Empty;
                     var cleanedPayload = JsonSchemaHelper.ExtractJson(rawPayload);
-                    response2.IsValidJson = JsonSchemaHelper.IsValidJson(cleanedPayload);
-                    response2.StructuredData = null;
-                    if (response2.IsValidJson == true)
+                    result.IsValidJson = JsonSchemaHelper.IsValidJson(cleanedPayload);
+                    result.StructuredData = null;
+                    if (result.IsValidJson == true)
                     {
-                        try { response2.StructuredData = JToken.Parse(cleanedPayload); }
-                        catch { response2.IsValidJson = false; response2.StructuredData = null; }
+                        try { result.StructuredData = JToken.Parse(cleanedPayload); }
+                        catch { result.IsValidJson = false; result.StructuredData = null; }
 
                         // Validate against schema if provided
-                        if (response2.IsValidJson == true && !string.IsNullOrWhiteSpace(request.JsonSchema))
+                        if (result.IsValidJson == true && !string.IsNullOrWhiteSpace(request.JsonSchema))
                         {
                             // A schema failure sets IsValidJson to false but keeps the parsed
                             // StructuredData.
-                            response2.IsValidJson = JsonSchemaHelper.ValidateAgainstSchema(cleanedPayload, request.JsonSchema!);
+                            result.IsValidJson = JsonSchemaHelper.ValidateAgainstSchema(cleanedPayload, request.JsonSchema!);
                         }
                     }
                 }
 
-                return response2;
+                return result;
             }
             catch (Exception ex)
             {
