@@ -378,7 +378,7 @@ internal class AnthropicProviderHandler : ILLMProviderHandler
         GenericRequest request,
         [EnumeratorCancellation] CancellationToken cancellationToken)
     {
-        IAsyncEnumerable<RawMessageStreamEvent>? anthropicMessages = null;
+        IAsyncEnumerable<RawMessageStreamEvent>? streamEvents = null;
         var hasError = false;
         try
         {
@@ -431,7 +431,7 @@ internal class AnthropicProviderHandler : ILLMProviderHandler
                 Messages = messages
             };
 
-            anthropicMessages = client.Messages.CreateStreaming(parameters, cancellationToken);
+            streamEvents = client.Messages.CreateStreaming(parameters, cancellationToken);
         }
         catch (Exception ex)
         {
@@ -441,7 +441,7 @@ internal class AnthropicProviderHandler : ILLMProviderHandler
 
         if (!hasError)
         {
-            await foreach (var streamEvent in anthropicMessages!.WithCancellation(cancellationToken))
+            await foreach (var streamEvent in streamEvents!.WithCancellation(cancellationToken))
             {
                 // Only non-empty text deltas are yielded. All other event types are skipped.
                 if (streamEvent.TryPickContentBlockDelta(out var delta) &&
