@@ -92,12 +92,12 @@ internal class FoundryProviderHandler : ILLMProviderHandler
             // Tools are offered only when the request enables them, an IToolExecutor and an
             // IToolRegistry are registered, and the registry lists at least one tool. Otherwise no
             // tools are added and tool calls in a completion are never executed.
-            IToolExecutor? mcpExecutor = request.ToolsEnabled
+            IToolExecutor? toolExecutor = request.ToolsEnabled
                 ? _serviceProvider.GetService(typeof(IToolExecutor)) as IToolExecutor 
                 : null;
             var registry = _serviceProvider.GetService(typeof(IToolRegistry)) as IToolRegistry;
 
-            IToolAdapter? adapter = mcpExecutor != null && registry != null && registry.ListAll().Any()
+            IToolAdapter? adapter = toolExecutor != null && registry != null && registry.ListAll().Any()
                 ? new OpenAIToolAdapter()
                 : null;
 
@@ -127,8 +127,8 @@ internal class FoundryProviderHandler : ILLMProviderHandler
                 var result = await client.CompleteChatAsync(messages, options, cancellationToken).ConfigureAwait(false);
                 var completion = result.Value;
 
-                // ── MCP tool-call loop ────────────────────────────────────────
-                if (mcpExecutor != null && adapter != null && completion.ToolCalls.Count > 0)
+                // ── Tool-call loop ────────────────────────────────────────
+                if (toolExecutor != null && adapter != null && completion.ToolCalls.Count > 0)
                 {
                     // This counts only completions that ask for tools. With a limit of 10, up to
                     // 10 rounds of tools run; an 11th request for tools ends with a failure
@@ -140,14 +140,14 @@ internal class FoundryProviderHandler : ILLMProviderHandler
                         return new GenericResponse { Success = false, ErrorMessage = $"Tool-call loop exceeded maximum of {maxToolCallRounds} rounds.", Provider = LLMProvider.AzureFoundry };
                     }
                     var toolCallRequests = adapter.ExtractToolCalls(completion);
-                    var mcpResults = await mcpExecutor.ExecuteBatchAsync(
+                    var toolResults = await toolExecutor.ExecuteBatchAsync(
                         toolCallRequests, new ToolCallContext { Services = _serviceProvider, CancellationToken = cancellationToken, Metadata = request.ToolMetadata ?? new Dictionary<string, string>() }, request.ToolPolicyOverride).ConfigureAwait(false);
 
                     // The assistant message carrying the tool calls must be added before their
                     // results, so each result follows the call it answers by ToolCallId. Results
                     // go in the order the executor returns them.
                     messages.Add(new OpenAI.Chat.AssistantChatMessage(completion));
-                    messages.AddRange((IEnumerable<OpenAI.Chat.ChatMessage>)adapter.BuildToolResultMessage(mcpResults));
+                    messages.AddRange((IEnumerable<OpenAI.Chat.ChatMessage>)adapter.BuildToolResultMessage(toolResults));
 
                     continue; // re-send with tool results
                 }
