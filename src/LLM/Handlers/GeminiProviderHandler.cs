@@ -677,13 +677,13 @@ internal class GeminiProviderHandler : ILLMProviderHandler
             using var doc = System.Text.Json.JsonDocument.Parse(jsonResponse, HardenedJson.DocumentOptions);
 
             // Navegar el JSON para extraer la imagen en base64
-            var partsElement = doc.RootElement
+            var firstPart = doc.RootElement
                 .GetProperty("candidates")[0]
                 .GetProperty("content")
                 .GetProperty("parts")[0];
 
-            var imageBase64  = partsElement.GetProperty("inlineData").GetProperty("data").GetString();
-            var mimeType     = partsElement.GetProperty("inlineData").GetProperty("mimeType").GetString();
+            var imageBase64  = firstPart.GetProperty("inlineData").GetProperty("data").GetString();
+            var mimeType     = firstPart.GetProperty("inlineData").GetProperty("mimeType").GetString();
 
             return new GenericResponse
             {
