@@ -134,7 +134,7 @@ namespace ValdeMex
             set => _autoExecuteTools = value;
         }
 
-        public int MaxToolIterations { get; set; } = 5;
+        public int MaxToolIterations { get; set; } = ValdeMex.LLM.Models.ValdeMexToolDefaults.MaxToolIterations;
 
         public Dictionary<string, string> ToolMetadata { get; set; }
 
