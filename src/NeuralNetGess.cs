@@ -1,18 +1,6 @@
-using System.Net.Http;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 using System.Collections.Generic;
 using System.Linq;
-using Anthropic.Models.Messages;
-using Google.GenAI;
-using Google.GenAI.Types;
-using OpenAI.Responses;
-using OpenAI.Chat;
 using JToken = Newtonsoft.Json.Linq.JToken;
-using JObject = Newtonsoft.Json.Linq.JObject;
-using JsonException = Newtonsoft.Json.JsonException;
-using Anthropic;
-using System.Runtime.CompilerServices;
 using System.ClientModel.Primitives;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;

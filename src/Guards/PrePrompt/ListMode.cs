@@ -1,9 +1,3 @@
-using System.Net.Http;
-using System.Text.Json;
-using Microsoft.Extensions.Caching.Memory;
-using ValdeMex.Guards.Interfaces;
-using ValdeMex.Guards.Models;
-
 namespace ValdeMex.Guards.PrePrompt;
 
 /// <summary>
