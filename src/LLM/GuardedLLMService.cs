@@ -248,10 +248,8 @@ namespace ValdeMex.LLM
             }
 
             // Ejecutar streaming
-            var accumulatedChunks = new List<string>();
             await foreach (var chunk in _llmService.ChatCompletionStreamAsync(context.CurrentRequest, cancellationToken))
             {
-                accumulatedChunks.Add(chunk);
                 yield return chunk;
             }
         }
