@@ -1,6 +1,7 @@
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using ValdeMex.Tools.Helpers;
 using ValdeMex.Tools.Interfaces;
 using ValdeMex.Tools.Models;
 using OpenAI.Chat;
@@ -62,7 +63,7 @@ namespace ValdeMex.Tools.Adapters
                     // Guardarraíl SEC-2: un LLM no debe poder mandar argumentos
                     // arbitrariamente grandes a las tools. Se acota a ~256 KB, muy por encima de
                     // cualquier `arguments` legítimo observado.
-                    const int maxArgumentsLength = 262_144; // 256 KB
+                    const int maxArgumentsLength = ToolHelpers.MaxArgumentPayloadChars; // 256 KB
                     if (argsText.Length > maxArgumentsLength)
                     {
                         throw new JsonReaderException(

@@ -290,7 +290,7 @@ namespace ValdeMex.Tools.Execution
             if (!string.IsNullOrWhiteSpace(context.CacheIsolationScope))
                 return context.CacheIsolationScope;
 
-            return context.Metadata.TryGetValue("tools.cache.scope", out var metadataScope)
+            return context.Metadata.TryGetValue(ToolCallContext.CacheIsolationScopeMetadataKey, out var metadataScope)
                 && !string.IsNullOrWhiteSpace(metadataScope)
                     ? metadataScope
                     : null;
