@@ -60,7 +60,7 @@ namespace ValdeMex.Tools.Adapters
                 {
                     var argsText = System.Text.Encoding.UTF8.GetString(toolCall.FunctionArguments.ToArray());
 
-                    // Guardarraíl SEC-2: un LLM no debe poder mandar argumentos
+                    // Guardarraíl: un LLM no debe poder mandar argumentos
                     // arbitrariamente grandes a las tools. Se acota a ~256 KB, muy por encima de
                     // cualquier `arguments` legítimo observado.
                     const int maxArgumentsLength = ToolHelpers.MaxArgumentPayloadChars; // 256 KB
@@ -84,7 +84,7 @@ namespace ValdeMex.Tools.Adapters
                 {
                     var argsText = System.Text.Encoding.UTF8.GetString(toolCall.FunctionArguments.ToArray());
                     // Truncar el eco del raw a 2048 chars: evita devolver al LLM (y a los logs)
-                    // bases de 64KB de argumentos maliciosos reflejados (SEC-3).
+                    // bases de 64KB de argumentos maliciosos reflejados.
                     var ecoRaw = argsText.Length <= 2048 ? argsText : argsText.Substring(0, 2048) + "…[truncado]";
                     toolCalls.Add(new ToolCallRequest
                     {
