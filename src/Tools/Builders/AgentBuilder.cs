@@ -120,7 +120,7 @@ namespace ValdeMex.Tools.Builders
                     string evaluatedQuery = context.Arguments["query"] is { Type: not JTokenType.Null } query ? query.ToString() : "Analiza esta situación.";
 
                     // 2. Clonación con inyección de contexto
-                    var customEmployeeRequest = new GenericRequest
+                    var subAgentRequest = new GenericRequest
                     {
                         Provider = blueprintRequest.Provider,
                         Model = blueprintRequest.Model,
@@ -146,7 +146,7 @@ namespace ValdeMex.Tools.Builders
                     {
                         // Any exception, including cancellation, is caught below. It is returned
                         // as an error result instead of being rethrown.
-                        response = await llmService.ChatCompletionAsync(customEmployeeRequest, context.CancellationToken);
+                        response = await llmService.ChatCompletionAsync(subAgentRequest, context.CancellationToken);
                     }
                     catch (Exception ex)
                     {

@@ -113,7 +113,7 @@ namespace ValdeMex.Tools.Builders
                     // Unlike AgentBuilder, this copies tool choice, iteration limit, structured
                     // output, guard and thinking settings. All of them are read from the blueprint
                     // at call time.
-                    var customEmployeeRequest = new GenericRequest
+                    var subAgentRequest = new GenericRequest
                     {
                         Provider = blueprintRequest.Provider,
                         Model = blueprintRequest.Model,
@@ -144,7 +144,7 @@ namespace ValdeMex.Tools.Builders
                         // both as a failed invocation metric and as an error result.
                         guardedResponse = await conversacionManager.EnviarRequestAsync(
                             conversacionId,
-                            customEmployeeRequest,
+                            subAgentRequest,
                             context.CancellationToken);
                     }
                     catch (Exception ex)
