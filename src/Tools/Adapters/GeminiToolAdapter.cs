@@ -136,8 +136,7 @@ public class GeminiToolAdapter : IToolAdapter
                 {
                     using var doc = JsonDocument.Parse(r.Result.ToString(Newtonsoft.Json.Formatting.None), 
                         HardenedJson.DocumentOptionsEsquemas);
-                    var rootElement = doc.RootElement;
-                    functionResponse.Response = new Dictionary<string, object?> { ["result"] = ConvertJsonElementToObject(rootElement) };
+                    functionResponse.Response = new Dictionary<string, object?> { ["result"] = ConvertJsonElementToObject(doc.RootElement) };
                 }
                 else
                 {
@@ -280,9 +279,7 @@ public class GeminiToolAdapter : IToolAdapter
 
             // Parts without text are dropped and the rest are joined with no separator. For
             // example, "Hola", " ", "mundo" gives "Hola mundo".
-            var joined = string.Join("", parts.Where(p => !string.IsNullOrEmpty(p.Text)).Select(p => p.Text));
-
-            return joined;
+            return string.Join("", parts.Where(p => !string.IsNullOrEmpty(p.Text)).Select(p => p.Text));
         }
         catch (Exception ex)
         {

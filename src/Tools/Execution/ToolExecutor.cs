@@ -270,8 +270,7 @@ namespace ValdeMex.Tools.Execution
             var (valid, schemaErrors) = ToolHelpers.ValidateArguments(call.Arguments, tool.ParametersSchema);
             if (!valid)
             {
-                var errorMsg = string.Join("; ", schemaErrors);
-                return (false, $"Invalid arguments: {errorMsg}");
+                return (false, $"Invalid arguments: {string.Join("; ", schemaErrors)}");
             }
 
             return (true, null);

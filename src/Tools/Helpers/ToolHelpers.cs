@@ -182,8 +182,7 @@ public static class ToolHelpers
         var canonicalArguments = CanonicalizeToken(arguments);
         // Example: tool "get" with {"b":1,"a":2} becomes 3:get{"a":2,"b":1}. The length prefix
         // stops a tool name from running into the argument text.
-        var orderedContent = $"{toolName.Length}:{toolName}{canonicalArguments.ToString(Formatting.None)}";
-        return orderedContent;
+        return $"{toolName.Length}:{toolName}{canonicalArguments.ToString(Formatting.None)}";
     }
 
     /// <summary>

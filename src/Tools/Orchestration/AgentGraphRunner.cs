@@ -117,10 +117,9 @@ public sealed class AgentGraphRunner
 
         sw.Stop();
 
-        var success = errors.IsEmpty;
         return new AgentGraphResult
         {
-            Success = success,
+            Success = errors.IsEmpty,
             Outputs = new Dictionary<string, JToken?>(outputs, StringComparer.OrdinalIgnoreCase),
             SkippedNodes = skipped.Distinct(StringComparer.OrdinalIgnoreCase).ToList(),
             NodeErrors = new Dictionary<string, string>(errors, StringComparer.OrdinalIgnoreCase),
