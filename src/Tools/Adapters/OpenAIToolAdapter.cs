@@ -1,6 +1,7 @@
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using ValdeMex.Tools.Helpers;
 using ValdeMex.Tools.Interfaces;
 using ValdeMex.Tools.Models;
 using OpenAI.Chat;
@@ -59,10 +60,10 @@ namespace ValdeMex.Tools.Adapters
                 {
                     var argsText = System.Text.Encoding.UTF8.GetString(toolCall.FunctionArguments.ToArray());
 
-                    // Guardarraíl SEC-2: un LLM no debe poder mandar argumentos
+                    // Guardarraíl: un LLM no debe poder mandar argumentos
                     // arbitrariamente grandes a las tools. Se acota a ~256 KB, muy por encima de
                     // cualquier `arguments` legítimo observado.
-                    const int maxArgumentsLength = 262_144; // 256 KB
+                    const int maxArgumentsLength = ToolHelpers.MaxArgumentPayloadChars; // 256 KB
                     if (argsText.Length > maxArgumentsLength)
                     {
                         throw new JsonReaderException(
@@ -83,7 +84,7 @@ namespace ValdeMex.Tools.Adapters
                 {
                     var argsText = System.Text.Encoding.UTF8.GetString(toolCall.FunctionArguments.ToArray());
                     // Truncar el eco del raw a 2048 chars: evita devolver al LLM (y a los logs)
-                    // bases de 64KB de argumentos maliciosos reflejados (SEC-3).
+                    // bases de 64KB de argumentos maliciosos reflejados.
                     var ecoRaw = argsText.Length <= 2048 ? argsText : argsText.Substring(0, 2048) + "…[truncado]";
                     toolCalls.Add(new ToolCallRequest
                     {

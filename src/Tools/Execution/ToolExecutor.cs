@@ -270,8 +270,7 @@ namespace ValdeMex.Tools.Execution
             var (valid, schemaErrors) = ToolHelpers.ValidateArguments(call.Arguments, tool.ParametersSchema);
             if (!valid)
             {
-                var errorMsg = string.Join("; ", schemaErrors);
-                return (false, $"Invalid arguments: {errorMsg}");
+                return (false, $"Invalid arguments: {string.Join("; ", schemaErrors)}");
             }
 
             return (true, null);
@@ -290,7 +289,7 @@ namespace ValdeMex.Tools.Execution
             if (!string.IsNullOrWhiteSpace(context.CacheIsolationScope))
                 return context.CacheIsolationScope;
 
-            return context.Metadata.TryGetValue("tools.cache.scope", out var metadataScope)
+            return context.Metadata.TryGetValue(ToolCallContext.CacheIsolationScopeMetadataKey, out var metadataScope)
                 && !string.IsNullOrWhiteSpace(metadataScope)
                     ? metadataScope
                     : null;
