@@ -89,7 +89,7 @@ internal class SparkRagEmbeddingService : IContextualEmbeddingService
         {
             SilboEntityId = _attribution?.ResolveEntityId(context),
             SilboServiceClass = esConsulta ? "interactive" : "background",
-            SilboOperation = esConsulta ? "rag-embeddings-consulta" : "rag-embeddings-ingesta",
+            SilboOperation = esConsulta ? SilboEmbeddingOperations.Consulta : SilboEmbeddingOperations.Ingesta,
         };
     }
 }
