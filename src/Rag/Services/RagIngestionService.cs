@@ -506,9 +506,9 @@ public class RagIngestionService : IRagIngestionService
         metadata["strategyUsed"] = chunk.StrategyUsed;
         // Records which text produced the vector. It uses the same test as
         // ConstruirTextoEmbedding, so the label always matches the embedded text.
-        metadata["embeddingContextMode"] = DebeAplicarPrefijoContextual(chunk, usarPrefijoContextual)
-            ? "context-path-prefix-v1"
-            : "content-only-v1";
+        metadata[MetadataContextoEmbedding.Clave] = DebeAplicarPrefijoContextual(chunk, usarPrefijoContextual)
+            ? MetadataContextoEmbedding.PrefijoContextPathV1
+            : MetadataContextoEmbedding.SoloContenidoV1;
 
         if (chunk.ParentId.HasValue)
         {
