@@ -182,7 +182,7 @@ namespace ValdeMex.Rag.Postgres
                 {
                     // Fewer than BatchInsertThreshold (10) chunks are inserted one statement at a
                     // time. From 10 up, a single unnest statement is used. The data-source branch
-                    // repeats the same limit as the literal 10.
+                    // uses the same limit.
                     if (chunkList.Count < BatchInsertThreshold)
                     {
                         await IndexChunksIndividualAsync(conn, clientId, identidadId, collectionId, chunkList);
@@ -211,7 +211,7 @@ namespace ValdeMex.Rag.Postgres
                 var conn = await _dataSource!.OpenConnectionAsync(ct);
                 try
                 {
-                    if (chunkList.Count < 10)
+                    if (chunkList.Count < BatchInsertThreshold)
                     {
                         await IndexChunksIndividualNoTxAsync(conn, clientId, identidadId, collectionId, chunkList);
                     }
@@ -228,7 +228,7 @@ namespace ValdeMex.Rag.Postgres
         }
 
         /// <summary>
-        /// Shared cut-over between row-by-row and unnest inserts in the session paths.
+        /// Shared cut-over between row-by-row and unnest inserts in the session and data-source paths.
         /// </summary>
         private const int BatchInsertThreshold = 10;
 
@@ -953,7 +953,7 @@ LIMIT @topK;");
                             transaction: tx);
 
                         // 2. Insertar nuevos chunks
-                        if (chunkList.Count < 10)
+                        if (chunkList.Count < BatchInsertThreshold)
                         {
                             await IndexChunksIndividualNoTxAsync(conn, clientId, identidadId, collectionId, chunkList, tx);
                         }
