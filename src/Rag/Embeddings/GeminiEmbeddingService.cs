@@ -96,8 +96,7 @@ public sealed class GeminiEmbeddingService : IEmbeddingService
 
         ValidateOutputDimensionality(outputDimensionality);
 
-        var key = apiKey;
-        this._client = new Client(apiKey: key);
+        this._client = new Client(apiKey: apiKey);
         this._model = embeddingModel;
         this._outputDimensionality = outputDimensionality;
     }
@@ -232,9 +231,8 @@ public sealed class GeminiEmbeddingService : IEmbeddingService
                 await semaphore.WaitAsync(ct);
                 try
                 {
-                    var localIndex = index;
                     var embedding = await EmbedAsync(text, ct);
-                    return (Index: localIndex, Embedding: embedding);
+                    return (Index: index, Embedding: embedding);
                 }
                 finally
                 {
