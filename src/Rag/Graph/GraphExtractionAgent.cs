@@ -186,11 +186,9 @@ Respuesta JSON:";
                 // Removes the newlines left around the JSON once the fences are gone.
                 cleanedContent = cleanedContent.Trim();
 
-                var options = OpcionesParseoLlm;
-                
                 // Property names match case-insensitively. A literal "null" reply becomes an empty
                 // result instead of null.
-                var result = JsonSerializer.Deserialize<GraphExtractionResult>(cleanedContent, options) ?? new GraphExtractionResult();
+                var result = JsonSerializer.Deserialize<GraphExtractionResult>(cleanedContent, OpcionesParseoLlm) ?? new GraphExtractionResult();
 
                 // Ensure SourceDocumentId is saved in Properties
                 foreach (var node in result.Nodes)
