@@ -181,10 +181,10 @@ public class DefaultRagRetriever : IRagRetriever
             // The set holds only in-range indices, because the parser already dropped the rest.
             // Every result the model left out is appended in its original order. With 4 results
             // and [2, 0] from the model, the final order is 2, 0, 1, 3.
-            var remainingIndices = new HashSet<int>(rankedIndices);
+            var includedIndices = new HashSet<int>(rankedIndices);
             for (int i = 0; i < results.Count; i++)
             {
-                if (!remainingIndices.Contains(i))
+                if (!includedIndices.Contains(i))
                 {
                     rerankedResults.Add(results[i]);
                 }
