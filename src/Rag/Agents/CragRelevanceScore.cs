@@ -1,9 +1,3 @@
-using System.Net.Http;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using Microsoft.Extensions.Logging;
-using ValdeMex.Rag.Models;
-
 namespace ValdeMex.Rag.Agents;
 
 /// <summary>
