@@ -374,7 +374,7 @@ public partial class DocxToMarkdownConverter : IDocumentConverter
 
             // Text is escaped before the formatting tags are added, so a literal '<' in the
             // document cannot turn into markup.
-            var text_content = EscapeHtml(runContent.ToString());
+            var runHtml = EscapeHtml(runContent.ToString());
 
             // Aplicar formato - el HTML intermedio se genera para procesar con ReverseMarkdown
             var isBold = IsOn(props?.Bold) || IsOn(props?.BoldComplexScript);
@@ -389,25 +389,25 @@ public partial class DocxToMarkdownConverter : IDocumentConverter
             {
                 // Each tag wraps the previous result, so bold ends up innermost and underline
                 // outermost. For example, bold plus italic gives <em><strong>x</strong></em>.
-                text_content = $"<strong>{text_content}</strong>";
+                runHtml = $"<strong>{runHtml}</strong>";
             }
 
             if (isItalic)
             {
-                text_content = $"<em>{text_content}</em>";
+                runHtml = $"<em>{runHtml}</em>";
             }
 
             if (isStrike)
             {
-                text_content = $"<del>{text_content}</del>";
+                runHtml = $"<del>{runHtml}</del>";
             }
 
             if (isUnderline)
             {
-                text_content = $"<u>{text_content}</u>";
+                runHtml = $"<u>{runHtml}</u>";
             }
 
-            sb.Append(text_content);
+            sb.Append(runHtml);
         }
 
         return sb.ToString();
