@@ -90,7 +90,7 @@ public class PdfToMarkdownConverter : IDocumentConverter
         var memoryStream = await DocumentConversionGuard.BufferWithLimitAsync(stream, options, "PDF", cancellationToken);
 
         return await DocumentConversionGuard.RunWithTimeoutAsync(
-            _ => Task.FromResult(ConvertCore(memoryStream, options, _)),
+            ct => Task.FromResult(ConvertCore(memoryStream, options, ct)),
             options,
             "PDF",
             cancellationToken);
