@@ -146,9 +146,9 @@ public class TokenCounterService : ITokenCounter
         if (string.IsNullOrEmpty(text))
             return 0;
 
-        var approximateTokens = text.Split(new[] { ' ', '\n', '\r', '\t' },
+        var wordCount = text.Split(new[] { ' ', '\n', '\r', '\t' },
             StringSplitOptions.RemoveEmptyEntries).Length;
-        return (int)(approximateTokens * 1.3);
+        return (int)(wordCount * 1.3);
     }
 
     public (int Count, IReadOnlyList<int> Tokens) CountAndEncode(string text)
