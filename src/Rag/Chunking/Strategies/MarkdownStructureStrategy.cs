@@ -129,8 +129,6 @@ public class MarkdownStructureStrategy : IChunkingStrategy
         ChunkingOptions options,
         [EnumeratorCancellation] CancellationToken ct = default)
     {
-        var tokenCounter = _tokenCounter;
-        
         // Only top-level blocks are walked below; headings nested inside lists or quotes are
         // treated as part of their container's text.
         var document = Markdown.Parse(markdown, Pipeline);
@@ -154,7 +152,7 @@ public class MarkdownStructureStrategy : IChunkingStrategy
             {
                 var headingText = GetPlainTextFromBlock(heading);
                 var headingLevel = heading.Level;
-                var headingTokens = tokenCounter.CountTokens(headingText);
+                var headingTokens = _tokenCounter.CountTokens(headingText);
                 
                 // Check if we should emit current accumulation
                 bool shouldEmit = accumulatedTokens > 0 && 
@@ -221,7 +219,7 @@ public class MarkdownStructureStrategy : IChunkingStrategy
                 var blockText = GetPlainTextFromBlock(block);
                 // Counted on plain text; the block may later be appended as raw markdown and
                 // counted again.
-                var blockTokens = tokenCounter.CountTokens(blockText);
+                var blockTokens = _tokenCounter.CountTokens(blockText);
                 
                 // Check if block alone exceeds max tokens - needs aggressive splitting
                 if (blockTokens > options.MaxTokens)
@@ -263,7 +261,7 @@ public class MarkdownStructureStrategy : IChunkingStrategy
                         // Every piece of the split gets the same overlap prefix. TokenCount is
                         // recounted because that prefix can push a piece past MaxTokens.
                         splitChunk.Content = string.IsNullOrEmpty(overlap) ? splitChunk.Content : overlap + splitChunk.Content;
-                        splitChunk.TokenCount = tokenCounter.CountTokens(splitChunk.Content);
+                        splitChunk.TokenCount = _tokenCounter.CountTokens(splitChunk.Content);
                         (splitChunk.SourceStartPosition, splitChunk.SourceEndPosition) = (block.Span.Start, block.Span.End);
                         yield return splitChunk;
                         chunkIndex++;
@@ -312,7 +310,7 @@ public class MarkdownStructureStrategy : IChunkingStrategy
                     
                     // Append raw markdown when toggle is on , plain text when off
                     var blockMemory = GetBlockMemory(block, markdown, options.PreserveMarkdown);
-                    int blockTokenCount = tokenCounter.CountTokens(blockMemory.Span);
+                    int blockTokenCount = _tokenCounter.CountTokens(blockMemory.Span);
                     
                     // Raw markdown can count more tokens than the plain text checked above, so a
                     // block that passed the first MaxTokens check can still be oversized here.
@@ -349,7 +347,7 @@ public class MarkdownStructureStrategy : IChunkingStrategy
                             ct))
                         {
                             splitChunk.Content = string.IsNullOrEmpty(overlap) ? splitChunk.Content : overlap + splitChunk.Content;
-                            splitChunk.TokenCount = tokenCounter.CountTokens(splitChunk.Content);
+                            splitChunk.TokenCount = _tokenCounter.CountTokens(splitChunk.Content);
                             (splitChunk.SourceStartPosition, splitChunk.SourceEndPosition) = (block.Span.Start, block.Span.End);
                             yield return splitChunk;
                             chunkIndex++;
