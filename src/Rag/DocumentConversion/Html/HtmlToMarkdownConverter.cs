@@ -287,8 +287,7 @@ public class HtmlToMarkdownConverter : IDocumentConverter
         };
 
         var converter = new Converter(converterConfig);
-        var markdown = converter.Convert(html);
-        return markdown;
+        return converter.Convert(html);
     }
 
     private static string CleanupMarkdown(string markdown)
