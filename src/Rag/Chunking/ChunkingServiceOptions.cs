@@ -1,5 +1,4 @@
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.ML.Tokenizers;
 using ValdeMex.Rag.Chunking.Strategies;
 
 namespace ValdeMex.Rag.Chunking;

@@ -1,8 +1,6 @@
 using System.Diagnostics;
-using System.Diagnostics.CodeAnalysis;
 using System.Text;
 using System.Text.RegularExpressions;
-using Markdig;
 using Microsoft.Extensions.Logging;
 using ValdeMex.Rag.DocumentConversion.Interfaces;
 using ValdeMex.Rag.DocumentConversion.Pdf.Models;
