@@ -1,8 +1,6 @@
 using System.Diagnostics;
-using System.Diagnostics.CodeAnalysis;
 using System.Text;
 using System.Text.RegularExpressions;
-using Markdig;
 using Microsoft.Extensions.Logging;
 using ValdeMex.Rag.DocumentConversion.Interfaces;
 using ValdeMex.Rag.DocumentConversion.Pdf.Models;
@@ -90,7 +88,7 @@ public class PdfToMarkdownConverter : IDocumentConverter
         var memoryStream = await DocumentConversionGuard.BufferWithLimitAsync(stream, options, "PDF", cancellationToken);
 
         return await DocumentConversionGuard.RunWithTimeoutAsync(
-            _ => Task.FromResult(ConvertCore(memoryStream, options, _)),
+            ct => Task.FromResult(ConvertCore(memoryStream, options, ct)),
             options,
             "PDF",
             cancellationToken);
