@@ -17,8 +17,8 @@ public class ChunkingServiceOptions
 
     /// <summary>
     /// If true (default), registers <see cref="MarkdownStructureStrategy"/> in the resolved
-    /// strategies enumerable. The service ranks strategies by SupportedContentTypes against the
-    /// document's content type, so markdown registration is what allows ChunkDocument(markdown, contentType: "text/markdown")
+    /// strategies enumerable. The agent ranks strategies by CanHandle and Validate against the
+    /// document, so markdown registration is what allows ProcessDocumentAsync(markdown, docType)
     /// to use structural chunking instead of falling back to the generic strategy.
     /// </summary>
     public bool RegisterMarkdownStrategy { get; set; } = true;

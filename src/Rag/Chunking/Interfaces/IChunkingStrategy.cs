@@ -18,7 +18,7 @@ public interface IChunkingStrategy
     string Name { get; }
 
     /// <summary>
-    /// Prioridad de selección. Mayor = preferida si múltiples estrategias aplican.
+    /// Prioridad de selección. Menor = preferida si múltiples estrategias aplican con la misma confianza.
     /// </summary>
     int Priority { get; }
 
